@@ -87,7 +87,7 @@ namespace PPR
                 // 투사체 반사
                 if (hit.m_ranged && PPRConfig.ProjectileReflect.Value)
                 {
-                    PPRProjectileReflectPatch.TryReflect(__instance, hit, attacker, isPerfectBlock: true);
+                    PPRProjectileReflectPatch.TryReflect(__instance, hit, attacker, isPerfect: true);
                 }
             }
             // isPerfectBlock : false
@@ -98,7 +98,7 @@ namespace PPR
                 if (blockTimer < VanillaPerfectBlockInterval && PPRConfig.NormalParryReflect.Value)
                 {
                     Plugin.Log.LogInfo($"[PPR] 패링 성공(반사) (blockTimer={blockTimer:F3}s)");
-                    PPRProjectileReflectPatch.TryReflect(__instance, hit, attacker, isPerfectBlock: false);
+                    PPRProjectileReflectPatch.TryReflect(__instance, hit, attacker, isPerfect: false);
                 }
                 else
                 {

@@ -1,0 +1,108 @@
+// Stand-in for the optional ConfigurationManager plug-in (the in-game settings window): the list of setting rows it shows.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+
+namespace ConfigurationManager
+{
+    /// <summary>One row of the settings window.</summary>
+    public class SettingEntry
+    {
+        public SettingEntry(string pluginName, string category, string dispName, string description, ConfigEntryBase entry)
+        {
+            PluginName = pluginName;
+            Category = category;
+            DispName = dispName;
+            Description = description;
+            Entry = entry;
+        }
+
+        public string PluginName { get; }
+        public string Category { get; }
+        public string DispName { get; }
+        public string Description { get; }
+        public ConfigEntryBase Entry { get; }
+
+        public override string ToString()
+        {
+            return $"{PluginName}: {Category} > {DispName}";
+        }
+    }
+
+    /// <summary>The settings window plug-in. Its rows come from every bound setting of every loaded
+    /// plug-in, named by the Category / DispName that the setting's tag objects carry.</summary>
+    [BepInPlugin(GUID, "Configuration Manager", "1.0.0")]
+    public class ConfigurationManager : BaseUnityPlugin
+    {
+        public const string GUID = "stubs.ConfigurationManager";
+
+        /// <summary>The running instance; null until the host starts the plug-in.</summary>
+        public static ConfigurationManager instance;
+
+        private List<SettingEntry> _settings = new List<SettingEntry>();
+
+        /// <summary>The rows as of the last BuildSettingList.</summary>
+        public IReadOnlyList<SettingEntry> Settings { get { return _settings; } }
+
+        private void Awake()
+        {
+            instance = this;
+            BuildSettingList();
+        }
+
+        private void OnDestroy()
+        {
+            if (ReferenceEquals(instance, this)) instance = null;
+        }
+
+        /// <summary>Rebuilds the rows from the plug-ins' settings and their current tags.</summary>
+        public void BuildSettingList()
+        {
+            var rows = new List<SettingEntry>();
+            foreach (var info in Chainloader.PluginInfos.Values.ToList())
+            {
+                var plugin = info?.Instance;
+                if (plugin == null) continue;
+                var config = plugin.Config;
+                if (config == null) continue;
+
+                foreach (var definition in config.Keys)
+                {
+                    var entry = config[definition];
+                    var description = entry.Description;
+                    string category = TagText(description?.Tags, "Category") ?? definition.Section;
+                    string dispName = TagText(description?.Tags, "DispName") ?? definition.Key;
+                    rows.Add(new SettingEntry(info.Metadata?.Name, category, dispName, description?.Description, entry));
+                }
+            }
+            _settings = rows;
+        }
+
+        /// <summary>The first non-empty public string field or property called <paramref name="member"/>
+        /// among the tag objects, or null.</summary>
+        private static string TagText(object[] tags, string member)
+        {
+            if (tags == null) return null;
+            foreach (var tag in tags)
+            {
+                if (tag == null) continue;
+                var type = tag.GetType();
+                object value = null;
+                var field = type.GetField(member, BindingFlags.Public | BindingFlags.Instance);
+                if (field != null) value = field.GetValue(tag);
+                else
+                {
+                    var property = type.GetProperty(member, BindingFlags.Public | BindingFlags.Instance);
+                    if (property != null && property.GetIndexParameters().Length == 0) value = property.GetValue(tag);
+                }
+                var text = value as string;
+                if (!string.IsNullOrEmpty(text)) return text;
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,2803 @@
+// Stand-in for the Unity engine (UnityEngine): objects, GameObjects and components, transforms, maths, colours,
+// time, input, a flat-ground physics world, particles, renderers, coroutines and a frame driver (EngineLoop).
+// Written from the plug-in's callers and Unity's documented behaviour only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    // ───────────────────────────── Errors, logging ─────────────────────────────
+
+    public class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+    }
+
+    /// <summary>Thrown when a destroyed object is used (Unity's documented behaviour).</summary>
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        /// <summary>Raised for every Debug.Log* line (Unity's documented log hook).</summary>
+        public static event LogCallback logMessageReceived;
+
+        internal static void Emit(string condition, string stackTrace, LogType type)
+        {
+            logMessageReceived?.Invoke(condition, stackTrace, type);
+        }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message)
+        {
+            string text = message?.ToString() ?? "Null";
+            Console.Out.WriteLine(text);
+            Application.Emit(text, "", LogType.Log);
+        }
+
+        public static void LogWarning(object message)
+        {
+            string text = message?.ToString() ?? "Null";
+            Console.Out.WriteLine("[Warning] " + text);
+            Application.Emit(text, "", LogType.Warning);
+        }
+
+        public static void LogError(object message)
+        {
+            string text = message?.ToString() ?? "Null";
+            Console.Error.WriteLine("[Error] " + text);
+            Application.Emit(text, "", LogType.Error);
+        }
+
+        public static void LogException(Exception exception)
+        {
+            if (exception == null) return;
+            Console.Error.WriteLine("[Exception] " + exception);
+            Application.Emit(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
+        }
+    }
+
+    // ───────────────────────────── Attributes ─────────────────────────────
+
+    /// <summary>Adding a component carrying this attribute first adds the required components that are missing.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public Type m_Type1;
+        public Type m_Type2;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
+    }
+
+    // ───────────────────────────── Object ─────────────────────────────
+
+    public class Object
+    {
+        static int s_nextInstanceId;
+        internal int m_instanceId;
+        internal string m_name = "";
+        internal bool m_destroyed;
+
+        public Object() { m_instanceId = ++s_nextInstanceId; }
+
+        public string name
+        {
+            get { return GetNameCore(); }
+            set { SetNameCore(value); }
+        }
+
+        internal virtual string GetNameCore() { return m_name; }
+        internal virtual void SetNameCore(string value) { m_name = value ?? ""; }
+
+        public int GetInstanceID() { return m_instanceId; }
+
+        static bool IsGone(Object o) { return o is null || o.m_destroyed; }
+
+        // A destroyed object compares equal to null (documented Unity behaviour).
+        public static bool operator ==(Object x, Object y)
+        {
+            bool xGone = IsGone(x), yGone = IsGone(y);
+            if (xGone || yGone) return xGone && yGone;
+            return ReferenceEquals(x, y);
+        }
+
+        public static bool operator !=(Object x, Object y) { return !(x == y); }
+
+        public static implicit operator bool(Object exists) { return !IsGone(exists); }
+
+        public override bool Equals(object other)
+        {
+            if (other is Object o) return this == o;
+            return other is null && m_destroyed;
+        }
+
+        public override int GetHashCode() { return m_instanceId; }
+
+        public override string ToString()
+        {
+            return m_destroyed ? "null" : name + " (" + GetType().FullName + ")";
+        }
+
+        internal void ThrowIfDestroyed()
+        {
+            if (m_destroyed)
+                throw new MissingReferenceException("The object of type '" + GetType().Name + "' has been destroyed but is still being accessed.");
+        }
+
+        // ── Instantiate ──
+
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            return (T)Clone(original, null, false, false, default, default);
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            return (T)Clone(original, null, false, true, position, rotation);
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            return (T)Clone(original, parent, false, true, position, rotation);
+        }
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            return (T)Clone(original, parent, false, false, default, default);
+        }
+
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            return (T)Clone(original, parent, instantiateInWorldSpace, false, default, default);
+        }
+
+        public static Object Instantiate(Object original)
+        {
+            return Clone(original, null, false, false, default, default);
+        }
+
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
+        {
+            return Clone(original, null, false, true, position, rotation);
+        }
+
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
+        {
+            return Clone(original, parent, false, true, position, rotation);
+        }
+
+        public static Object Instantiate(Object original, Transform parent)
+        {
+            return Clone(original, parent, false, false, default, default);
+        }
+
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
+        {
+            return Clone(original, parent, instantiateInWorldSpace, false, default, default);
+        }
+
+        static Object Clone(Object original, Transform parent, bool worldSpace, bool hasPose, Vector3 position, Quaternion rotation)
+        {
+            if (IsGone(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is GameObject go)
+                return GameObject.CloneHierarchy(go, parent, worldSpace, hasPose, position, rotation, null);
+            if (original is Component component)
+            {
+                var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+                GameObject.CloneHierarchy(component.m_gameObject, parent, worldSpace, hasPose, position, rotation, map);
+                return (Object)map[component];
+            }
+            return original.CloneAsset();
+        }
+
+        /// <summary>Copy of a non-GameObject asset (material, sprite, ...).</summary>
+        internal virtual Object CloneAsset()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.m_instanceId = ++s_nextInstanceId;
+            copy.m_destroyed = false;
+            copy.m_name = m_name + "(Clone)";
+            copy.OnAssetCloned();
+            return copy;
+        }
+
+        internal virtual void OnAssetCloned() { }
+
+        // ── Destroy ──
+
+        /// <summary>Destroys the object at the end of the current frame.</summary>
+        public static void Destroy(Object obj) { Destroy(obj, 0f); }
+
+        /// <summary>Destroys the object once <paramref name="t"/> seconds have passed (checked at the end of each frame).</summary>
+        public static void Destroy(Object obj, float t)
+        {
+            if (IsGone(obj)) return;
+            DestroyQueue.Add(obj, Time.timeAsDouble + Math.Max(0f, t));
+        }
+
+        public static void DestroyImmediate(Object obj)
+        {
+            if (IsGone(obj)) return;
+            obj.DestroyNow();
+        }
+
+        public static void DontDestroyOnLoad(Object target) { }
+
+        internal virtual void DestroyNow() { m_destroyed = true; }
+
+        // ── Find ──
+
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            T[] all = FindObjectsOfType<T>(false);
+            return all.Length > 0 ? all[0] : null;
+        }
+
+        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
+
+        /// <summary>Live objects of type T in creation order; inactive GameObjects only when asked.</summary>
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        {
+            var result = new List<T>();
+            foreach (GameObject go in GameObject.s_live.ToArray())
+            {
+                if (go.m_destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (go is T asT) { result.Add(asT); continue; }
+                foreach (Component c in go.m_components)
+                    if (!c.m_destroyed && c is T t) result.Add(t);
+            }
+            return result.ToArray();
+        }
+    }
+
+    /// <summary>Assets created by code (stand-in: plain constructor or CreateInstance).</summary>
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject { return (T)Activator.CreateInstance(typeof(T), true); }
+        public static ScriptableObject CreateInstance(Type type) { return (ScriptableObject)Activator.CreateInstance(type, true); }
+    }
+
+    // ───────────────────────────── Destroy queue ─────────────────────────────
+
+    internal static class DestroyQueue
+    {
+        struct Entry { public Object Obj; public double Due; }
+        static readonly List<Entry> s_entries = new List<Entry>();
+
+        internal static void Add(Object obj, double due) { s_entries.Add(new Entry { Obj = obj, Due = due }); }
+
+        /// <summary>Destroys everything whose time has come, including destroys requested by OnDestroy meanwhile.</summary>
+        internal static void RunDue()
+        {
+            while (true)
+            {
+                double now = Time.timeAsDouble + 1e-6;
+                var due = new List<Object>();
+                for (int i = 0; i < s_entries.Count; i++)
+                {
+                    if (s_entries[i].Due <= now)
+                    {
+                        due.Add(s_entries[i].Obj);
+                        s_entries.RemoveAt(i);
+                        i--;
+                    }
+                }
+                if (due.Count == 0) return;
+                foreach (Object o in due) Object.DestroyImmediate(o);
+            }
+        }
+
+        internal static void Clear() { s_entries.Clear(); }
+    }
+
+    // ───────────────────────────── Messages ─────────────────────────────
+
+    /// <summary>Unity-style messages (Awake, Start, Update...) found by reflection on the behaviour's type and its bases.</summary>
+    internal static class Messages
+    {
+        static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
+
+        internal static MethodInfo Find(Type type, string name)
+        {
+            if (s_cache.TryGetValue((type, name), out MethodInfo found)) return found;
+            found = null;
+            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                found = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                    null, Type.EmptyTypes, null);
+                if (found != null) break;
+            }
+            s_cache[(type, name)] = found;
+            return found;
+        }
+
+        /// <summary>Calls the message if the behaviour has it; an exception is logged, as Unity does, and does not stop the caller.</summary>
+        internal static object Send(MonoBehaviour target, string name)
+        {
+            MethodInfo method = Find(target.GetType(), name);
+            if (method == null) return null;
+            try
+            {
+                return method.Invoke(target, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogException(e.InnerException ?? e);
+                return null;
+            }
+        }
+    }
+
+    // ───────────────────────────── GameObject ─────────────────────────────
+
+    public sealed class GameObject : Object
+    {
+        /// <summary>Every live GameObject, active or not, in creation order.</summary>
+        internal static readonly List<GameObject> s_live = new List<GameObject>();
+
+        internal readonly List<Component> m_components = new List<Component>();
+        internal Transform m_transform;
+        internal bool m_activeSelf = true;
+        internal bool m_destroying;
+        int m_layer;
+        string m_tag = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name) { Init(name, false); }
+
+        public GameObject(string name, params Type[] components)
+        {
+            bool rect = components != null && Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            Init(name, rect);
+            if (components == null) return;
+            foreach (Type t in components)
+                if (t != null && t != typeof(Transform) && t != typeof(RectTransform)) AddComponent(t);
+        }
+
+        /// <summary>A bare node for cloning: no messages are sent.</summary>
+        internal GameObject(string name, bool rect, bool activeSelf)
+        {
+            m_activeSelf = activeSelf;
+            Init(name, rect);
+        }
+
+        void Init(string name, bool rect)
+        {
+            m_name = name ?? "";
+            m_transform = (Transform)Component.Create(rect ? typeof(RectTransform) : typeof(Transform), this);
+            m_components.Add(m_transform);
+            Transform.s_roots.Add(m_transform);
+            s_live.Add(this);
+        }
+
+        public Transform transform { get { ThrowIfDestroyed(); return m_transform; } }
+
+        public GameObject gameObject { get { return this; } }
+
+        public bool activeSelf { get { return m_activeSelf; } }
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (!m_activeSelf || m_destroyed) return false;
+                Transform parent = m_transform.m_parent;
+                return parent is null || parent.m_gameObject.activeInHierarchy;
+            }
+        }
+
+        public int layer { get { return m_layer; } set { m_layer = value; } }
+
+        public string tag { get { return m_tag; } set { m_tag = value ?? "Untagged"; } }
+
+        public void SetActive(bool value)
+        {
+            ThrowIfDestroyed();
+            if (m_activeSelf == value) return;
+            bool wasActive = activeInHierarchy;
+            m_activeSelf = value;
+            bool isActive = activeInHierarchy;
+            if (wasActive != isActive) PropagateActiveChange(m_transform, isActive);
+        }
+
+        /// <summary>
+        /// Tells every GameObject under <paramref name="root"/> whose active-in-hierarchy state follows the root
+        /// (the root and descendants that are active themselves) about the change: Awake/OnEnable or OnDisable.
+        /// </summary>
+        internal static void PropagateActiveChange(Transform root, bool nowActive)
+        {
+            var nodes = new List<GameObject>();
+            CollectFollowing(root, nodes);
+            foreach (GameObject go in nodes)
+            {
+                if (go.m_destroyed || go.activeInHierarchy != nowActive) continue;
+                foreach (Component c in go.m_components.ToArray())
+                {
+                    if (c.m_destroyed || go.activeInHierarchy != nowActive) continue;
+                    c.OnHierarchyActiveChanged(nowActive);
+                }
+            }
+        }
+
+        static void CollectFollowing(Transform t, List<GameObject> into)
+        {
+            into.Add(t.m_gameObject);
+            foreach (Transform child in t.m_children.ToArray())
+                if (child.m_gameObject.m_activeSelf) CollectFollowing(child, into);
+        }
+
+        static void CollectAll(Transform t, List<GameObject> into)
+        {
+            into.Add(t.m_gameObject);
+            foreach (Transform child in t.m_children.ToArray()) CollectAll(child, into);
+        }
+
+        // ── Components ──
+
+        public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
+
+        public Component AddComponent(Type componentType)
+        {
+            ThrowIfDestroyed();
+            if (componentType == null || componentType.IsAbstract || componentType.IsInterface || !typeof(Component).IsAssignableFrom(componentType))
+            {
+                Debug.LogError("AddComponent failed: '" + componentType + "' is not a concrete component type.");
+                return null;
+            }
+            if (typeof(Transform).IsAssignableFrom(componentType))
+            {
+                if (componentType == typeof(RectTransform) && !(m_transform is RectTransform)) return ReplaceTransformWithRect();
+                return m_transform;
+            }
+            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                {
+                    if (needed == null || needed.IsAbstract) continue;
+                    if (GetComponent(needed) == null) AddComponent(needed);
+                }
+            }
+            Component c = Component.Create(componentType, this);
+            m_components.Add(c);
+            if (activeInHierarchy) c.OnHierarchyActiveChanged(true);
+            return c;
+        }
+
+        /// <summary>Swaps the plain Transform for a RectTransform, keeping its place, local pose and children.</summary>
+        RectTransform ReplaceTransformWithRect()
+        {
+            Transform old = m_transform;
+            var rt = (RectTransform)Component.Create(typeof(RectTransform), this);
+            rt.CopyLocalFrom(old);
+            rt.m_parent = old.m_parent;
+            rt.m_children = old.m_children;
+            foreach (Transform child in rt.m_children) child.m_parent = rt;
+            old.m_children = new List<Transform>();
+            List<Transform> siblings = old.m_parent is null ? Transform.s_roots : old.m_parent.m_children;
+            int index = siblings.IndexOf(old);
+            if (index >= 0) siblings[index] = rt;
+            m_components[0] = rt;
+            m_transform = rt;
+            old.m_destroyed = true;
+            Component.Unregister(old);
+            return rt;
+        }
+
+        public T GetComponent<T>()
+        {
+            ThrowIfDestroyed();
+            foreach (Component c in m_components)
+                if (!c.m_destroyed && c is T t) return t;
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            ThrowIfDestroyed();
+            foreach (Component c in m_components)
+                if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            ThrowIfDestroyed();
+            var result = new List<T>();
+            foreach (Component c in m_components)
+                if (!c.m_destroyed && c is T t) result.Add(t);
+            return result.ToArray();
+        }
+
+        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            ThrowIfDestroyed();
+            var all = new List<T>();
+            CollectInChildren(m_transform, includeInactive, all, true);
+            return all.Count > 0 ? all[0] : default;
+        }
+
+        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            ThrowIfDestroyed();
+            var all = new List<T>();
+            CollectInChildren(m_transform, includeInactive, all, false);
+            return all.ToArray();
+        }
+
+        static bool CollectInChildren<T>(Transform t, bool includeInactive, List<T> into, bool firstOnly)
+        {
+            GameObject go = t.m_gameObject;
+            if (go.m_destroyed || (!includeInactive && !go.activeInHierarchy)) return false;
+            foreach (Component c in go.m_components)
+            {
+                if (!c.m_destroyed && c is T found)
+                {
+                    into.Add(found);
+                    if (firstOnly) return true;
+                }
+            }
+            foreach (Transform child in t.m_children)
+                if (CollectInChildren(child, includeInactive, into, firstOnly) && firstOnly) return true;
+            return false;
+        }
+
+        public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            ThrowIfDestroyed();
+            for (Transform t = m_transform; !(t is null); t = t.m_parent)
+            {
+                GameObject go = t.m_gameObject;
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                foreach (Component c in go.m_components)
+                    if (!c.m_destroyed && c is T found) return found;
+            }
+            return default;
+        }
+
+        // ── Destroy ──
+
+        internal override void DestroyNow()
+        {
+            if (m_destroyed || m_destroying) return;
+            var nodes = new List<GameObject>();
+            CollectAll(m_transform, nodes);
+            foreach (GameObject go in nodes) go.m_destroying = true;
+            // OnDisable for everything that was running, then OnDestroy for everything that woke up.
+            foreach (GameObject go in nodes)
+                foreach (Component c in go.m_components.ToArray())
+                    if (!c.m_destroyed) c.OnBeginDestroy();
+            foreach (GameObject go in nodes)
+                foreach (Component c in go.m_components.ToArray())
+                    if (!c.m_destroyed) c.OnDestroyMessage();
+            m_transform.DetachRaw();
+            var final = new List<GameObject>();
+            CollectAll(m_transform, final);
+            foreach (GameObject go in final)
+            {
+                foreach (Component c in go.m_components)
+                {
+                    c.m_destroyed = true;
+                    Component.Unregister(c);
+                }
+                go.m_destroyed = true;
+                s_live.Remove(go);
+            }
+        }
+
+        // ── Instantiate ──
+
+        internal static GameObject CloneHierarchy(GameObject original, Transform parent, bool worldSpace, bool hasPose,
+            Vector3 position, Quaternion rotation, Dictionary<object, object> map)
+        {
+            map = map ?? new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+            GameObject root = CloneNodes(original, map);
+            foreach (KeyValuePair<object, object> pair in new List<KeyValuePair<object, object>>(map))
+                if (pair.Key is Component src && !(src is Transform)) CopyFields(src, (Component)pair.Value, map);
+            root.m_name = original.m_name + "(Clone)";
+
+            Transform rt = root.m_transform, ot = original.m_transform;
+            if (!(parent is null))
+            {
+                rt.SetParentRaw(parent);
+                if (worldSpace)
+                {
+                    rt.position = ot.position;
+                    rt.rotation = ot.rotation;
+                }
+            }
+            else if (!hasPose && !(ot.m_parent is null))
+            {
+                rt.position = ot.position;
+                rt.rotation = ot.rotation;
+            }
+            if (hasPose)
+            {
+                rt.position = position;
+                rt.rotation = rotation;
+            }
+            if (root.activeInHierarchy) PropagateActiveChange(rt, true);
+            return root;
+        }
+
+        static GameObject CloneNodes(GameObject original, Dictionary<object, object> map)
+        {
+            var clone = new GameObject(original.m_name, original.m_transform is RectTransform, original.m_activeSelf);
+            clone.m_layer = original.m_layer;
+            clone.m_tag = original.m_tag;
+            map[original] = clone;
+            map[original.m_transform] = clone.m_transform;
+            clone.m_transform.CopyLocalFrom(original.m_transform);
+            foreach (Component c in original.m_components)
+            {
+                if (c.m_destroyed || c is Transform) continue;
+                Component copy = Component.Create(c.GetType(), clone);
+                clone.m_components.Add(copy);
+                map[c] = copy;
+            }
+            foreach (Transform child in original.m_transform.m_children)
+            {
+                if (child.m_gameObject.m_destroyed) continue;
+                GameObject childClone = CloneNodes(child.m_gameObject, map);
+                childClone.m_transform.SetParentRaw(clone.m_transform);
+            }
+            return clone;
+        }
+
+        static readonly HashSet<Type> s_coreTypes = new HashSet<Type>
+        {
+            typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform), typeof(RectTransform),
+        };
+
+        /// <summary>
+        /// Shallow field copy by reflection. References to objects of the cloned hierarchy point to their clones;
+        /// lists and arrays are new containers (elements remapped the same way); [NonSerialized] fields keep the
+        /// values the new component was constructed with, as Unity does not copy them.
+        /// </summary>
+        static void CopyFields(Component src, Component dst, Dictionary<object, object> map)
+        {
+            for (Type t = src.GetType(); t != null && !s_coreTypes.Contains(t); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
+                    f.SetValue(dst, Remap(f.GetValue(src), map));
+                }
+            }
+            if (src is Behaviour sb) ((Behaviour)dst).m_enabled = sb.m_enabled;
+        }
+
+        static object Remap(object value, Dictionary<object, object> map)
+        {
+            if (value is null) return null;
+            if (value is Object && map.TryGetValue(value, out object mapped)) return mapped;
+            if (value is Array array)
+            {
+                var copy = (Array)array.Clone();
+                if (!array.GetType().GetElementType().IsValueType)
+                    for (int i = 0; i < copy.Length; i++) copy.SetValue(RemapElement(copy.GetValue(i), map), i);
+                return copy;
+            }
+            Type type = value.GetType();
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (IList)Activator.CreateInstance(type);
+                foreach (object item in (IList)value) list.Add(RemapElement(item, map));
+                return list;
+            }
+            return value;
+        }
+
+        static object RemapElement(object item, Dictionary<object, object> map)
+        {
+            return item is Object && map.TryGetValue(item, out object mapped) ? mapped : item;
+        }
+    }
+
+    // ───────────────────────────── Components ─────────────────────────────
+
+    public class Component : Object
+    {
+        [ThreadStatic] static GameObject s_constructingOwner;
+
+        /// <summary>All live MonoBehaviours and Rigidbodies, in creation order, for the frame driver.</summary>
+        internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
+
+        internal GameObject m_gameObject;
+
+        public Component()
+        {
+            m_gameObject = s_constructingOwner;
+            s_constructingOwner = null;
+        }
+
+        /// <summary>Creates a component owned by <paramref name="owner"/> (its gameObject is set before the subclass constructor body runs).</summary>
+        internal static Component Create(Type type, GameObject owner)
+        {
+            s_constructingOwner = owner;
+            Component c;
+            try
+            {
+                c = (Component)Activator.CreateInstance(type, true);
+            }
+            catch (TargetInvocationException e) when (e.InnerException != null)
+            {
+                throw e.InnerException;
+            }
+            finally
+            {
+                s_constructingOwner = null;
+            }
+            c.m_gameObject = owner;
+            if (c is MonoBehaviour mb) s_behaviours.Add(mb);
+            if (c is Rigidbody rb) s_bodies.Add(rb);
+            return c;
+        }
+
+        internal static void Unregister(Component c)
+        {
+            if (c is MonoBehaviour mb) s_behaviours.Remove(mb);
+            if (c is Rigidbody rb) s_bodies.Remove(rb);
+        }
+
+        public GameObject gameObject { get { ThrowIfDestroyed(); return m_gameObject; } }
+
+        public Transform transform { get { ThrowIfDestroyed(); return m_gameObject.transform; } }
+
+        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
+
+        internal override string GetNameCore() { return m_gameObject is null ? m_name : m_gameObject.m_name; }
+
+        internal override void SetNameCore(string value)
+        {
+            if (m_gameObject is null) m_name = value ?? "";
+            else m_gameObject.m_name = value ?? "";
+        }
+
+        public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
+        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
+        public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
+        public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(false); }
+        public T GetComponentInChildren<T>(bool includeInactive) { return gameObject.GetComponentInChildren<T>(includeInactive); }
+        public T[] GetComponentsInChildren<T>() { return gameObject.GetComponentsInChildren<T>(false); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
+        public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(false); }
+        public T GetComponentInParent<T>(bool includeInactive) { return gameObject.GetComponentInParent<T>(includeInactive); }
+
+        /// <summary>The GameObject became active (true) or inactive (false) in the hierarchy.</summary>
+        internal virtual void OnHierarchyActiveChanged(bool active) { }
+
+        /// <summary>First step of a destroy: stop running (OnDisable, coroutines).</summary>
+        internal virtual void OnBeginDestroy() { }
+
+        /// <summary>Second step of a destroy: the OnDestroy message.</summary>
+        internal virtual void OnDestroyMessage() { }
+
+        internal override void DestroyNow()
+        {
+            if (m_destroyed) return;
+            if (this is Transform)
+            {
+                Debug.LogError("A Transform cannot be destroyed; destroy its GameObject instead.");
+                return;
+            }
+            OnBeginDestroy();
+            OnDestroyMessage();
+            m_gameObject?.m_components.Remove(this);
+            m_destroyed = true;
+            Unregister(this);
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool m_enabled = true;
+
+        /// <summary>True while the behaviour counts as enabled and active (OnEnable delivered, OnDisable not yet).</summary>
+        internal bool m_live;
+
+        public bool enabled
+        {
+            get { return m_enabled; }
+            set
+            {
+                if (m_enabled == value) return;
+                m_enabled = value;
+                RefreshLive();
+            }
+        }
+
+        public bool isActiveAndEnabled
+        {
+            get { return !m_destroyed && m_enabled && !(m_gameObject is null) && m_gameObject.activeInHierarchy; }
+        }
+
+        internal virtual bool CanGoLive { get { return true; } }
+
+        internal void RefreshLive()
+        {
+            bool should = !m_destroyed && m_enabled && !(m_gameObject is null) && !m_gameObject.m_destroying
+                          && m_gameObject.activeInHierarchy && CanGoLive;
+            if (should == m_live) return;
+            m_live = should;
+            if (should) OnWentLive();
+            else OnWentDead();
+        }
+
+        internal virtual void OnWentLive() { }
+        internal virtual void OnWentDead() { }
+
+        internal override void OnHierarchyActiveChanged(bool active) { RefreshLive(); }
+
+        internal override void OnBeginDestroy()
+        {
+            if (!m_live) return;
+            m_live = false;
+            OnWentDead();
+        }
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool m_awoken;
+        internal bool m_started;
+
+        internal override bool CanGoLive { get { return m_awoken; } }
+
+        internal override void OnHierarchyActiveChanged(bool active)
+        {
+            if (active && !m_awoken)
+            {
+                m_awoken = true;
+                Messages.Send(this, "Awake");
+                if (m_destroyed) return;
+            }
+            if (!active) Coroutine.StopAllOf(this);
+            RefreshLive();
+        }
+
+        internal override void OnWentLive() { Messages.Send(this, "OnEnable"); }
+        internal override void OnWentDead() { Messages.Send(this, "OnDisable"); }
+
+        internal override void OnBeginDestroy()
+        {
+            base.OnBeginDestroy();
+            Coroutine.StopAllOf(this);
+        }
+
+        internal override void OnDestroyMessage()
+        {
+            if (m_awoken) Messages.Send(this, "OnDestroy");
+        }
+
+        /// <summary>Runs the routine's first step at once; later steps are resumed by the frame driver.</summary>
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null)
+            {
+                Debug.LogError("StartCoroutine: routine is null.");
+                return null;
+            }
+            if (m_destroyed || m_gameObject is null || !m_gameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine cannot be started: the GameObject '" + name + "' is inactive.");
+                return null;
+            }
+            return Coroutine.Start(this, routine);
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null && ReferenceEquals(routine.m_owner, this)) routine.Stop();
+        }
+
+        public void StopAllCoroutines() { Coroutine.StopAllOf(this); }
+    }
+
+    // ───────────────────────────── Coroutines ─────────────────────────────
+
+    public class YieldInstruction { }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal static readonly List<Coroutine> s_running = new List<Coroutine>();
+
+        internal readonly MonoBehaviour m_owner;
+        readonly IEnumerator m_routine;
+        internal bool m_done;
+        int m_yieldFrame;
+        double m_resumeAt = double.NegativeInfinity;
+        Coroutine m_waitingOn;
+        Coroutine m_child;
+        readonly List<Coroutine> m_waiters = new List<Coroutine>();
+
+        Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            m_owner = owner;
+            m_routine = routine;
+        }
+
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        {
+            var c = new Coroutine(owner, routine);
+            s_running.Add(c);
+            c.Advance();
+            return c;
+        }
+
+        /// <summary>Runs the routine up to its next yield and records what it waits for.</summary>
+        void Advance()
+        {
+            if (m_done) return;
+            bool more;
+            try
+            {
+                more = m_routine.MoveNext();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                Finish();
+                return;
+            }
+            if (m_done) return;
+            if (!more)
+            {
+                Finish();
+                return;
+            }
+            m_yieldFrame = Time.frameCount;
+            m_resumeAt = double.NegativeInfinity;
+            object yielded = m_routine.Current;
+            if (yielded is WaitForSeconds wait)
+            {
+                m_resumeAt = Time.timeAsDouble + wait.m_Seconds;
+            }
+            else if (yielded is Coroutine other)
+            {
+                if (!other.m_done)
+                {
+                    m_waitingOn = other;
+                    other.m_waiters.Add(this);
+                }
+            }
+            else if (yielded is IEnumerator nested)
+            {
+                Coroutine child = Start(m_owner, nested);
+                if (!child.m_done)
+                {
+                    m_waitingOn = child;
+                    m_child = child;
+                    child.m_waiters.Add(this);
+                }
+            }
+        }
+
+        void Finish()
+        {
+            m_done = true;
+            s_running.Remove(this);
+            Coroutine[] waiters = m_waiters.ToArray();
+            m_waiters.Clear();
+            // A coroutine waiting on this one goes on at once, in the same frame.
+            foreach (Coroutine w in waiters)
+            {
+                if (w.m_done || !ReferenceEquals(w.m_waitingOn, this)) continue;
+                w.m_waitingOn = null;
+                w.m_child = null;
+                w.Advance();
+            }
+        }
+
+        internal void Stop()
+        {
+            if (m_done) return;
+            m_done = true;
+            s_running.Remove(this);
+            m_child?.Stop();
+        }
+
+        bool IsDue
+        {
+            get
+            {
+                return !m_done && m_waitingOn == null && Time.frameCount > m_yieldFrame
+                       && Time.timeAsDouble + 1e-6 >= m_resumeAt;
+            }
+        }
+
+        internal static void ResumeDue()
+        {
+            foreach (Coroutine c in s_running.ToArray())
+                if (c.IsDue) c.Advance();
+        }
+
+        internal static void StopAllOf(MonoBehaviour owner)
+        {
+            foreach (Coroutine c in s_running.ToArray())
+                if (ReferenceEquals(c.m_owner, owner)) c.Stop();
+        }
+
+        internal static void StopEverything()
+        {
+            foreach (Coroutine c in s_running.ToArray()) c.Stop();
+            s_running.Clear();
+        }
+    }
+
+    // ───────────────────────────── Frame driver ─────────────────────────────
+
+    /// <summary>
+    /// Stand-in only: plays the engine's frame loop. Each Step works on the behaviours and rigidbodies that
+    /// existed when the frame began: components created during a frame take part from the next frame on
+    /// (their Awake/OnEnable still run at once when they are added to an active GameObject).
+    /// </summary>
+    public static class EngineLoop
+    {
+        /// <summary>One frame: Start, FixedUpdate, rigidbody motion, Update, coroutines, LateUpdate, due destroys, end of per-frame input.</summary>
+        public static void Step(float dt = 0.02f)
+        {
+            Time.BeginFrame(dt);
+            MonoBehaviour[] behaviours = Component.s_behaviours.ToArray();
+            Rigidbody[] bodies = Component.s_bodies.ToArray();
+
+            foreach (MonoBehaviour b in behaviours)
+            {
+                if (!Runs(b) || b.m_started) continue;
+                b.m_started = true;
+                if (Messages.Send(b, "Start") is IEnumerator routine && Runs(b)) b.StartCoroutine(routine);
+            }
+            SendToStarted(behaviours, "FixedUpdate");
+            foreach (Rigidbody body in bodies) body.Simulate(dt);
+            SendToStarted(behaviours, "Update");
+            Coroutine.ResumeDue();
+            SendToStarted(behaviours, "LateUpdate");
+            DestroyQueue.RunDue();
+            Input.EndFrame();
+        }
+
+        /// <summary>Steps until <paramref name="seconds"/> of game time have passed.</summary>
+        public static void Run(float seconds, float dt = 0.02f)
+        {
+            if (dt <= 0f) throw new ArgumentOutOfRangeException(nameof(dt));
+            double end = Time.timeAsDouble + seconds;
+            while (Time.timeAsDouble < end - 1e-6) Step(dt);
+        }
+
+        /// <summary>Destroys every live object at once (OnDestroy runs), clears input, coroutines and pending destroys, resets Time and Screen.</summary>
+        public static void Reset()
+        {
+            for (int pass = 0; pass < 100 && GameObject.s_live.Count > 0; pass++)
+            {
+                foreach (GameObject go in GameObject.s_live.ToArray())
+                    if (!go.m_destroyed && go.m_transform.m_parent is null) Object.DestroyImmediate(go);
+                foreach (GameObject go in GameObject.s_live.ToArray())
+                    if (!go.m_destroyed) Object.DestroyImmediate(go);
+            }
+            GameObject.s_live.Clear();
+            Transform.s_roots.Clear();
+            Component.s_behaviours.Clear();
+            Component.s_bodies.Clear();
+            Coroutine.StopEverything();
+            DestroyQueue.Clear();
+            Input.ResetAll();
+            Time.ResetClock();
+            Screen.width = Screen.DefaultWidth;
+            Screen.height = Screen.DefaultHeight;
+        }
+
+        static bool Runs(MonoBehaviour b)
+        {
+            return !b.m_destroyed && b.m_awoken && b.m_enabled && b.m_gameObject.activeInHierarchy;
+        }
+
+        static void SendToStarted(MonoBehaviour[] behaviours, string message)
+        {
+            foreach (MonoBehaviour b in behaviours)
+                if (b.m_started && Runs(b)) Messages.Send(b, message);
+        }
+    }
+
+    public static class Time
+    {
+        static double s_time;
+        static float s_deltaTime;
+        static float s_fixedDeltaTime = 0.02f;
+        static int s_frameCount;
+
+        public static float deltaTime { get { return s_deltaTime; } }
+        public static float unscaledDeltaTime { get { return s_deltaTime; } }
+        public static float fixedDeltaTime { get { return s_fixedDeltaTime; } }
+        public static float time { get { return (float)s_time; } }
+        public static double timeAsDouble { get { return s_time; } }
+        public static float unscaledTime { get { return (float)s_time; } }
+        public static float realtimeSinceStartup { get { return (float)s_time; } }
+        public static int frameCount { get { return s_frameCount; } }
+
+        internal static void BeginFrame(float dt)
+        {
+            s_deltaTime = dt;
+            s_fixedDeltaTime = dt;
+            s_time += dt;
+            s_frameCount++;
+        }
+
+        internal static void ResetClock()
+        {
+            s_time = 0;
+            s_deltaTime = 0f;
+            s_fixedDeltaTime = 0.02f;
+            s_frameCount = 0;
+        }
+    }
+
+    public static class Screen
+    {
+        internal const int DefaultWidth = 1920;
+        internal const int DefaultHeight = 1080;
+
+        /// <summary>Screen size in pixels; the setters are stand-in only.</summary>
+        public static int width { get; set; } = DefaultWidth;
+        public static int height { get; set; } = DefaultHeight;
+    }
+
+    // ───────────────────────────── Input ─────────────────────────────
+
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Ampersand = 38, Quote = 39,
+        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock = 301, ScrollLock = 302,
+        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+    }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_tapped = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
+
+        /// <summary>Pointer position in screen pixels (origin bottom-left). The setter is stand-in only.</summary>
+        public static Vector3 mousePosition { get; set; }
+
+        public static bool GetKey(KeyCode key) { return s_held.Contains(key) || s_tapped.Contains(key); }
+        public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
+        public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
+
+        /// <summary>Stand-in only: the key goes down now and stays down until the end of the next frame (GetKeyDown and GetKey true), then is released.</summary>
+        public static void PressKey(KeyCode key)
+        {
+            s_tapped.Add(key);
+            s_down.Add(key);
+        }
+
+        /// <summary>Stand-in only: holds or releases a key; the change shows in GetKeyDown / GetKeyUp until the end of the next frame.</summary>
+        public static void SetKey(KeyCode key, bool held)
+        {
+            if (held)
+            {
+                if (s_held.Add(key)) s_down.Add(key);
+            }
+            else if (s_held.Remove(key))
+            {
+                s_up.Add(key);
+            }
+        }
+
+        internal static void EndFrame()
+        {
+            var released = new List<KeyCode>();
+            foreach (KeyCode k in s_tapped)
+                if (!s_held.Contains(k)) released.Add(k);
+            s_tapped.Clear();
+            s_down.Clear();
+            s_up.Clear();
+            foreach (KeyCode k in released) s_up.Add(k);
+        }
+
+        internal static void ResetAll()
+        {
+            s_held.Clear();
+            s_tapped.Clear();
+            s_down.Clear();
+            s_up.Clear();
+            mousePosition = Vector3.zero;
+        }
+    }
+
+    // ───────────────────────────── Transform ─────────────────────────────
+
+    public class Transform : Component, IEnumerable
+    {
+        /// <summary>Root transforms in hierarchy order.</summary>
+        internal static readonly List<Transform> s_roots = new List<Transform>();
+
+        internal Vector3 m_localPosition;
+        internal Quaternion m_localRotation = Quaternion.identity;
+        internal Vector3 m_localScale = Vector3.one;
+        internal Transform m_parent;
+        internal List<Transform> m_children = new List<Transform>();
+
+        protected Transform() { }
+
+        public Vector3 localPosition { get { return m_localPosition; } set { m_localPosition = value; } }
+        public Quaternion localRotation { get { return m_localRotation; } set { m_localRotation = value; } }
+        public Vector3 localScale { get { return m_localScale; } set { m_localScale = value; } }
+
+        public Vector3 position
+        {
+            get { return m_parent is null ? m_localPosition : m_parent.TransformPoint(m_localPosition); }
+            set { m_localPosition = m_parent is null ? value : m_parent.InverseTransformPoint(value); }
+        }
+
+        public Quaternion rotation
+        {
+            get { return m_parent is null ? m_localRotation : m_parent.rotation * m_localRotation; }
+            set { m_localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
+        }
+
+        public Vector3 lossyScale
+        {
+            get { return m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale); }
+        }
+
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+        public Vector3 localEulerAngles { get { return m_localRotation.eulerAngles; } set { m_localRotation = Quaternion.Euler(value); } }
+
+        public Vector3 forward
+        {
+            get { return rotation * Vector3.forward; }
+            set { rotation = Quaternion.LookRotation(value); }
+        }
+
+        public Vector3 right { get { return rotation * Vector3.right; } }
+        public Vector3 up { get { return rotation * Vector3.up; } }
+
+        public Vector3 TransformPoint(Vector3 point)
+        {
+            Vector3 p = m_localPosition + m_localRotation * Vector3.Scale(m_localScale, point);
+            return m_parent is null ? p : m_parent.TransformPoint(p);
+        }
+
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 p = m_parent is null ? point : m_parent.InverseTransformPoint(point);
+            p = Quaternion.Inverse(m_localRotation) * (p - m_localPosition);
+            return DivideScale(p, m_localScale);
+        }
+
+        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
+        public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
+
+        static Vector3 DivideScale(Vector3 v, Vector3 s)
+        {
+            return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
+        }
+
+        public Transform parent
+        {
+            get { return m_parent; }
+            set { SetParent(value, true); }
+        }
+
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (!(t.m_parent is null)) t = t.m_parent;
+                return t;
+            }
+        }
+
+        public int childCount { get { return m_children.Count; } }
+
+        public Transform GetChild(int index)
+        {
+            if (index < 0 || index >= m_children.Count) throw new UnityException("Transform child out of bounds");
+            return m_children[index];
+        }
+
+        public void SetParent(Transform parent) { SetParent(parent, true); }
+
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (!(parent is null) && parent.IsChildOf(this))
+            {
+                Debug.LogError("SetParent: a transform cannot become a child of itself or of its own descendant.");
+                return;
+            }
+            if (ReferenceEquals(parent, m_parent)) return;
+            GameObject go = m_gameObject;
+            bool wasActive = go.activeInHierarchy;
+            Vector3 worldPos = position;
+            Quaternion worldRot = rotation;
+            Vector3 worldScale = lossyScale;
+            SetParentRaw(parent);
+            if (worldPositionStays)
+            {
+                position = worldPos;
+                rotation = worldRot;
+                m_localScale = parent is null ? worldScale : DivideScale(worldScale, parent.lossyScale);
+            }
+            bool isActive = go.activeInHierarchy;
+            if (wasActive != isActive) GameObject.PropagateActiveChange(this, isActive);
+        }
+
+        /// <summary>Moves the node in the hierarchy lists only; no pose change, no messages.</summary>
+        internal void SetParentRaw(Transform parent)
+        {
+            DetachRaw();
+            m_parent = parent;
+            if (parent is null) s_roots.Add(this);
+            else parent.m_children.Add(this);
+        }
+
+        internal void DetachRaw()
+        {
+            if (m_parent is null) s_roots.Remove(this);
+            else m_parent.m_children.Remove(this);
+            m_parent = null;
+        }
+
+        List<Transform> Siblings { get { return m_parent is null ? s_roots : m_parent.m_children; } }
+
+        public int GetSiblingIndex() { return Siblings.IndexOf(this); }
+
+        public void SetSiblingIndex(int index)
+        {
+            List<Transform> list = Siblings;
+            list.Remove(this);
+            list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
+        }
+
+        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
+        public void SetAsFirstSibling() { SetSiblingIndex(0); }
+
+        /// <summary>Direct child by name, or a path of names separated by '/'.</summary>
+        public Transform Find(string n)
+        {
+            if (n == null) return null;
+            Transform current = this;
+            foreach (string part in n.Split('/'))
+            {
+                Transform next = null;
+                foreach (Transform child in current.m_children)
+                {
+                    if (child.m_gameObject.m_name == part)
+                    {
+                        next = child;
+                        break;
+                    }
+                }
+                if (next is null) return null;
+                current = next;
+            }
+            return current;
+        }
+
+        /// <summary>True when this transform is <paramref name="parent"/> or lies below it.</summary>
+        public bool IsChildOf(Transform parent)
+        {
+            if (parent is null) return false;
+            for (Transform t = this; !(t is null); t = t.m_parent)
+                if (ReferenceEquals(t, parent)) return true;
+            return false;
+        }
+
+        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            Vector3 dir = worldPosition - position;
+            if (dir.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(dir, worldUp);
+        }
+
+        public void LookAt(Transform target) { if (!(target is null)) LookAt(target.position, Vector3.up); }
+
+        /// <summary>Rotates in local space by the given Euler angles.</summary>
+        public void Rotate(Vector3 eulers) { m_localRotation = m_localRotation * Quaternion.Euler(eulers); }
+
+        public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
+
+        internal virtual void CopyLocalFrom(Transform source)
+        {
+            m_localPosition = source.m_localPosition;
+            m_localRotation = source.m_localRotation;
+            m_localScale = source.m_localScale;
+        }
+    }
+
+    /// <summary>
+    /// UI transform. Its rect follows from the anchors and offsets against the parent RectTransform's rect; a
+    /// RectTransform without a RectTransform parent acts as a screen-space-overlay canvas and spans the screen.
+    /// The anchoring values are kept apart from localPosition (scale 1, no rotation assumed for UI maths).
+    /// </summary>
+    public sealed class RectTransform : Transform
+    {
+        internal Vector2 m_anchorMin = new Vector2(0.5f, 0.5f);
+        internal Vector2 m_anchorMax = new Vector2(0.5f, 0.5f);
+        internal Vector2 m_anchoredPosition;
+        internal Vector2 m_sizeDelta = new Vector2(100f, 100f);
+        internal Vector2 m_pivot = new Vector2(0.5f, 0.5f);
+
+        RectTransform() { }
+
+        public Vector2 anchorMin { get { return m_anchorMin; } set { m_anchorMin = value; } }
+        public Vector2 anchorMax { get { return m_anchorMax; } set { m_anchorMax = value; } }
+        public Vector2 anchoredPosition { get { return m_anchoredPosition; } set { m_anchoredPosition = value; } }
+        public Vector2 sizeDelta { get { return m_sizeDelta; } set { m_sizeDelta = value; } }
+        public Vector2 pivot { get { return m_pivot; } set { m_pivot = value; } }
+
+        /// <summary>Lower-left corner relative to the lower-left anchor.</summary>
+        public Vector2 offsetMin
+        {
+            get { return m_anchoredPosition - Vector2.Scale(m_sizeDelta, m_pivot); }
+            set
+            {
+                Vector2 max = offsetMax;
+                m_sizeDelta = max - value;
+                m_anchoredPosition = value + Vector2.Scale(m_sizeDelta, m_pivot);
+            }
+        }
+
+        /// <summary>Upper-right corner relative to the upper-right anchor.</summary>
+        public Vector2 offsetMax
+        {
+            get { return m_anchoredPosition + Vector2.Scale(m_sizeDelta, Vector2.one - m_pivot); }
+            set
+            {
+                Vector2 min = offsetMin;
+                m_sizeDelta = value - min;
+                m_anchoredPosition = min + Vector2.Scale(m_sizeDelta, m_pivot);
+            }
+        }
+
+        static Vector2 ScreenSize { get { return new Vector2(Screen.width, Screen.height); } }
+
+        /// <summary>The rectangle in local space, relative to the pivot.</summary>
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size = m_parent is RectTransform p
+                    ? Vector2.Scale(p.rect.size, m_anchorMax - m_anchorMin) + m_sizeDelta
+                    : ScreenSize;
+                return new Rect(-m_pivot.x * size.x, -m_pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        /// <summary>Screen position (pixels, origin bottom-left) of the pivot.</summary>
+        internal Vector2 PivotOnScreen()
+        {
+            if (m_parent is RectTransform p)
+            {
+                Rect pr = p.rect;
+                Vector2 anchorLow = pr.min + Vector2.Scale(m_anchorMin, pr.size);
+                Vector2 anchorHigh = pr.min + Vector2.Scale(m_anchorMax, pr.size);
+                Vector2 anchorRef = anchorLow + Vector2.Scale(anchorHigh - anchorLow, m_pivot);
+                return p.PivotOnScreen() + anchorRef + m_anchoredPosition;
+            }
+            return Vector2.Scale(m_pivot, ScreenSize);
+        }
+
+        internal Rect ScreenRect()
+        {
+            Rect r = rect;
+            Vector2 at = PivotOnScreen();
+            return new Rect(at.x + r.x, at.y + r.y, r.width, r.height);
+        }
+
+        internal override void CopyLocalFrom(Transform source)
+        {
+            base.CopyLocalFrom(source);
+            if (source is RectTransform r)
+            {
+                m_anchorMin = r.m_anchorMin;
+                m_anchorMax = r.m_anchorMax;
+                m_anchoredPosition = r.m_anchoredPosition;
+                m_sizeDelta = r.m_sizeDelta;
+                m_pivot = r.m_pivot;
+            }
+        }
+    }
+
+    public static class RectTransformUtility
+    {
+        /// <summary>Screen-space-overlay test: is the screen point (pixels, origin bottom-left) inside the rect?</summary>
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
+        {
+            if (rect == null) return false;
+            return rect.ScreenRect().Contains(screenPoint);
+        }
+    }
+
+    // ───────────────────────────── Physics ─────────────────────────────
+
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+
+    public class Rigidbody : Component
+    {
+        Vector3 m_velocity;
+        float m_mass = 1f;
+        bool m_isKinematic;
+        bool m_useGravity = true;
+
+        public Vector3 velocity { get { return m_velocity; } set { m_velocity = value; } }
+        public Vector3 linearVelocity { get { return m_velocity; } set { m_velocity = value; } }
+        public float mass { get { return m_mass; } set { m_mass = value; } }
+        public bool isKinematic { get { return m_isKinematic; } set { m_isKinematic = value; } }
+        public bool useGravity { get { return m_useGravity; } set { m_useGravity = value; } }
+
+        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
+        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
+
+        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
+
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            float mass = m_mass > 0f ? m_mass : 1f;
+            switch (mode)
+            {
+                case ForceMode.Force: m_velocity += force * (Time.fixedDeltaTime / mass); break;
+                case ForceMode.Acceleration: m_velocity += force * Time.fixedDeltaTime; break;
+                case ForceMode.Impulse: m_velocity += force / mass; break;
+                case ForceMode.VelocityChange: m_velocity += force; break;
+            }
+        }
+
+        /// <summary>
+        /// One fixed step: a non-kinematic body on an active GameObject moves by velocity * dt (no gravity).
+        /// The flat ground at y = 0 stops a body that would sink through it from above.
+        /// </summary>
+        internal void Simulate(float dt)
+        {
+            if (m_destroyed || m_isKinematic || !m_gameObject.activeInHierarchy) return;
+            Transform t = m_gameObject.m_transform;
+            Vector3 from = t.position;
+            Vector3 to = from + m_velocity * dt;
+            if (from.y >= 0f && to.y < 0f)
+            {
+                to.y = 0f;
+                if (m_velocity.y < 0f) m_velocity.y = 0f;
+            }
+            t.position = to;
+        }
+    }
+
+    public class Collider : Component
+    {
+        bool m_enabled = true;
+        bool m_isTrigger;
+
+        public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
+        public bool isTrigger { get { return m_isTrigger; } set { m_isTrigger = value; } }
+        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(true); } }
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+    }
+
+    public struct LayerMask
+    {
+        // The stand-in's fixed layer table (Unity's built-in layers, then the names the plug-in and the game use).
+        static readonly string[] s_layerNames = BuildLayerNames();
+
+        static string[] BuildLayerNames()
+        {
+            var names = new string[32];
+            names[0] = "Default";
+            names[1] = "TransparentFX";
+            names[2] = "Ignore Raycast";
+            names[4] = "Water";
+            names[5] = "UI";
+            string[] custom =
+            {
+                "static_solid", "Default_small", "piece", "terrain", "viewblock", "vehicle", "character", "character_net",
+                "character_ghost", "hitbox", "item", "water", "piece_nonsolid", "character_noenv", "effect",
+            };
+            for (int i = 0; i < custom.Length; i++) names[8 + i] = custom[i];
+            return names;
+        }
+
+        int m_Mask;
+
+        public int value { get { return m_Mask; } set { m_Mask = value; } }
+
+        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
+        public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
+
+        public static int NameToLayer(string layerName)
+        {
+            return layerName == null ? -1 : Array.IndexOf(s_layerNames, layerName);
+        }
+
+        public static string LayerToName(int layer)
+        {
+            return layer >= 0 && layer < 32 ? s_layerNames[layer] ?? "" : "";
+        }
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            if (layerNames == null) return 0;
+            foreach (string n in layerNames)
+            {
+                int layer = NameToLayer(n);
+                if (layer >= 0) mask |= 1 << layer;
+            }
+            return mask;
+        }
+    }
+
+    /// <summary>The stand-in world: flat ground at y = 0 on the "terrain" layer, facing up, and nothing else.</summary>
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+
+        static readonly int s_groundLayer = LayerMask.NameToLayer("terrain");
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        {
+            return CastGround(origin, direction, maxDistance, layerMask, out hitInfo);
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
+        {
+            return CastGround(origin, direction, maxDistance, DefaultRaycastLayers, out hitInfo);
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
+        {
+            return CastGround(origin, direction, Mathf.Infinity, DefaultRaycastLayers, out hitInfo);
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
+        {
+            return CastGround(origin, direction, maxDistance, layerMask, out _);
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance)
+        {
+            return CastGround(origin, direction, maxDistance, DefaultRaycastLayers, out _);
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction)
+        {
+            return CastGround(origin, direction, Mathf.Infinity, DefaultRaycastLayers, out _);
+        }
+
+        static bool CastGround(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, out RaycastHit hit)
+        {
+            hit = default;
+            if ((layerMask & (1 << s_groundLayer)) == 0) return false;
+            float length = direction.magnitude;
+            if (length < 1e-6f) return false;
+            Vector3 dir = direction / length;
+            // The ground is one-sided: only rays starting on or above it and going down meet it.
+            if (origin.y < 0f || dir.y >= 0f) return false;
+            float distance = origin.y / -dir.y;
+            if (distance > maxDistance) return false;
+            hit = new RaycastHit
+            {
+                point = new Vector3(origin.x + dir.x * distance, 0f, origin.z + dir.z * distance),
+                normal = Vector3.up,
+                distance = distance,
+                collider = null,
+            };
+            return true;
+        }
+    }
+
+    // ───────────────────────────── Rendering, lights, animation ─────────────────────────────
+
+    public class Shader : Object
+    {
+    }
+
+    /// <summary>A material is a named set of colour and float properties; SetColor/SetFloat add a property.</summary>
+    public class Material : Object
+    {
+        Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
+        Dictionary<string, float> m_floats = new Dictionary<string, float>();
+
+        /// <summary>Stand-in constructor: an empty material with this name.</summary>
+        public Material(string name) { m_name = name ?? ""; }
+
+        public Material(Material source)
+        {
+            if (source is null) throw new ArgumentNullException(nameof(source));
+            m_name = source.m_name;
+            m_colors = new Dictionary<string, Color>(source.m_colors);
+            m_floats = new Dictionary<string, float>(source.m_floats);
+        }
+
+        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
+
+        public bool HasProperty(string propertyName)
+        {
+            return propertyName != null && (m_colors.ContainsKey(propertyName) || m_floats.ContainsKey(propertyName));
+        }
+
+        public Color GetColor(string propertyName)
+        {
+            return propertyName != null && m_colors.TryGetValue(propertyName, out Color c) ? c : default;
+        }
+
+        public void SetColor(string propertyName, Color value) { m_colors[propertyName] = value; }
+
+        public float GetFloat(string propertyName)
+        {
+            return propertyName != null && m_floats.TryGetValue(propertyName, out float f) ? f : 0f;
+        }
+
+        public void SetFloat(string propertyName, float value) { m_floats[propertyName] = value; }
+
+        internal override void OnAssetCloned()
+        {
+            m_colors = new Dictionary<string, Color>(m_colors);
+            m_floats = new Dictionary<string, float>(m_floats);
+        }
+    }
+
+    public class Renderer : Component
+    {
+        bool m_enabled = true;
+        Material[] m_sharedMaterials = new Material[0];
+        // Whether `materials` already made this renderer's own copies (not carried over to a clone).
+        [NonSerialized] bool m_ownsMaterials;
+
+        public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
+
+        public Material sharedMaterial
+        {
+            get { return m_sharedMaterials.Length > 0 ? m_sharedMaterials[0] : null; }
+            set { sharedMaterials = new[] { value }; }
+        }
+
+        public Material[] sharedMaterials
+        {
+            get { return (Material[])m_sharedMaterials.Clone(); }
+            set
+            {
+                m_sharedMaterials = value != null ? (Material[])value.Clone() : new Material[0];
+                m_ownsMaterials = false;
+            }
+        }
+
+        /// <summary>This renderer's own copies of its materials: the first read clones the shared ones, later reads return the same instances.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!m_ownsMaterials)
+                {
+                    var own = new Material[m_sharedMaterials.Length];
+                    for (int i = 0; i < own.Length; i++)
+                        own[i] = m_sharedMaterials[i] is null ? null : (Material)m_sharedMaterials[i].CloneAsset();
+                    m_sharedMaterials = own;
+                    m_ownsMaterials = true;
+                }
+                return (Material[])m_sharedMaterials.Clone();
+            }
+            set
+            {
+                m_sharedMaterials = value != null ? (Material[])value.Clone() : new Material[0];
+                m_ownsMaterials = true;
+            }
+        }
+
+        public Material material
+        {
+            get
+            {
+                Material[] own = materials;
+                return own.Length > 0 ? own[0] : null;
+            }
+            set { materials = new[] { value }; }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+    public class ParticleSystemRenderer : Renderer { }
+
+    public class Light : Behaviour
+    {
+        Color m_color = Color.white;
+        float m_intensity = 1f;
+        float m_range = 10f;
+
+        public Color color { get { return m_color; } set { m_color = value; } }
+        public float intensity { get { return m_intensity; } set { m_intensity = value; } }
+        public float range { get { return m_range; } set { m_range = value; } }
+    }
+
+    /// <summary>Animator parameters by name (or name hash); triggers are bool parameters that SetTrigger sets and ResetTrigger clears.</summary>
+    public class Animator : Behaviour
+    {
+        float m_speed = 1f;
+        Dictionary<int, float> m_floats = new Dictionary<int, float>();
+        Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
+        Dictionary<int, int> m_ints = new Dictionary<int, int>();
+
+        public float speed { get { return m_speed; } set { m_speed = value; } }
+
+        /// <summary>A stable hash of a parameter name (FNV-1a).</summary>
+        public static int StringToHash(string name)
+        {
+            unchecked
+            {
+                uint h = 2166136261;
+                foreach (char ch in name ?? "") h = (h ^ ch) * 16777619;
+                return (int)h;
+            }
+        }
+
+        public void SetFloat(string name, float value) { m_floats[StringToHash(name)] = value; }
+        public void SetFloat(int id, float value) { m_floats[id] = value; }
+        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
+        public float GetFloat(int id) { return m_floats.TryGetValue(id, out float v) ? v : 0f; }
+
+        public void SetBool(string name, bool value) { m_bools[StringToHash(name)] = value; }
+        public void SetBool(int id, bool value) { m_bools[id] = value; }
+        public bool GetBool(string name) { return GetBool(StringToHash(name)); }
+        public bool GetBool(int id) { return m_bools.TryGetValue(id, out bool v) && v; }
+
+        public void SetInteger(string name, int value) { m_ints[StringToHash(name)] = value; }
+        public void SetInteger(int id, int value) { m_ints[id] = value; }
+        public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
+        public int GetInteger(int id) { return m_ints.TryGetValue(id, out int v) ? v : 0; }
+
+        public void SetTrigger(string name) { m_bools[StringToHash(name)] = true; }
+        public void SetTrigger(int id) { m_bools[id] = true; }
+        public void ResetTrigger(string name) { m_bools[StringToHash(name)] = false; }
+        public void ResetTrigger(int id) { m_bools[id] = false; }
+    }
+
+    public class Texture : Object
+    {
+        internal int m_width;
+        internal int m_height;
+        public int width { get { return m_width; } }
+        public int height { get { return m_height; } }
+    }
+
+    public class Texture2D : Texture
+    {
+        public Texture2D(int width, int height)
+        {
+            m_width = width;
+            m_height = height;
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        Texture2D m_texture;
+        Rect m_rect;
+        Vector2 m_pivot;
+
+        Sprite() { }
+
+        public Texture2D texture { get { return m_texture; } }
+        public Rect rect { get { return m_rect; } }
+        public Vector2 pivot { get { return m_pivot; } }
+
+        /// <summary>A sprite showing <paramref name="rect"/> of the texture; the pivot is relative to the rect (0..1).</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
+        {
+            return new Sprite
+            {
+                m_texture = texture,
+                m_rect = rect,
+                m_pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+            };
+        }
+    }
+
+    public class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { m_name = name ?? ""; }
+    }
+
+    // ───────────────────────────── Particles ─────────────────────────────
+
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
+
+    /// <summary>
+    /// A particle system's settings; `main` and `colorOverLifetime` are views that write through to the system.
+    /// It plays on activation when playOnAwake is set, stops on deactivation, and a non-looping system stops
+    /// playing once its duration has passed.
+    /// </summary>
+    public class ParticleSystem : Component
+    {
+        MinMaxGradient m_startColor = new MinMaxGradient(Color.white);
+        MinMaxCurve m_startSize = new MinMaxCurve(1f);
+        float m_duration = 5f;
+        bool m_loop = true;
+        bool m_playOnAwake = true;
+        ParticleSystemScalingMode m_scalingMode = ParticleSystemScalingMode.Local;
+        bool m_colorOverLifetimeEnabled;
+        MinMaxGradient m_colorOverLifetime = new MinMaxGradient(new Gradient());
+        [NonSerialized] bool m_playing;
+        [NonSerialized] double m_playStart;
+
+        public MainModule main { get { return new MainModule(this); } }
+        public ColorOverLifetimeModule colorOverLifetime { get { return new ColorOverLifetimeModule(this); } }
+
+        public bool isPlaying
+        {
+            get
+            {
+                if (!m_playing) return false;
+                return m_loop || Time.timeAsDouble - m_playStart < m_duration;
+            }
+        }
+
+        public void Play() { Play(true); }
+
+        public void Play(bool withChildren)
+        {
+            foreach (ParticleSystem ps in Affected(withChildren))
+            {
+                if (ps.isPlaying) continue;
+                ps.m_playing = true;
+                ps.m_playStart = Time.timeAsDouble;
+            }
+        }
+
+        public void Stop() { Stop(true); }
+
+        public void Stop(bool withChildren)
+        {
+            foreach (ParticleSystem ps in Affected(withChildren)) ps.m_playing = false;
+        }
+
+        IEnumerable<ParticleSystem> Affected(bool withChildren)
+        {
+            return withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+        }
+
+        internal override void OnHierarchyActiveChanged(bool active)
+        {
+            if (active)
+            {
+                if (m_playOnAwake)
+                {
+                    m_playing = true;
+                    m_playStart = Time.timeAsDouble;
+                }
+            }
+            else
+            {
+                m_playing = false;
+            }
+        }
+
+        public struct MainModule
+        {
+            readonly ParticleSystem m_system;
+            internal MainModule(ParticleSystem system) { m_system = system; }
+
+            public MinMaxGradient startColor { get { return m_system.m_startColor; } set { m_system.m_startColor = value; } }
+            public MinMaxCurve startSize { get { return m_system.m_startSize; } set { m_system.m_startSize = value; } }
+            public float duration { get { return m_system.m_duration; } set { m_system.m_duration = value; } }
+            public bool loop { get { return m_system.m_loop; } set { m_system.m_loop = value; } }
+            public bool playOnAwake { get { return m_system.m_playOnAwake; } set { m_system.m_playOnAwake = value; } }
+            public ParticleSystemScalingMode scalingMode { get { return m_system.m_scalingMode; } set { m_system.m_scalingMode = value; } }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            readonly ParticleSystem m_system;
+            internal ColorOverLifetimeModule(ParticleSystem system) { m_system = system; }
+
+            public bool enabled { get { return m_system.m_colorOverLifetimeEnabled; } set { m_system.m_colorOverLifetimeEnabled = value; } }
+            public MinMaxGradient color { get { return m_system.m_colorOverLifetime; } set { m_system.m_colorOverLifetime = value; } }
+        }
+
+        public struct MinMaxGradient
+        {
+            ParticleSystemGradientMode m_mode;
+            Color m_color;
+            Gradient m_gradient;
+
+            public MinMaxGradient(Color color)
+            {
+                m_mode = ParticleSystemGradientMode.Color;
+                m_color = color;
+                m_gradient = null;
+            }
+
+            public MinMaxGradient(Gradient gradient)
+            {
+                m_mode = ParticleSystemGradientMode.Gradient;
+                m_color = default;
+                m_gradient = gradient;
+            }
+
+            public ParticleSystemGradientMode mode { get { return m_mode; } set { m_mode = value; } }
+            public Color color { get { return m_color; } set { m_color = value; } }
+            public Gradient gradient { get { return m_gradient; } set { m_gradient = value; } }
+
+            public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
+            public static implicit operator MinMaxGradient(Gradient gradient) { return new MinMaxGradient(gradient); }
+        }
+
+        public struct MinMaxCurve
+        {
+            ParticleSystemCurveMode m_mode;
+            float m_constant;
+
+            public MinMaxCurve(float constant)
+            {
+                m_mode = ParticleSystemCurveMode.Constant;
+                m_constant = constant;
+            }
+
+            public ParticleSystemCurveMode mode { get { return m_mode; } set { m_mode = value; } }
+            public float constant { get { return m_constant; } set { m_constant = value; } }
+
+            public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
+        }
+    }
+
+    // ───────────────────────────── Maths ─────────────────────────────
+
+    public static class Mathf
+    {
+        public const float PI = (float)Math.PI;
+        public const float Deg2Rad = PI / 180f;
+        public const float Rad2Deg = 180f / PI;
+        public const float Epsilon = float.Epsilon;
+        public const float Infinity = float.PositiveInfinity;
+        public const float NegativeInfinity = float.NegativeInfinity;
+
+        public static float Abs(float f) { return Math.Abs(f); }
+        public static int Abs(int value) { return Math.Abs(value); }
+
+        public static float Min(float a, float b) { return a < b ? a : b; }
+        public static int Min(int a, int b) { return a < b ? a : b; }
+        public static float Min(params float[] values)
+        {
+            if (values == null || values.Length == 0) return 0f;
+            float m = values[0];
+            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
+            return m;
+        }
+        public static int Min(params int[] values)
+        {
+            if (values == null || values.Length == 0) return 0;
+            int m = values[0];
+            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
+            return m;
+        }
+
+        public static float Max(float a, float b) { return a > b ? a : b; }
+        public static int Max(int a, int b) { return a > b ? a : b; }
+        public static float Max(params float[] values)
+        {
+            if (values == null || values.Length == 0) return 0f;
+            float m = values[0];
+            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
+            return m;
+        }
+        public static int Max(params int[] values)
+        {
+            if (values == null || values.Length == 0) return 0;
+            int m = values[0];
+            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
+            return m;
+        }
+
+        public static float Clamp(float value, float min, float max) { return value < min ? min : value > max ? max : value; }
+        public static int Clamp(int value, int min, int max) { return value < min ? min : value > max ? max : value; }
+        public static float Clamp01(float value) { return Clamp(value, 0f, 1f); }
+
+        public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
+        public static float LerpUnclamped(float a, float b, float t) { return a + (b - a) * t; }
+        public static float InverseLerp(float a, float b, float value) { return a != b ? Clamp01((value - a) / (b - a)) : 0f; }
+
+        public static float MoveTowards(float current, float target, float maxDelta)
+        {
+            if (Abs(target - current) <= maxDelta) return target;
+            return current + Sign(target - current) * maxDelta;
+        }
+
+        /// <summary>Equal within a relative tolerance of 1e-6 (with a tiny absolute floor).</summary>
+        public static bool Approximately(float a, float b)
+        {
+            return Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
+        }
+
+        public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
+        public static float Sin(float f) { return (float)Math.Sin(f); }
+        public static float Cos(float f) { return (float)Math.Cos(f); }
+        public static float Tan(float f) { return (float)Math.Tan(f); }
+        public static float Asin(float f) { return (float)Math.Asin(f); }
+        public static float Acos(float f) { return (float)Math.Acos(f); }
+        public static float Atan(float f) { return (float)Math.Atan(f); }
+        public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
+        public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
+        public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
+        public static float Floor(float f) { return (float)Math.Floor(f); }
+        public static float Ceil(float f) { return (float)Math.Ceiling(f); }
+        public static float Round(float f) { return (float)Math.Round(f); }
+        public static int FloorToInt(float f) { return (int)Math.Floor(f); }
+        public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
+        /// <summary>Rounds to the nearest integer; halves go to the even one.</summary>
+        public static int RoundToInt(float f) { return (int)Math.Round(f); }
+        public static float Repeat(float t, float length) { return Clamp(t - Floor(t / length) * length, 0f, length); }
+    }
+
+    public struct Vector2 : IEquatable<Vector2>
+    {
+        public float x;
+        public float y;
+
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+
+        public static Vector2 zero { get { return new Vector2(0f, 0f); } }
+        public static Vector2 one { get { return new Vector2(1f, 1f); } }
+        public static Vector2 up { get { return new Vector2(0f, 1f); } }
+        public static Vector2 down { get { return new Vector2(0f, -1f); } }
+        public static Vector2 right { get { return new Vector2(1f, 0f); } }
+        public static Vector2 left { get { return new Vector2(-1f, 0f); } }
+
+        public float sqrMagnitude { get { return x * x + y * y; } }
+        public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
+
+        public Vector2 normalized
+        {
+            get
+            {
+                float m = magnitude;
+                return m > 1e-5f ? this / m : zero;
+            }
+        }
+
+        public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
+        public static float Dot(Vector2 a, Vector2 b) { return a.x * b.x + a.y * b.y; }
+        public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
+        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+
+        public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
+        public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
+        public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
+        public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
+        public static Vector2 operator *(float d, Vector2 a) { return new Vector2(a.x * d, a.y * d); }
+        public static Vector2 operator /(Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
+
+        public static bool operator ==(Vector2 a, Vector2 b) { return (a - b).sqrMagnitude < 1e-10f; }
+        public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }
+
+        public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
+        public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0f); }
+
+        public bool Equals(Vector2 other) { return x.Equals(other.x) && y.Equals(other.y); }
+        public override bool Equals(object other) { return other is Vector2 v && Equals(v); }
+        public override int GetHashCode() { return HashCode.Combine(x, y); }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
+        }
+    }
+
+    public struct Vector3 : IEquatable<Vector3>
+    {
+        public float x;
+        public float y;
+        public float z;
+
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
+
+        public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
+        public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
+        public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
+        public static Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
+        public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
+        public static Vector3 back { get { return new Vector3(0f, 0f, -1f); } }
+        public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
+        public static Vector3 left { get { return new Vector3(-1f, 0f, 0f); } }
+
+        public float sqrMagnitude { get { return x * x + y * y + z * z; } }
+        public float magnitude { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
+
+        public Vector3 normalized { get { return Normalize(this); } }
+
+        public void Normalize() { this = Normalize(this); }
+
+        public static Vector3 Normalize(Vector3 value)
+        {
+            float m = value.magnitude;
+            return m > 1e-5f ? value / m : zero;
+        }
+
+        public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
+
+        public static Vector3 Cross(Vector3 a, Vector3 b)
+        {
+            return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        }
+
+        public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
+
+        /// <summary>Unsigned angle in degrees between two vectors (0 when either is zero).</summary>
+        public static float Angle(Vector3 from, Vector3 to)
+        {
+            double denominator = Math.Sqrt((double)from.sqrMagnitude * to.sqrMagnitude);
+            if (denominator < 1e-15) return 0f;
+            double cos = Math.Max(-1.0, Math.Min(1.0, Dot(from, to) / denominator));
+            return (float)(Math.Acos(cos) * (180.0 / Math.PI));
+        }
+
+        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
+        {
+            float sqr = onNormal.sqrMagnitude;
+            if (sqr < Mathf.Epsilon) return zero;
+            return onNormal * (Dot(vector, onNormal) / sqr);
+        }
+
+        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
+        {
+            float sqr = planeNormal.sqrMagnitude;
+            if (sqr < Mathf.Epsilon) return vector;
+            return vector - planeNormal * (Dot(vector, planeNormal) / sqr);
+        }
+
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) { return a + (b - a) * t; }
+
+        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
+        {
+            Vector3 delta = target - current;
+            float distance = delta.magnitude;
+            if (distance <= maxDistanceDelta || distance == 0f) return target;
+            return current + delta / distance * maxDistanceDelta;
+        }
+
+        public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
+
+        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
+        {
+            float sqr = vector.sqrMagnitude;
+            if (sqr <= maxLength * maxLength) return vector;
+            return vector / (float)Math.Sqrt(sqr) * maxLength;
+        }
+
+        public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
+        public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
+        public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
+        public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
+        public static Vector3 operator *(float d, Vector3 a) { return new Vector3(a.x * d, a.y * d, a.z * d); }
+        public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
+
+        /// <summary>Approximate equality: the vectors differ by less than 1e-5.</summary>
+        public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude < 1e-10f; }
+        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
+
+        public bool Equals(Vector3 other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z); }
+        public override bool Equals(object other) { return other is Vector3 v && Equals(v); }
+        public override int GetHashCode() { return HashCode.Combine(x, y, z); }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
+        }
+
+        public string ToString(string format)
+        {
+            return "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture)
+                   + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
+        }
+    }
+
+    /// <summary>Unit quaternion rotations (Hamilton product; Euler angles applied Z, then X, then Y).</summary>
+    public struct Quaternion : IEquatable<Quaternion>
+    {
+        public float x;
+        public float y;
+        public float z;
+        public float w;
+
+        public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+        public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
+
+        public static Quaternion operator *(Quaternion a, Quaternion b)
+        {
+            return new Quaternion(
+                a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+                a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
+                a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
+                a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+        }
+
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            var u = new Vector3(q.x, q.y, q.z);
+            float s = q.w;
+            return u * (2f * Vector3.Dot(u, v)) + v * (s * s - Vector3.Dot(u, u)) + Vector3.Cross(u, v) * (2f * s);
+        }
+
+        public static bool operator ==(Quaternion a, Quaternion b) { return Dot(a, b) > 0.999999f; }
+        public static bool operator !=(Quaternion a, Quaternion b) { return !(a == b); }
+
+        public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
+
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            Vector3 n = axis.normalized;
+            if (n.sqrMagnitude < 1e-12f) return identity;
+            double half = angle * Math.PI / 360.0;
+            float s = (float)Math.Sin(half);
+            return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
+        }
+
+        public static Quaternion Euler(float x, float y, float z)
+        {
+            return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+        }
+
+        public static Quaternion Euler(Vector3 euler) { return Euler(euler.x, euler.y, euler.z); }
+
+        /// <summary>Euler angles in degrees, each in [0, 360), such that Euler(result) gives this rotation.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                Quaternion q = Normalize(this);
+                float m12 = 2f * (q.y * q.z - q.w * q.x);
+                float ex, ey, ez;
+                if (Math.Abs(m12) < 0.999999f)
+                {
+                    ex = (float)Math.Asin(-m12);
+                    ey = (float)Math.Atan2(2f * (q.x * q.z + q.w * q.y), 1f - 2f * (q.x * q.x + q.y * q.y));
+                    ez = (float)Math.Atan2(2f * (q.x * q.y + q.w * q.z), 1f - 2f * (q.x * q.x + q.z * q.z));
+                }
+                else
+                {
+                    ex = m12 < 0f ? Mathf.PI / 2f : -Mathf.PI / 2f;
+                    ey = (float)Math.Atan2(-2f * (q.x * q.z - q.w * q.y), 1f - 2f * (q.y * q.y + q.z * q.z));
+                    ez = 0f;
+                }
+                return new Vector3(WrapDegrees(ex * Mathf.Rad2Deg), WrapDegrees(ey * Mathf.Rad2Deg), WrapDegrees(ez * Mathf.Rad2Deg));
+            }
+            set { this = Euler(value); }
+        }
+
+        static float WrapDegrees(float a)
+        {
+            a %= 360f;
+            if (a < 0f) a += 360f;
+            if (a >= 360f) a -= 360f;
+            return a;
+        }
+
+        public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
+
+        /// <summary>The rotation whose forward axis is <paramref name="forward"/> and whose up axis leans toward <paramref name="upwards"/>.</summary>
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            Vector3 f = forward.normalized;
+            if (f.sqrMagnitude < 1e-12f) return identity;
+            Vector3 r = Vector3.Cross(upwards, f);
+            if (r.sqrMagnitude < 1e-12f)
+            {
+                Vector3 helper = Math.Abs(f.x) < 0.9f ? Vector3.right : Vector3.up;
+                r = Vector3.Cross(Vector3.Cross(f, helper), f);
+            }
+            r = r.normalized;
+            Vector3 u = Vector3.Cross(f, r);
+            return FromAxes(r, u, f);
+        }
+
+        static Quaternion FromAxes(Vector3 r, Vector3 u, Vector3 f)
+        {
+            float m00 = r.x, m01 = u.x, m02 = f.x;
+            float m10 = r.y, m11 = u.y, m12 = f.y;
+            float m20 = r.z, m21 = u.z, m22 = f.z;
+            float trace = m00 + m11 + m22;
+            Quaternion q;
+            if (trace > 0f)
+            {
+                float s = (float)Math.Sqrt(trace + 1f) * 2f;
+                q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
+            }
+            else if (m00 > m11 && m00 > m22)
+            {
+                float s = (float)Math.Sqrt(1f + m00 - m11 - m22) * 2f;
+                q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
+            }
+            else if (m11 > m22)
+            {
+                float s = (float)Math.Sqrt(1f + m11 - m00 - m22) * 2f;
+                q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+            }
+            else
+            {
+                float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
+                q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
+            }
+            return Normalize(q);
+        }
+
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            Vector3 axis = Vector3.Cross(fromDirection, toDirection);
+            float angle = Vector3.Angle(fromDirection, toDirection);
+            if (axis.sqrMagnitude < 1e-12f)
+            {
+                if (angle < 90f) return identity;
+                Vector3 helper = Math.Abs(fromDirection.x) < 0.9f ? Vector3.right : Vector3.up;
+                axis = Vector3.Cross(fromDirection, helper);
+            }
+            return AngleAxis(angle, axis);
+        }
+
+        public static Quaternion Inverse(Quaternion q)
+        {
+            float n = Dot(q, q);
+            if (n < 1e-12f) return q;
+            return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
+        }
+
+        public static Quaternion Normalize(Quaternion q)
+        {
+            float m = (float)Math.Sqrt(Dot(q, q));
+            if (m < 1e-12f) return identity;
+            return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
+        }
+
+        public Quaternion normalized { get { return Normalize(this); } }
+
+        /// <summary>Angle in degrees between two rotations.</summary>
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
+            return d > 1f - 1e-6f ? 0f : (float)(Math.Acos(d) * 2.0 * (180.0 / Math.PI));
+        }
+
+        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) { return LerpUnclamped(a, b, Mathf.Clamp01(t)); }
+
+        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+            return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
+        }
+
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) { return SlerpUnclamped(a, b, Mathf.Clamp01(t)); }
+
+        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            a = Normalize(a);
+            b = Normalize(b);
+            float cos = Dot(a, b);
+            if (cos < 0f)
+            {
+                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+                cos = -cos;
+            }
+            if (cos > 0.9995f) return LerpUnclamped(a, b, t);
+            double theta = Math.Acos(cos);
+            double sin = Math.Sin(theta);
+            float wa = (float)(Math.Sin((1 - t) * theta) / sin);
+            float wb = (float)(Math.Sin(t * theta) / sin);
+            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
+        }
+
+        public bool Equals(Quaternion other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w); }
+        public override bool Equals(object other) { return other is Quaternion q && Equals(q); }
+        public override int GetHashCode() { return HashCode.Combine(x, y, z, w); }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
+        }
+    }
+
+    public struct Rect : IEquatable<Rect>
+    {
+        float m_x, m_y, m_width, m_height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            m_x = x;
+            m_y = y;
+            m_width = width;
+            m_height = height;
+        }
+
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+
+        public float x { get { return m_x; } set { m_x = value; } }
+        public float y { get { return m_y; } set { m_y = value; } }
+        public float width { get { return m_width; } set { m_width = value; } }
+        public float height { get { return m_height; } set { m_height = value; } }
+        public float xMin { get { return Math.Min(m_x, m_x + m_width); } }
+        public float xMax { get { return Math.Max(m_x, m_x + m_width); } }
+        public float yMin { get { return Math.Min(m_y, m_y + m_height); } }
+        public float yMax { get { return Math.Max(m_y, m_y + m_height); } }
+        public Vector2 position { get { return new Vector2(m_x, m_y); } }
+        public Vector2 size { get { return new Vector2(m_width, m_height); } }
+        public Vector2 center { get { return new Vector2(m_x + m_width / 2f, m_y + m_height / 2f); } }
+        public Vector2 min { get { return new Vector2(xMin, yMin); } }
+        public Vector2 max { get { return new Vector2(xMax, yMax); } }
+
+        /// <summary>Inclusive of the lower edges, exclusive of the upper ones.</summary>
+        public bool Contains(Vector2 point)
+        {
+            return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+        }
+
+        public bool Contains(Vector3 point) { return Contains(new Vector2(point.x, point.y)); }
+
+        public static bool operator ==(Rect a, Rect b) { return a.Equals(b); }
+        public static bool operator !=(Rect a, Rect b) { return !a.Equals(b); }
+        public bool Equals(Rect other) { return m_x == other.m_x && m_y == other.m_y && m_width == other.m_width && m_height == other.m_height; }
+        public override bool Equals(object other) { return other is Rect r && Equals(r); }
+        public override int GetHashCode() { return HashCode.Combine(m_x, m_y, m_width, m_height); }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", m_x, m_y, m_width, m_height);
+        }
+    }
+
+    // ───────────────────────────── Colour ─────────────────────────────
+
+    public struct Color : IEquatable<Color>
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+
+        public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
+        public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
+        public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
+        public static Color red { get { return new Color(1f, 0f, 0f, 1f); } }
+        public static Color green { get { return new Color(0f, 1f, 0f, 1f); } }
+        public static Color blue { get { return new Color(0f, 0f, 1f, 1f); } }
+        public static Color yellow { get { return new Color(1f, 0.92f, 0.016f, 1f); } }
+        public static Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
+        public static Color magenta { get { return new Color(1f, 0f, 1f, 1f); } }
+        public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
+        public static Color grey { get { return gray; } }
+
+        public static Color operator +(Color x, Color y) { return new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a); }
+        public static Color operator -(Color x, Color y) { return new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a); }
+        public static Color operator *(Color x, Color y) { return new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a); }
+        /// <summary>Scales all four channels, alpha included.</summary>
+        public static Color operator *(Color c, float f) { return new Color(c.r * f, c.g * f, c.b * f, c.a * f); }
+        public static Color operator *(float f, Color c) { return c * f; }
+        public static Color operator /(Color c, float f) { return new Color(c.r / f, c.g / f, c.b / f, c.a / f); }
+
+        public static bool operator ==(Color x, Color y)
+        {
+            float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
+            return dr * dr + dg * dg + db * db + da * da < 1e-10f;
+        }
+
+        public static bool operator !=(Color x, Color y) { return !(x == y); }
+
+        public static Color Lerp(Color x, Color y, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+        }
+
+        public bool Equals(Color other) { return r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a); }
+        public override bool Equals(object other) { return other is Color c && Equals(c); }
+        public override int GetHashCode() { return HashCode.Combine(r, g, b, a); }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+        }
+    }
+
+    public static class ColorUtility
+    {
+        static readonly Dictionary<string, string> s_named = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["red"] = "FF0000FF", ["cyan"] = "00FFFFFF", ["blue"] = "0000FFFF", ["darkblue"] = "0000A0FF",
+            ["lightblue"] = "ADD8E6FF", ["purple"] = "800080FF", ["yellow"] = "FFFF00FF", ["lime"] = "00FF00FF",
+            ["fuchsia"] = "FF00FFFF", ["white"] = "FFFFFFFF", ["silver"] = "C0C0C0FF", ["grey"] = "808080FF",
+            ["gray"] = "808080FF", ["black"] = "000000FF", ["orange"] = "FFA500FF", ["brown"] = "A52A2AFF",
+            ["maroon"] = "800000FF", ["green"] = "008000FF", ["olive"] = "808000FF", ["navy"] = "000080FF",
+            ["teal"] = "008080FF", ["aqua"] = "00FFFFFF", ["magenta"] = "FF00FFFF",
+        };
+
+        /// <summary>Parses "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a colour name.</summary>
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = default;
+            if (string.IsNullOrEmpty(htmlString)) return false;
+            string hex;
+            if (htmlString[0] == '#')
+            {
+                hex = htmlString.Substring(1);
+                if (hex.Length == 3 || hex.Length == 4)
+                {
+                    var expanded = new char[hex.Length * 2];
+                    for (int i = 0; i < hex.Length; i++) expanded[2 * i] = expanded[2 * i + 1] = hex[i];
+                    hex = new string(expanded);
+                }
+                if (hex.Length == 6) hex += "FF";
+                if (hex.Length != 8) return false;
+            }
+            else if (!s_named.TryGetValue(htmlString, out hex))
+            {
+                return false;
+            }
+            var channels = new float[4];
+            for (int i = 0; i < 4; i++)
+            {
+                if (!byte.TryParse(hex.AsSpan(2 * i, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte v)) return false;
+                channels[i] = v / 255f;
+            }
+            color = new Color(channels[0], channels[1], channels[2], channels[3]);
+            return true;
+        }
+
+        static int ToByte(float channel) { return (int)Math.Round(Mathf.Clamp01(channel) * 255f); }
+
+        public static string ToHtmlStringRGB(Color color)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}", ToByte(color.r), ToByte(color.g), ToByte(color.b));
+        }
+
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", ToByte(color.r), ToByte(color.g), ToByte(color.b), ToByte(color.a));
+        }
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    /// <summary>Colour keys give RGB, alpha keys give A; both blend linearly and hold their end values outside the keys.</summary>
+    public class Gradient
+    {
+        GradientColorKey[] m_colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        GradientAlphaKey[] m_alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+        public GradientColorKey[] colorKeys
+        {
+            get { return (GradientColorKey[])m_colorKeys.Clone(); }
+            set { m_colorKeys = Sorted(value, k => k.time); }
+        }
+
+        public GradientAlphaKey[] alphaKeys
+        {
+            get { return (GradientAlphaKey[])m_alphaKeys.Clone(); }
+            set { m_alphaKeys = Sorted(value, k => k.time); }
+        }
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
+
+        static T[] Sorted<T>(T[] keys, Func<T, float> time)
+        {
+            var copy = keys != null ? (T[])keys.Clone() : new T[0];
+            var indices = new int[copy.Length];
+            for (int i = 0; i < indices.Length; i++) indices[i] = i;
+            Array.Sort(indices, (p, q) => { int c = time(copy[p]).CompareTo(time(copy[q])); return c != 0 ? c : p.CompareTo(q); });
+            var result = new T[copy.Length];
+            for (int i = 0; i < result.Length; i++) result[i] = copy[indices[i]];
+            return result;
+        }
+
+        public Color Evaluate(float time)
+        {
+            Color rgb = Color.white;
+            if (m_colorKeys.Length > 0)
+            {
+                int n = m_colorKeys.Length;
+                if (time <= m_colorKeys[0].time) rgb = m_colorKeys[0].color;
+                else if (time >= m_colorKeys[n - 1].time) rgb = m_colorKeys[n - 1].color;
+                else
+                {
+                    for (int i = 1; i < n; i++)
+                    {
+                        if (time > m_colorKeys[i].time) continue;
+                        GradientColorKey lo = m_colorKeys[i - 1], hi = m_colorKeys[i];
+                        float span = hi.time - lo.time;
+                        rgb = Color.Lerp(lo.color, hi.color, span > 0f ? (time - lo.time) / span : 1f);
+                        break;
+                    }
+                }
+            }
+            float alpha = 1f;
+            if (m_alphaKeys.Length > 0)
+            {
+                int n = m_alphaKeys.Length;
+                if (time <= m_alphaKeys[0].time) alpha = m_alphaKeys[0].alpha;
+                else if (time >= m_alphaKeys[n - 1].time) alpha = m_alphaKeys[n - 1].alpha;
+                else
+                {
+                    for (int i = 1; i < n; i++)
+                    {
+                        if (time > m_alphaKeys[i].time) continue;
+                        GradientAlphaKey lo = m_alphaKeys[i - 1], hi = m_alphaKeys[i];
+                        float span = hi.time - lo.time;
+                        alpha = Mathf.Lerp(lo.alpha, hi.alpha, span > 0f ? (time - lo.time) / span : 1f);
+                        break;
+                    }
+                }
+            }
+            return new Color(rgb.r, rgb.g, rgb.b, alpha);
+        }
+    }
+}
