@@ -207,7 +207,7 @@ namespace PPR.Tests
         /// <summary>Removes every character and effect a test made, and closes the inventory.</summary>
         public static void Clear()
         {
-            foreach (Character c in Character.GetAllCharacters().ToList()) UnityEngine.Object.DestroyImmediate(c.gameObject);
+            foreach (Character c in Character.GetAllCharacters().ToList()) ZNetScene.instance.Destroy(c.gameObject);
             InventoryGui.instance.Hide();
             Frames(1);
         }
