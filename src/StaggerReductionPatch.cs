@@ -10,11 +10,22 @@ public static class PPRStaggerReductionPatch
 {
     [HarmonyPatch(typeof(Humanoid), "BlockAttack")]
     [HarmonyPrefix]
+    // Ahead of the back guard's Priority.First prefix, which adds the stagger itself and skips the
+    // prefixes after it.
+    [HarmonyPriority(Priority.First + 1)]
     public static void BlockAttack_Prefix(Humanoid __instance, HitData hit)
     {
         PPRExceptionGuard.Run(
             "StaggerReduction.BlockAttack.Prefix",
             () => MarkBlocking(__instance, hit));
+    }
+
+    // A hit BlockAttack refused (from behind, no back guard) takes its stagger later as an unblocked hit.
+    [HarmonyPatch(typeof(Humanoid), "BlockAttack")]
+    [HarmonyPostfix]
+    public static void BlockAttack_Postfix(Humanoid __instance, bool __result)
+    {
+        if (!__result) PPRStaggerReductionState.ClearBlocked(__instance);
     }
 
     private static void MarkBlocking(Character character, HitData hit)
