@@ -248,7 +248,8 @@ public class Humanoid : Character
         {
             float speed = m_animator != null ? m_animator.speed : 1f;
             m_currentAttack.Update(dt * speed);
-            if (m_currentAttack.IsDone()) m_currentAttack = null;
+            // The hit may have staggered this character, which ends the attack already.
+            if (m_currentAttack != null && m_currentAttack.IsDone()) m_currentAttack = null;
         }
     }
 
