@@ -56,13 +56,19 @@ namespace PPR
         private static bool ShouldCancel(Player player, ItemDrop.ItemData item)
         {
             if (player != Player.m_localPlayer || item == null || !PPRConfig.EquipMotionCancelEnabled.Value) return false;
-            ConfigEntry<bool> kind = KindSetting(item.m_shared.m_itemType);
+            ConfigEntry<bool> kind = KindSetting(item);
             return kind != null && kind.Value;
         }
 
-        private static ConfigEntry<bool> KindSetting(ItemDrop.ItemData.ItemType type)
+        private static ConfigEntry<bool> KindSetting(ItemDrop.ItemData item)
         {
-            switch (type)
+            // Weapons and tools are the same kinds the Guard Durability settings name.
+            switch (PPRGuardDurabilityPatch.ClassifyBlocker(item))
+            {
+                case PPRBlockerClass.Weapon: return PPRConfig.EquipCancelWeapon;
+                case PPRBlockerClass.Tool: return PPRConfig.EquipCancelTool;
+            }
+            switch (item.m_shared.m_itemType)
             {
                 case ItemDrop.ItemData.ItemType.Shield: return PPRConfig.EquipCancelShield;
                 case ItemDrop.ItemData.ItemType.Helmet: return PPRConfig.EquipCancelHelmet;
@@ -71,14 +77,6 @@ namespace PPR
                 case ItemDrop.ItemData.ItemType.Shoulder: return PPRConfig.EquipCancelCape;
                 case ItemDrop.ItemData.ItemType.Utility: return PPRConfig.EquipCancelUtility;
                 case ItemDrop.ItemData.ItemType.Trinket: return PPRConfig.EquipCancelTrinket;
-                case ItemDrop.ItemData.ItemType.OneHandedWeapon:
-                case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-                case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
-                case ItemDrop.ItemData.ItemType.Bow:
-                    return PPRConfig.EquipCancelWeapon;
-                case ItemDrop.ItemData.ItemType.Tool:
-                case ItemDrop.ItemData.ItemType.Torch:
-                    return PPRConfig.EquipCancelTool;
                 default: return null;
             }
         }
