@@ -404,8 +404,6 @@ public class Humanoid : Character
         item.m_equipped = false;
     }
 
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
-
     // Hidden items go to m_hiddenLeftItem / m_hiddenRightItem.
     public void HideHandItems()
     {
@@ -582,8 +580,6 @@ public class Player : Humanoid
     {
         m_equipQueue.Add(new EquipQueueData { m_item = item, m_equip = false, m_duration = item.m_shared.m_equipDuration });
     }
-
-    public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Exists(e => e.m_item == item);
 
     private void UpdateEquipQueue(float dt)
     {

@@ -38,7 +38,6 @@ public class ItemDrop : MonoBehaviour
             public float m_movementModifier;
             public bool m_useDurability;
             public float m_useDurabilityDrain = 1f;
-            public float m_maxDurability = 100f;
             public float m_equipDuration = 1f;
             public Skills.SkillType m_skillType;
             public HitData.DamageTypes m_damages;

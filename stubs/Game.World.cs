@@ -75,7 +75,6 @@ public class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
-    public bool IsValid() => m_zdo != null;
     // Everything in the stand-in world was made by this session, which owns it.
     public bool IsOwner() => m_zdo != null && m_zdo.m_uid.UserID == SessionID;
 }
@@ -260,8 +259,6 @@ public static class PlatformPrefs
 public static class Localization
 {
     public static event Action OnLanguageChange;
-
-    public static string GetSelectedLanguage() => PlatformPrefs.GetString("language", "English");
 
     // Switches the game language and tells whoever listens.
     public static void SetLanguage(string language)
