@@ -11,7 +11,7 @@ namespace PPR
     {
         private const string FileName = "PPR_FreezeReport.txt";
 
-        public static string ReportPath
+        private static string ReportPath
         {
             get
             {

@@ -94,13 +94,10 @@ internal static class PPRWeaponDeflectState
     }
 
     // ---- 로그 제한 ----
-    /// <summary>
-    /// True on the first call for a reason and then at most once per ReasonLogInterval. A time
-    /// earlier than the last log (the clock source changed) also counts as due.
-    /// </summary>
+    /// <summary>True on the first call for a reason and then at most once per ReasonLogInterval.</summary>
     public static bool ShouldLogReason(string reasonKey, double now)
     {
-        if (_reasonLoggedAt.TryGetValue(reasonKey, out double last) && now >= last && now - last < ReasonLogInterval)
+        if (_reasonLoggedAt.TryGetValue(reasonKey, out double last) && now - last < ReasonLogInterval)
             return false;
         _reasonLoggedAt[reasonKey] = now;
         return true;
@@ -128,9 +125,8 @@ internal static class PPRWeaponDeflectState
 
     // ---- 정리 ----
     /// <summary>
-    /// Drops hit and immunity records more than RecordLifetime away from now in either
-    /// direction; a record far in the future was stamped by the other clock, since Now() falls
-    /// back to Unity time without ZNet. The pending slot is left to the patch's Tick.
+    /// Drops hit and immunity records older than RecordLifetime. The pending slot is left to the
+    /// patch's Tick.
     /// </summary>
     public static void PruneStale(double now)
     {
@@ -153,5 +149,5 @@ internal static class PPRWeaponDeflectState
         _staleKeys.Clear();
     }
 
-    private static bool IsStale(double stamp, double now) => now - stamp > RecordLifetime || stamp - now > RecordLifetime;
+    private static bool IsStale(double stamp, double now) => now - stamp > RecordLifetime;
 }
