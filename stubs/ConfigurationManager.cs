@@ -1,5 +1,4 @@
 // Stand-in for the optional ConfigurationManager plug-in (the in-game settings window): the list of setting rows it shows.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -33,8 +32,7 @@ namespace ConfigurationManager
         }
     }
 
-    /// <summary>The settings window plug-in. Its rows come from every bound setting of every loaded
-    /// plug-in, named by the Category / DispName that the setting's tag objects carry.</summary>
+    /// <summary>The settings window plug-in: one row per bound setting, named by its tags' Category / DispName.</summary>
     [BepInPlugin(GUID, "Configuration Manager", "1.0.0")]
     public class ConfigurationManager : BaseUnityPlugin
     {
@@ -82,8 +80,7 @@ namespace ConfigurationManager
             _settings = rows;
         }
 
-        /// <summary>The first non-empty public string field or property called <paramref name="member"/>
-        /// among the tag objects, or null.</summary>
+        /// <summary>The first non-empty public string field or property <paramref name="member"/> of the tags, or null.</summary>
         private static string TagText(object[] tags, string member)
         {
             if (tags == null) return null;

@@ -11,8 +11,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        internal readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -26,14 +25,9 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public Vector2 screenPosition;
-        public int index;
     }
 
-    /// <summary>
-    /// `current` is the most recently enabled EventSystem (null when none is enabled). RaycastAll lists every
-    /// active, enabled Graphic with raycastTarget whose rect holds the point, topmost (later in hierarchy order) first.
-    /// </summary>
+    /// <summary>`current` is the last enabled EventSystem; RaycastAll lists the raycast-target Graphics under the point, topmost first.</summary>
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> s_enabled = new List<EventSystem>();
@@ -66,7 +60,7 @@ namespace UnityEngine.EventSystems
                 if (!g.raycastTarget || !g.isActiveAndEnabled) continue;
                 RectTransform rt = g.rectTransform;
                 if (rt is null || !RectTransformUtility.RectangleContainsScreenPoint(rt, point)) continue;
-                raycastResults.Add(new RaycastResult { gameObject = g.m_gameObject, screenPosition = point, index = raycastResults.Count });
+                raycastResults.Add(new RaycastResult { gameObject = g.m_gameObject });
             }
         }
 
@@ -91,11 +85,9 @@ namespace UnityEngine.UI
     {
         Color m_Color = Color.white;
         bool m_RaycastTarget = true;
-        Material m_Material;
 
         public virtual Color color { get { return m_Color; } set { m_Color = value; } }
         public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
-        public virtual Material material { get { return m_Material; } set { m_Material = value; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
 
@@ -105,9 +97,9 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum Type { Simple, Filled = 3 }
+        public enum FillMethod { Radial360 = 4 }
+        public enum Origin360 { Top = 2 }
 
         Sprite m_Sprite;
         Type m_Type = Type.Simple;
@@ -115,7 +107,6 @@ namespace UnityEngine.UI
         FillMethod m_FillMethod = FillMethod.Radial360;
         int m_FillOrigin;
         bool m_FillClockwise = true;
-        bool m_FillCenter = true;
         bool m_PreserveAspect;
 
         public Sprite sprite { get { return m_Sprite; } set { m_Sprite = value; } }
@@ -125,21 +116,7 @@ namespace UnityEngine.UI
         public FillMethod fillMethod { get { return m_FillMethod; } set { m_FillMethod = value; } }
         public int fillOrigin { get { return m_FillOrigin; } set { m_FillOrigin = value; } }
         public bool fillClockwise { get { return m_FillClockwise; } set { m_FillClockwise = value; } }
-        public bool fillCenter { get { return m_FillCenter; } set { m_FillCenter = value; } }
         public bool preserveAspect { get { return m_PreserveAspect; } set { m_PreserveAspect = value; } }
-    }
-
-    public class Text : MaskableGraphic
-    {
-        string m_Text = "";
-        Font m_Font;
-        int m_FontSize = 14;
-        TextAnchor m_Alignment = TextAnchor.UpperLeft;
-
-        public virtual string text { get { return m_Text; } set { m_Text = value ?? ""; } }
-        public Font font { get { return m_Font; } set { m_Font = value; } }
-        public int fontSize { get { return m_FontSize; } set { m_FontSize = value; } }
-        public TextAnchor alignment { get { return m_Alignment; } set { m_Alignment = value; } }
     }
 
     /// <summary>Draws a copy of the graphic offset by effectDistance in effectColor.</summary>
@@ -147,21 +124,9 @@ namespace UnityEngine.UI
     {
         Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
         Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        bool m_UseGraphicAlpha = true;
 
         public Color effectColor { get { return m_EffectColor; } set { m_EffectColor = value; } }
         public Vector2 effectDistance { get { return m_EffectDistance; } set { m_EffectDistance = value; } }
-        public bool useGraphicAlpha { get { return m_UseGraphicAlpha; } set { m_UseGraphicAlpha = value; } }
-    }
-}
-
-namespace UnityEngine
-{
-    public enum TextAnchor
-    {
-        UpperLeft, UpperCenter, UpperRight,
-        MiddleLeft, MiddleCenter, MiddleRight,
-        LowerLeft, LowerCenter, LowerRight,
     }
 }
 
@@ -175,16 +140,11 @@ namespace TMPro
     {
         Normal = 0,
         Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        Strikethrough = 8,
     }
 
     public enum TextAlignmentOptions
     {
-        TopLeft, Top, TopRight,
-        Left, Center, Right,
-        BottomLeft, Bottom, BottomRight,
+        TopLeft, Center = 4,
     }
 
     /// <summary>A font asset; its material is the default material of text using it.</summary>

@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public class UnityException : Exception
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 
@@ -23,7 +22,7 @@ namespace UnityEngine
         public MissingReferenceException(string message) : base(message) { }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Exception = 4 }
 
     public static class Application
     {
@@ -40,20 +39,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            string text = message?.ToString() ?? "Null";
-            Console.Out.WriteLine(text);
-            Application.Emit(text, "", LogType.Log);
-        }
-
-        public static void LogWarning(object message)
-        {
-            string text = message?.ToString() ?? "Null";
-            Console.Out.WriteLine("[Warning] " + text);
-            Application.Emit(text, "", LogType.Warning);
-        }
-
         public static void LogError(object message)
         {
             string text = message?.ToString() ?? "Null";
@@ -76,11 +61,7 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
     // ───────────────────────────── Object ─────────────────────────────
@@ -103,8 +84,6 @@ namespace UnityEngine
         internal virtual string GetNameCore() { return m_name; }
         internal virtual void SetNameCore(string value) { m_name = value ?? ""; }
 
-        public int GetInstanceID() { return m_instanceId; }
-
         static bool IsGone(Object o) { return o is null || o.m_destroyed; }
 
         // A destroyed object compares equal to null (documented Unity behaviour).
@@ -116,8 +95,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) { return !(x == y); }
-
-        public static implicit operator bool(Object exists) { return !IsGone(exists); }
 
         public override bool Equals(object other)
         {
@@ -142,63 +119,28 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            return (T)Clone(original, null, false, false, default, default);
+            return (T)Clone(original, null, false, default, default);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            return (T)Clone(original, null, false, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Clone(original, parent, false, true, position, rotation);
+            return (T)Clone(original, null, true, position, rotation);
         }
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            return (T)Clone(original, parent, false, false, default, default);
+            return (T)Clone(original, parent, false, default, default);
         }
 
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-        {
-            return (T)Clone(original, parent, instantiateInWorldSpace, false, default, default);
-        }
-
-        public static Object Instantiate(Object original)
-        {
-            return Clone(original, null, false, false, default, default);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return Clone(original, null, false, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return Clone(original, parent, false, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return Clone(original, parent, false, false, default, default);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return Clone(original, parent, instantiateInWorldSpace, false, default, default);
-        }
-
-        static Object Clone(Object original, Transform parent, bool worldSpace, bool hasPose, Vector3 position, Quaternion rotation)
+        static Object Clone(Object original, Transform parent, bool hasPose, Vector3 position, Quaternion rotation)
         {
             if (IsGone(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is GameObject go)
-                return GameObject.CloneHierarchy(go, parent, worldSpace, hasPose, position, rotation, null);
+                return GameObject.CloneHierarchy(go, parent, hasPose, position, rotation, null);
             if (original is Component component)
             {
                 var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-                GameObject.CloneHierarchy(component.m_gameObject, parent, worldSpace, hasPose, position, rotation, map);
+                GameObject.CloneHierarchy(component.m_gameObject, parent, hasPose, position, rotation, map);
                 return (Object)map[component];
             }
             return original.CloneAsset();
@@ -268,7 +210,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject { return (T)Activator.CreateInstance(typeof(T), true); }
-        public static ScriptableObject CreateInstance(Type type) { return (ScriptableObject)Activator.CreateInstance(type, true); }
     }
 
     // ───────────────────────────── Destroy queue ─────────────────────────────
@@ -300,8 +241,6 @@ namespace UnityEngine
                 foreach (Object o in due) Object.DestroyImmediate(o);
             }
         }
-
-        internal static void Clear() { s_entries.Clear(); }
     }
 
     // ───────────────────────────── Messages ─────────────────────────────
@@ -326,18 +265,17 @@ namespace UnityEngine
         }
 
         /// <summary>Calls the message if the behaviour has it; an exception is logged, as Unity does, and does not stop the caller.</summary>
-        internal static object Send(MonoBehaviour target, string name)
+        internal static void Send(MonoBehaviour target, string name)
         {
             MethodInfo method = Find(target.GetType(), name);
-            if (method == null) return null;
+            if (method == null) return;
             try
             {
-                return method.Invoke(target, null);
+                method.Invoke(target, null);
             }
             catch (TargetInvocationException e)
             {
                 Debug.LogException(e.InnerException ?? e);
-                return null;
             }
         }
     }
@@ -353,10 +291,6 @@ namespace UnityEngine
         internal Transform m_transform;
         internal bool m_activeSelf = true;
         internal bool m_destroying;
-        int m_layer;
-        string m_tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) { Init(name, false); }
 
@@ -387,8 +321,6 @@ namespace UnityEngine
 
         public Transform transform { get { ThrowIfDestroyed(); return m_transform; } }
 
-        public GameObject gameObject { get { return this; } }
-
         public bool activeSelf { get { return m_activeSelf; } }
 
         public bool activeInHierarchy
@@ -401,10 +333,6 @@ namespace UnityEngine
             }
         }
 
-        public int layer { get { return m_layer; } set { m_layer = value; } }
-
-        public string tag { get { return m_tag; } set { m_tag = value ?? "Untagged"; } }
-
         public void SetActive(bool value)
         {
             ThrowIfDestroyed();
@@ -415,10 +343,7 @@ namespace UnityEngine
             if (wasActive != isActive) PropagateActiveChange(m_transform, isActive);
         }
 
-        /// <summary>
-        /// Tells every GameObject under <paramref name="root"/> whose active-in-hierarchy state follows the root
-        /// (the root and descendants that are active themselves) about the change: Awake/OnEnable or OnDisable.
-        /// </summary>
+        /// <summary>Sends Awake/OnEnable or OnDisable to the root and the active-self GameObjects below it.</summary>
         internal static void PropagateActiveChange(Transform root, bool nowActive)
         {
             var nodes = new List<GameObject>();
@@ -466,11 +391,9 @@ namespace UnityEngine
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                {
-                    if (needed == null || needed.IsAbstract) continue;
-                    if (GetComponent(needed) == null) AddComponent(needed);
-                }
+                Type needed = req.m_Type0;
+                if (needed == null || needed.IsAbstract) continue;
+                if (GetComponent(needed) == null) AddComponent(needed);
             }
             Component c = Component.Create(componentType, this);
             m_components.Add(c);
@@ -514,15 +437,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            ThrowIfDestroyed();
-            var result = new List<T>();
-            foreach (Component c in m_components)
-                if (!c.m_destroyed && c is T t) result.Add(t);
-            return result.ToArray();
-        }
-
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -532,8 +446,6 @@ namespace UnityEngine
             CollectInChildren(m_transform, includeInactive, all, true);
             return all.Count > 0 ? all[0] : default;
         }
-
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -559,8 +471,6 @@ namespace UnityEngine
                 if (CollectInChildren(child, includeInactive, into, firstOnly) && firstOnly) return true;
             return false;
         }
-
-        public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
 
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -607,7 +517,7 @@ namespace UnityEngine
 
         // ── Instantiate ──
 
-        internal static GameObject CloneHierarchy(GameObject original, Transform parent, bool worldSpace, bool hasPose,
+        internal static GameObject CloneHierarchy(GameObject original, Transform parent, bool hasPose,
             Vector3 position, Quaternion rotation, Dictionary<object, object> map)
         {
             map = map ?? new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
@@ -620,11 +530,6 @@ namespace UnityEngine
             if (!(parent is null))
             {
                 rt.SetParentRaw(parent);
-                if (worldSpace)
-                {
-                    rt.position = ot.position;
-                    rt.rotation = ot.rotation;
-                }
             }
             else if (!hasPose && !(ot.m_parent is null))
             {
@@ -643,8 +548,6 @@ namespace UnityEngine
         static GameObject CloneNodes(GameObject original, Dictionary<object, object> map)
         {
             var clone = new GameObject(original.m_name, original.m_transform is RectTransform, original.m_activeSelf);
-            clone.m_layer = original.m_layer;
-            clone.m_tag = original.m_tag;
             map[original] = clone;
             map[original.m_transform] = clone.m_transform;
             clone.m_transform.CopyLocalFrom(original.m_transform);
@@ -669,11 +572,7 @@ namespace UnityEngine
             typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform), typeof(RectTransform),
         };
 
-        /// <summary>
-        /// Shallow field copy by reflection. References to objects of the cloned hierarchy point to their clones;
-        /// lists and arrays are new containers (elements remapped the same way); [NonSerialized] fields keep the
-        /// values the new component was constructed with, as Unity does not copy them.
-        /// </summary>
+        /// <summary>Shallow field copy, remapped into the clone (lists and arrays copied); [NonSerialized] fields are not copied.</summary>
         static void CopyFields(Component src, Component dst, Dictionary<object, object> map)
         {
             for (Type t = src.GetType(); t != null && !s_coreTypes.Contains(t); t = t.BaseType)
@@ -765,8 +664,6 @@ namespace UnityEngine
 
         public Transform transform { get { ThrowIfDestroyed(); return m_gameObject.transform; } }
 
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
-
         internal override string GetNameCore() { return m_gameObject is null ? m_name : m_gameObject.m_name; }
 
         internal override void SetNameCore(string value)
@@ -776,14 +673,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
-        public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return gameObject.GetComponentInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>() { return gameObject.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(false); }
-        public T GetComponentInParent<T>(bool includeInactive) { return gameObject.GetComponentInParent<T>(includeInactive); }
 
         /// <summary>The GameObject became active (true) or inactive (false) in the hierarchy.</summary>
         internal virtual void OnHierarchyActiveChanged(bool active) { }
@@ -911,8 +803,6 @@ namespace UnityEngine
         {
             if (routine != null && ReferenceEquals(routine.m_owner, this)) routine.Stop();
         }
-
-        public void StopAllCoroutines() { Coroutine.StopAllOf(this); }
     }
 
     // ───────────────────────────── Coroutines ─────────────────────────────
@@ -934,9 +824,6 @@ namespace UnityEngine
         internal bool m_done;
         int m_yieldFrame;
         double m_resumeAt = double.NegativeInfinity;
-        Coroutine m_waitingOn;
-        Coroutine m_child;
-        readonly List<Coroutine> m_waiters = new List<Coroutine>();
 
         Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -964,13 +851,13 @@ namespace UnityEngine
             catch (Exception e)
             {
                 Debug.LogException(e);
-                Finish();
+                Stop();
                 return;
             }
             if (m_done) return;
             if (!more)
             {
-                Finish();
+                Stop();
                 return;
             }
             m_yieldFrame = Time.frameCount;
@@ -980,40 +867,6 @@ namespace UnityEngine
             {
                 m_resumeAt = Time.timeAsDouble + wait.m_Seconds;
             }
-            else if (yielded is Coroutine other)
-            {
-                if (!other.m_done)
-                {
-                    m_waitingOn = other;
-                    other.m_waiters.Add(this);
-                }
-            }
-            else if (yielded is IEnumerator nested)
-            {
-                Coroutine child = Start(m_owner, nested);
-                if (!child.m_done)
-                {
-                    m_waitingOn = child;
-                    m_child = child;
-                    child.m_waiters.Add(this);
-                }
-            }
-        }
-
-        void Finish()
-        {
-            m_done = true;
-            s_running.Remove(this);
-            Coroutine[] waiters = m_waiters.ToArray();
-            m_waiters.Clear();
-            // A coroutine waiting on this one goes on at once, in the same frame.
-            foreach (Coroutine w in waiters)
-            {
-                if (w.m_done || !ReferenceEquals(w.m_waitingOn, this)) continue;
-                w.m_waitingOn = null;
-                w.m_child = null;
-                w.Advance();
-            }
         }
 
         internal void Stop()
@@ -1021,14 +874,13 @@ namespace UnityEngine
             if (m_done) return;
             m_done = true;
             s_running.Remove(this);
-            m_child?.Stop();
         }
 
         bool IsDue
         {
             get
             {
-                return !m_done && m_waitingOn == null && Time.frameCount > m_yieldFrame
+                return !m_done && Time.frameCount > m_yieldFrame
                        && Time.timeAsDouble + 1e-6 >= m_resumeAt;
             }
         }
@@ -1044,21 +896,11 @@ namespace UnityEngine
             foreach (Coroutine c in s_running.ToArray())
                 if (ReferenceEquals(c.m_owner, owner)) c.Stop();
         }
-
-        internal static void StopEverything()
-        {
-            foreach (Coroutine c in s_running.ToArray()) c.Stop();
-            s_running.Clear();
-        }
     }
 
     // ───────────────────────────── Frame driver ─────────────────────────────
 
-    /// <summary>
-    /// Stand-in only: plays the engine's frame loop. Each Step works on the behaviours and rigidbodies that
-    /// existed when the frame began: components created during a frame take part from the next frame on
-    /// (their Awake/OnEnable still run at once when they are added to an active GameObject).
-    /// </summary>
+    /// <summary>Stand-in only: the frame loop; a Step works on the behaviours and rigidbodies that existed when the frame began.</summary>
     public static class EngineLoop
     {
         /// <summary>One frame: Start, FixedUpdate, rigidbody motion, Update, coroutines, LateUpdate, due destroys, end of per-frame input.</summary>
@@ -1072,7 +914,7 @@ namespace UnityEngine
             {
                 if (!Runs(b) || b.m_started) continue;
                 b.m_started = true;
-                if (Messages.Send(b, "Start") is IEnumerator routine && Runs(b)) b.StartCoroutine(routine);
+                Messages.Send(b, "Start");
             }
             SendToStarted(behaviours, "FixedUpdate");
             foreach (Rigidbody body in bodies) body.Simulate(dt);
@@ -1089,28 +931,6 @@ namespace UnityEngine
             if (dt <= 0f) throw new ArgumentOutOfRangeException(nameof(dt));
             double end = Time.timeAsDouble + seconds;
             while (Time.timeAsDouble < end - 1e-6) Step(dt);
-        }
-
-        /// <summary>Destroys every live object at once (OnDestroy runs), clears input, coroutines and pending destroys, resets Time and Screen.</summary>
-        public static void Reset()
-        {
-            for (int pass = 0; pass < 100 && GameObject.s_live.Count > 0; pass++)
-            {
-                foreach (GameObject go in GameObject.s_live.ToArray())
-                    if (!go.m_destroyed && go.m_transform.m_parent is null) Object.DestroyImmediate(go);
-                foreach (GameObject go in GameObject.s_live.ToArray())
-                    if (!go.m_destroyed) Object.DestroyImmediate(go);
-            }
-            GameObject.s_live.Clear();
-            Transform.s_roots.Clear();
-            Component.s_behaviours.Clear();
-            Component.s_bodies.Clear();
-            Coroutine.StopEverything();
-            DestroyQueue.Clear();
-            Input.ResetAll();
-            Time.ResetClock();
-            Screen.width = Screen.DefaultWidth;
-            Screen.height = Screen.DefaultHeight;
         }
 
         static bool Runs(MonoBehaviour b)
@@ -1133,12 +953,8 @@ namespace UnityEngine
         static int s_frameCount;
 
         public static float deltaTime { get { return s_deltaTime; } }
-        public static float unscaledDeltaTime { get { return s_deltaTime; } }
         public static float fixedDeltaTime { get { return s_fixedDeltaTime; } }
-        public static float time { get { return (float)s_time; } }
         public static double timeAsDouble { get { return s_time; } }
-        public static float unscaledTime { get { return (float)s_time; } }
-        public static float realtimeSinceStartup { get { return (float)s_time; } }
         public static int frameCount { get { return s_frameCount; } }
 
         internal static void BeginFrame(float dt)
@@ -1148,106 +964,50 @@ namespace UnityEngine
             s_time += dt;
             s_frameCount++;
         }
-
-        internal static void ResetClock()
-        {
-            s_time = 0;
-            s_deltaTime = 0f;
-            s_fixedDeltaTime = 0.02f;
-            s_frameCount = 0;
-        }
     }
 
     public static class Screen
     {
-        internal const int DefaultWidth = 1920;
-        internal const int DefaultHeight = 1080;
-
-        /// <summary>Screen size in pixels; the setters are stand-in only.</summary>
-        public static int width { get; set; } = DefaultWidth;
-        public static int height { get; set; } = DefaultHeight;
+        /// <summary>Screen size in pixels.</summary>
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     // ───────────────────────────── Input ─────────────────────────────
 
     public enum KeyCode
     {
-        None = 0,
-        Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Ampersand = 38, Quote = 39,
-        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
-        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock = 301, ScrollLock = 302,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109, N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
     }
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_tapped = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
         /// <summary>Pointer position in screen pixels (origin bottom-left). The setter is stand-in only.</summary>
         public static Vector3 mousePosition { get; set; }
 
-        public static bool GetKey(KeyCode key) { return s_held.Contains(key) || s_tapped.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
 
-        /// <summary>Stand-in only: the key goes down now and stays down until the end of the next frame (GetKeyDown and GetKey true), then is released.</summary>
+        /// <summary>Stand-in only: the key goes down now; GetKeyDown is true until the end of the next frame.</summary>
         public static void PressKey(KeyCode key)
         {
-            s_tapped.Add(key);
             s_down.Add(key);
-        }
-
-        /// <summary>Stand-in only: holds or releases a key; the change shows in GetKeyDown / GetKeyUp until the end of the next frame.</summary>
-        public static void SetKey(KeyCode key, bool held)
-        {
-            if (held)
-            {
-                if (s_held.Add(key)) s_down.Add(key);
-            }
-            else if (s_held.Remove(key))
-            {
-                s_up.Add(key);
-            }
         }
 
         internal static void EndFrame()
         {
-            var released = new List<KeyCode>();
-            foreach (KeyCode k in s_tapped)
-                if (!s_held.Contains(k)) released.Add(k);
-            s_tapped.Clear();
             s_down.Clear();
-            s_up.Clear();
-            foreach (KeyCode k in released) s_up.Add(k);
-        }
-
-        internal static void ResetAll()
-        {
-            s_held.Clear();
-            s_tapped.Clear();
-            s_down.Clear();
-            s_up.Clear();
-            mousePosition = Vector3.zero;
         }
     }
 
     // ───────────────────────────── Transform ─────────────────────────────
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         /// <summary>Root transforms in hierarchy order.</summary>
         internal static readonly List<Transform> s_roots = new List<Transform>();
@@ -1281,17 +1041,14 @@ namespace UnityEngine
             get { return m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale); }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return m_localRotation.eulerAngles; } set { m_localRotation = Quaternion.Euler(value); } }
+        public Vector3 localEulerAngles { get { return m_localRotation.eulerAngles; } }
 
         public Vector3 forward
         {
             get { return rotation * Vector3.forward; }
-            set { rotation = Quaternion.LookRotation(value); }
         }
 
         public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -1306,9 +1063,6 @@ namespace UnityEngine
             return DivideScale(p, m_localScale);
         }
 
-        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
-
         static Vector3 DivideScale(Vector3 v, Vector3 s)
         {
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
@@ -1317,17 +1071,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return m_parent; }
-            set { SetParent(value, true); }
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (!(t.m_parent is null)) t = t.m_parent;
-                return t;
-            }
         }
 
         public int childCount { get { return m_children.Count; } }
@@ -1337,8 +1080,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_children.Count) throw new UnityException("Transform child out of bounds");
             return m_children[index];
         }
-
-        public void SetParent(Transform parent) { SetParent(parent, true); }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -1380,20 +1121,6 @@ namespace UnityEngine
             m_parent = null;
         }
 
-        List<Transform> Siblings { get { return m_parent is null ? s_roots : m_parent.m_children; } }
-
-        public int GetSiblingIndex() { return Siblings.IndexOf(this); }
-
-        public void SetSiblingIndex(int index)
-        {
-            List<Transform> list = Siblings;
-            list.Remove(this);
-            list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
-        }
-
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
-
         /// <summary>Direct child by name, or a path of names separated by '/'.</summary>
         public Transform Find(string n)
         {
@@ -1425,21 +1152,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(dir, worldUp);
-        }
-
-        public void LookAt(Transform target) { if (!(target is null)) LookAt(target.position, Vector3.up); }
-
-        /// <summary>Rotates in local space by the given Euler angles.</summary>
-        public void Rotate(Vector3 eulers) { m_localRotation = m_localRotation * Quaternion.Euler(eulers); }
-
-        public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
-
         internal virtual void CopyLocalFrom(Transform source)
         {
             m_localPosition = source.m_localPosition;
@@ -1448,11 +1160,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// UI transform. Its rect follows from the anchors and offsets against the parent RectTransform's rect; a
-    /// RectTransform without a RectTransform parent acts as a screen-space-overlay canvas and spans the screen.
-    /// The anchoring values are kept apart from localPosition (scale 1, no rotation assumed for UI maths).
-    /// </summary>
+    /// <summary>UI transform: its rect follows from anchors and offsets in the parent's rect; without a RectTransform parent it spans the screen.</summary>
     public sealed class RectTransform : Transform
     {
         internal Vector2 m_anchorMin = new Vector2(0.5f, 0.5f);
@@ -1554,45 +1262,19 @@ namespace UnityEngine
 
     // ───────────────────────────── Physics ─────────────────────────────
 
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-
     public class Rigidbody : Component
     {
         Vector3 m_velocity;
         float m_mass = 1f;
-        bool m_isKinematic;
-        bool m_useGravity = true;
 
         public Vector3 velocity { get { return m_velocity; } set { m_velocity = value; } }
         public Vector3 linearVelocity { get { return m_velocity; } set { m_velocity = value; } }
         public float mass { get { return m_mass; } set { m_mass = value; } }
-        public bool isKinematic { get { return m_isKinematic; } set { m_isKinematic = value; } }
-        public bool useGravity { get { return m_useGravity; } set { m_useGravity = value; } }
 
-        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
-        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
-
-        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            float mass = m_mass > 0f ? m_mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.Force: m_velocity += force * (Time.fixedDeltaTime / mass); break;
-                case ForceMode.Acceleration: m_velocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: m_velocity += force / mass; break;
-                case ForceMode.VelocityChange: m_velocity += force; break;
-            }
-        }
-
-        /// <summary>
-        /// One fixed step: a non-kinematic body on an active GameObject moves by velocity * dt (no gravity).
-        /// The flat ground at y = 0 stops a body that would sink through it from above.
-        /// </summary>
+        /// <summary>One fixed step: a body on an active GameObject moves by velocity * dt (no gravity); the ground at y = 0 stops it.</summary>
         internal void Simulate(float dt)
         {
-            if (m_destroyed || m_isKinematic || !m_gameObject.activeInHierarchy) return;
+            if (m_destroyed || !m_gameObject.activeInHierarchy) return;
             Transform t = m_gameObject.m_transform;
             Vector3 from = t.position;
             Vector3 to = from + m_velocity * dt;
@@ -1605,61 +1287,31 @@ namespace UnityEngine
         }
     }
 
-    public class Collider : Component
-    {
-        bool m_enabled = true;
-        bool m_isTrigger;
-
-        public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
-        public bool isTrigger { get { return m_isTrigger; } set { m_isTrigger = value; } }
-        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(true); } }
-    }
+    public class Collider : Component { }
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; set; }
     }
 
     public struct LayerMask
     {
-        // The stand-in's fixed layer table (Unity's built-in layers, then the names the plug-in and the game use).
+        // The stand-in's fixed layer table (Unity's "Default", then from layer 8 the names the plug-in and the game use).
         static readonly string[] s_layerNames = BuildLayerNames();
 
         static string[] BuildLayerNames()
         {
             var names = new string[32];
             names[0] = "Default";
-            names[1] = "TransparentFX";
-            names[2] = "Ignore Raycast";
-            names[4] = "Water";
-            names[5] = "UI";
-            string[] custom =
-            {
-                "static_solid", "Default_small", "piece", "terrain", "viewblock", "vehicle", "character", "character_net",
-                "character_ghost", "hitbox", "item", "water", "piece_nonsolid", "character_noenv", "effect",
-            };
+            string[] custom = { "static_solid", "Default_small", "piece", "terrain", "viewblock", "vehicle" };
             for (int i = 0; i < custom.Length; i++) names[8 + i] = custom[i];
             return names;
         }
 
-        int m_Mask;
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
-
         public static int NameToLayer(string layerName)
         {
             return layerName == null ? -1 : Array.IndexOf(s_layerNames, layerName);
-        }
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < 32 ? s_layerNames[layer] ?? "" : "";
         }
 
         public static int GetMask(params string[] layerNames)
@@ -1680,7 +1332,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
         static readonly int s_groundLayer = LayerMask.NameToLayer("terrain");
 
@@ -1692,26 +1343,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
         {
             return CastGround(origin, direction, maxDistance, DefaultRaycastLayers, out hitInfo);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
-        {
-            return CastGround(origin, direction, Mathf.Infinity, DefaultRaycastLayers, out hitInfo);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-        {
-            return CastGround(origin, direction, maxDistance, layerMask, out _);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance)
-        {
-            return CastGround(origin, direction, maxDistance, DefaultRaycastLayers, out _);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction)
-        {
-            return CastGround(origin, direction, Mathf.Infinity, DefaultRaycastLayers, out _);
         }
 
         static bool CastGround(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, out RaycastHit hit)
@@ -1727,10 +1358,8 @@ namespace UnityEngine
             if (distance > maxDistance) return false;
             hit = new RaycastHit
             {
-                point = new Vector3(origin.x + dir.x * distance, 0f, origin.z + dir.z * distance),
                 normal = Vector3.up,
                 distance = distance,
-                collider = null,
             };
             return true;
         }
@@ -1738,32 +1367,19 @@ namespace UnityEngine
 
     // ───────────────────────────── Rendering, lights, animation ─────────────────────────────
 
-    public class Shader : Object
-    {
-    }
-
-    /// <summary>A material is a named set of colour and float properties; SetColor/SetFloat add a property.</summary>
+    /// <summary>A material is a named set of colour properties; SetColor adds a property.</summary>
     public class Material : Object
     {
         Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
-        Dictionary<string, float> m_floats = new Dictionary<string, float>();
 
         /// <summary>Stand-in constructor: an empty material with this name.</summary>
         public Material(string name) { m_name = name ?? ""; }
-
-        public Material(Material source)
-        {
-            if (source is null) throw new ArgumentNullException(nameof(source));
-            m_name = source.m_name;
-            m_colors = new Dictionary<string, Color>(source.m_colors);
-            m_floats = new Dictionary<string, float>(source.m_floats);
-        }
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
 
         public bool HasProperty(string propertyName)
         {
-            return propertyName != null && (m_colors.ContainsKey(propertyName) || m_floats.ContainsKey(propertyName));
+            return propertyName != null && m_colors.ContainsKey(propertyName);
         }
 
         public Color GetColor(string propertyName)
@@ -1773,28 +1389,17 @@ namespace UnityEngine
 
         public void SetColor(string propertyName, Color value) { m_colors[propertyName] = value; }
 
-        public float GetFloat(string propertyName)
-        {
-            return propertyName != null && m_floats.TryGetValue(propertyName, out float f) ? f : 0f;
-        }
-
-        public void SetFloat(string propertyName, float value) { m_floats[propertyName] = value; }
-
         internal override void OnAssetCloned()
         {
             m_colors = new Dictionary<string, Color>(m_colors);
-            m_floats = new Dictionary<string, float>(m_floats);
         }
     }
 
     public class Renderer : Component
     {
-        bool m_enabled = true;
         Material[] m_sharedMaterials = new Material[0];
         // Whether `materials` already made this renderer's own copies (not carried over to a clone).
         [NonSerialized] bool m_ownsMaterials;
-
-        public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
 
         public Material sharedMaterial
         {
@@ -1827,11 +1432,6 @@ namespace UnityEngine
                 }
                 return (Material[])m_sharedMaterials.Clone();
             }
-            set
-            {
-                m_sharedMaterials = value != null ? (Material[])value.Clone() : new Material[0];
-                m_ownsMaterials = true;
-            }
         }
 
         public Material material
@@ -1841,188 +1441,65 @@ namespace UnityEngine
                 Material[] own = materials;
                 return own.Length > 0 ? own[0] : null;
             }
-            set { materials = new[] { value }; }
         }
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
-    public class ParticleSystemRenderer : Renderer { }
 
     public class Light : Behaviour
     {
         Color m_color = Color.white;
-        float m_intensity = 1f;
-        float m_range = 10f;
 
         public Color color { get { return m_color; } set { m_color = value; } }
-        public float intensity { get { return m_intensity; } set { m_intensity = value; } }
-        public float range { get { return m_range; } set { m_range = value; } }
     }
 
-    /// <summary>Animator parameters by name (or name hash); triggers are bool parameters that SetTrigger sets and ResetTrigger clears.</summary>
     public class Animator : Behaviour
     {
         float m_speed = 1f;
-        Dictionary<int, float> m_floats = new Dictionary<int, float>();
-        Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
-        Dictionary<int, int> m_ints = new Dictionary<int, int>();
 
         public float speed { get { return m_speed; } set { m_speed = value; } }
-
-        /// <summary>A stable hash of a parameter name (FNV-1a).</summary>
-        public static int StringToHash(string name)
-        {
-            unchecked
-            {
-                uint h = 2166136261;
-                foreach (char ch in name ?? "") h = (h ^ ch) * 16777619;
-                return (int)h;
-            }
-        }
-
-        public void SetFloat(string name, float value) { m_floats[StringToHash(name)] = value; }
-        public void SetFloat(int id, float value) { m_floats[id] = value; }
-        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
-        public float GetFloat(int id) { return m_floats.TryGetValue(id, out float v) ? v : 0f; }
-
-        public void SetBool(string name, bool value) { m_bools[StringToHash(name)] = value; }
-        public void SetBool(int id, bool value) { m_bools[id] = value; }
-        public bool GetBool(string name) { return GetBool(StringToHash(name)); }
-        public bool GetBool(int id) { return m_bools.TryGetValue(id, out bool v) && v; }
-
-        public void SetInteger(string name, int value) { m_ints[StringToHash(name)] = value; }
-        public void SetInteger(int id, int value) { m_ints[id] = value; }
-        public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
-        public int GetInteger(int id) { return m_ints.TryGetValue(id, out int v) ? v : 0; }
-
-        public void SetTrigger(string name) { m_bools[StringToHash(name)] = true; }
-        public void SetTrigger(int id) { m_bools[id] = true; }
-        public void ResetTrigger(string name) { m_bools[StringToHash(name)] = false; }
-        public void ResetTrigger(int id) { m_bools[id] = false; }
     }
 
-    public class Texture : Object
-    {
-        internal int m_width;
-        internal int m_height;
-        public int width { get { return m_width; } }
-        public int height { get { return m_height; } }
-    }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height)
-        {
-            m_width = width;
-            m_height = height;
-        }
+        public Texture2D(int width, int height) { }
     }
 
     public sealed class Sprite : Object
     {
-        Texture2D m_texture;
-        Rect m_rect;
-        Vector2 m_pivot;
-
         Sprite() { }
 
-        public Texture2D texture { get { return m_texture; } }
-        public Rect rect { get { return m_rect; } }
-        public Vector2 pivot { get { return m_pivot; } }
-
-        /// <summary>A sprite showing <paramref name="rect"/> of the texture; the pivot is relative to the rect (0..1).</summary>
+        /// <summary>A sprite showing <paramref name="rect"/> of the texture (the stand-in keeps none of it).</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite
-            {
-                m_texture = texture,
-                m_rect = rect,
-                m_pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-            };
+            return new Sprite();
         }
-    }
-
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { m_name = name ?? ""; }
     }
 
     // ───────────────────────────── Particles ─────────────────────────────
 
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
 
-    /// <summary>
-    /// A particle system's settings; `main` and `colorOverLifetime` are views that write through to the system.
-    /// It plays on activation when playOnAwake is set, stops on deactivation, and a non-looping system stops
-    /// playing once its duration has passed.
-    /// </summary>
+    /// <summary>A looping particle system that plays while active; `main` and `colorOverLifetime` are views that write through to it.</summary>
     public class ParticleSystem : Component
     {
         MinMaxGradient m_startColor = new MinMaxGradient(Color.white);
         MinMaxCurve m_startSize = new MinMaxCurve(1f);
-        float m_duration = 5f;
-        bool m_loop = true;
-        bool m_playOnAwake = true;
         ParticleSystemScalingMode m_scalingMode = ParticleSystemScalingMode.Local;
         bool m_colorOverLifetimeEnabled;
         MinMaxGradient m_colorOverLifetime = new MinMaxGradient(new Gradient());
         [NonSerialized] bool m_playing;
-        [NonSerialized] double m_playStart;
 
         public MainModule main { get { return new MainModule(this); } }
         public ColorOverLifetimeModule colorOverLifetime { get { return new ColorOverLifetimeModule(this); } }
 
-        public bool isPlaying
-        {
-            get
-            {
-                if (!m_playing) return false;
-                return m_loop || Time.timeAsDouble - m_playStart < m_duration;
-            }
-        }
-
-        public void Play() { Play(true); }
-
-        public void Play(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Affected(withChildren))
-            {
-                if (ps.isPlaying) continue;
-                ps.m_playing = true;
-                ps.m_playStart = Time.timeAsDouble;
-            }
-        }
-
-        public void Stop() { Stop(true); }
-
-        public void Stop(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Affected(withChildren)) ps.m_playing = false;
-        }
-
-        IEnumerable<ParticleSystem> Affected(bool withChildren)
-        {
-            return withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-        }
+        public bool isPlaying { get { return m_playing; } }
 
         internal override void OnHierarchyActiveChanged(bool active)
         {
-            if (active)
-            {
-                if (m_playOnAwake)
-                {
-                    m_playing = true;
-                    m_playStart = Time.timeAsDouble;
-                }
-            }
-            else
-            {
-                m_playing = false;
-            }
+            m_playing = active;
         }
 
         public struct MainModule
@@ -2031,10 +1508,7 @@ namespace UnityEngine
             internal MainModule(ParticleSystem system) { m_system = system; }
 
             public MinMaxGradient startColor { get { return m_system.m_startColor; } set { m_system.m_startColor = value; } }
-            public MinMaxCurve startSize { get { return m_system.m_startSize; } set { m_system.m_startSize = value; } }
-            public float duration { get { return m_system.m_duration; } set { m_system.m_duration = value; } }
-            public bool loop { get { return m_system.m_loop; } set { m_system.m_loop = value; } }
-            public bool playOnAwake { get { return m_system.m_playOnAwake; } set { m_system.m_playOnAwake = value; } }
+            public MinMaxCurve startSize { get { return m_system.m_startSize; } }
             public ParticleSystemScalingMode scalingMode { get { return m_system.m_scalingMode; } set { m_system.m_scalingMode = value; } }
         }
 
@@ -2049,47 +1523,35 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            ParticleSystemGradientMode m_mode;
             Color m_color;
             Gradient m_gradient;
 
             public MinMaxGradient(Color color)
             {
-                m_mode = ParticleSystemGradientMode.Color;
                 m_color = color;
                 m_gradient = null;
             }
 
             public MinMaxGradient(Gradient gradient)
             {
-                m_mode = ParticleSystemGradientMode.Gradient;
                 m_color = default;
                 m_gradient = gradient;
             }
 
-            public ParticleSystemGradientMode mode { get { return m_mode; } set { m_mode = value; } }
-            public Color color { get { return m_color; } set { m_color = value; } }
-            public Gradient gradient { get { return m_gradient; } set { m_gradient = value; } }
-
-            public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
-            public static implicit operator MinMaxGradient(Gradient gradient) { return new MinMaxGradient(gradient); }
+            public Color color { get { return m_color; } }
+            public Gradient gradient { get { return m_gradient; } }
         }
 
         public struct MinMaxCurve
         {
-            ParticleSystemCurveMode m_mode;
             float m_constant;
 
             public MinMaxCurve(float constant)
             {
-                m_mode = ParticleSystemCurveMode.Constant;
                 m_constant = constant;
             }
 
-            public ParticleSystemCurveMode mode { get { return m_mode; } set { m_mode = value; } }
-            public float constant { get { return m_constant; } set { m_constant = value; } }
-
-            public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
+            public float constant { get { return m_constant; } }
         }
     }
 
@@ -2101,59 +1563,19 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
 
         public static float Abs(float f) { return Math.Abs(f); }
-        public static int Abs(int value) { return Math.Abs(value); }
 
         public static float Min(float a, float b) { return a < b ? a : b; }
-        public static int Min(int a, int b) { return a < b ? a : b; }
-        public static float Min(params float[] values)
-        {
-            if (values == null || values.Length == 0) return 0f;
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
-        public static int Min(params int[] values)
-        {
-            if (values == null || values.Length == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
 
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static int Max(int a, int b) { return a > b ? a : b; }
-        public static float Max(params float[] values)
-        {
-            if (values == null || values.Length == 0) return 0f;
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
-        public static int Max(params int[] values)
-        {
-            if (values == null || values.Length == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
 
         public static float Clamp(float value, float min, float max) { return value < min ? min : value > max ? max : value; }
         public static int Clamp(int value, int min, int max) { return value < min ? min : value > max ? max : value; }
         public static float Clamp01(float value) { return Clamp(value, 0f, 1f); }
 
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-        public static float LerpUnclamped(float a, float b, float t) { return a + (b - a) * t; }
-        public static float InverseLerp(float a, float b, float value) { return a != b ? Clamp01((value - a) / (b - a)) : 0f; }
-
-        public static float MoveTowards(float current, float target, float maxDelta)
-        {
-            if (Abs(target - current) <= maxDelta) return target;
-            return current + Sign(target - current) * maxDelta;
-        }
 
         /// <summary>Equal within a relative tolerance of 1e-6 (with a tiny absolute floor).</summary>
         public static bool Approximately(float a, float b)
@@ -2161,27 +1583,15 @@ namespace UnityEngine
             return Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         }
 
-        public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
         public static float Sin(float f) { return (float)Math.Sin(f); }
         public static float Cos(float f) { return (float)Math.Cos(f); }
-        public static float Tan(float f) { return (float)Math.Tan(f); }
-        public static float Asin(float f) { return (float)Math.Asin(f); }
         public static float Acos(float f) { return (float)Math.Acos(f); }
-        public static float Atan(float f) { return (float)Math.Atan(f); }
-        public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
-        public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
-        public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
-        public static float Floor(float f) { return (float)Math.Floor(f); }
-        public static float Ceil(float f) { return (float)Math.Ceiling(f); }
-        public static float Round(float f) { return (float)Math.Round(f); }
-        public static int FloorToInt(float f) { return (int)Math.Floor(f); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
         /// <summary>Rounds to the nearest integer; halves go to the even one.</summary>
         public static int RoundToInt(float f) { return (int)Math.Round(f); }
-        public static float Repeat(float t, float length) { return Clamp(t - Floor(t / length) * length, 0f, length); }
     }
 
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x;
         public float y;
@@ -2190,49 +1600,16 @@ namespace UnityEngine
 
         public static Vector2 zero { get { return new Vector2(0f, 0f); } }
         public static Vector2 one { get { return new Vector2(1f, 1f); } }
-        public static Vector2 up { get { return new Vector2(0f, 1f); } }
-        public static Vector2 down { get { return new Vector2(0f, -1f); } }
-        public static Vector2 right { get { return new Vector2(1f, 0f); } }
-        public static Vector2 left { get { return new Vector2(-1f, 0f); } }
 
-        public float sqrMagnitude { get { return x * x + y * y; } }
         public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
 
-        public Vector2 normalized
-        {
-            get
-            {
-                float m = magnitude;
-                return m > 1e-5f ? this / m : zero;
-            }
-        }
-
         public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
-        public static float Dot(Vector2 a, Vector2 b) { return a.x * b.x + a.y * b.y; }
         public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
-        public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
-        public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
-        public static Vector2 operator *(float d, Vector2 a) { return new Vector2(a.x * d, a.y * d); }
-        public static Vector2 operator /(Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
-
-        public static bool operator ==(Vector2 a, Vector2 b) { return (a - b).sqrMagnitude < 1e-10f; }
-        public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }
 
         public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
-        public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0f); }
-
-        public bool Equals(Vector2 other) { return x.Equals(other.x) && y.Equals(other.y); }
-        public override bool Equals(object other) { return other is Vector2 v && Equals(v); }
-        public override int GetHashCode() { return HashCode.Combine(x, y); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
-        }
     }
 
     public struct Vector3 : IEquatable<Vector3>
@@ -2242,7 +1619,6 @@ namespace UnityEngine
         public float z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
         public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
@@ -2251,7 +1627,6 @@ namespace UnityEngine
         public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
         public static Vector3 back { get { return new Vector3(0f, 0f, -1f); } }
         public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
-        public static Vector3 left { get { return new Vector3(-1f, 0f, 0f); } }
 
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public float magnitude { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
@@ -2284,13 +1659,6 @@ namespace UnityEngine
             return (float)(Math.Acos(cos) * (180.0 / Math.PI));
         }
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = onNormal.sqrMagnitude;
-            if (sqr < Mathf.Epsilon) return zero;
-            return onNormal * (Dot(vector, onNormal) / sqr);
-        }
-
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {
             float sqr = planeNormal.sqrMagnitude;
@@ -2298,36 +1666,13 @@ namespace UnityEngine
             return vector - planeNormal * (Dot(vector, planeNormal) / sqr);
         }
 
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) { return a + (b - a) * t; }
-
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 delta = target - current;
-            float distance = delta.magnitude;
-            if (distance <= maxDistanceDelta || distance == 0f) return target;
-            return current + delta / distance * maxDistanceDelta;
-        }
-
         public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
-
-        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-        {
-            float sqr = vector.sqrMagnitude;
-            if (sqr <= maxLength * maxLength) return vector;
-            return vector / (float)Math.Sqrt(sqr) * maxLength;
-        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
         public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
-        public static Vector3 operator *(float d, Vector3 a) { return new Vector3(a.x * d, a.y * d, a.z * d); }
         public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
-
-        /// <summary>Approximate equality: the vectors differ by less than 1e-5.</summary>
-        public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude < 1e-10f; }
-        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
 
         public bool Equals(Vector3 other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z); }
         public override bool Equals(object other) { return other is Vector3 v && Equals(v); }
@@ -2337,16 +1682,10 @@ namespace UnityEngine
         {
             return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
         }
-
-        public string ToString(string format)
-        {
-            return "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture)
-                   + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
-        }
     }
 
     /// <summary>Unit quaternion rotations (Hamilton product; Euler angles applied Z, then X, then Y).</summary>
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -2373,9 +1712,6 @@ namespace UnityEngine
             return u * (2f * Vector3.Dot(u, v)) + v * (s * s - Vector3.Dot(u, u)) + Vector3.Cross(u, v) * (2f * s);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) { return Dot(a, b) > 0.999999f; }
-        public static bool operator !=(Quaternion a, Quaternion b) { return !(a == b); }
-
         public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
@@ -2391,8 +1727,6 @@ namespace UnityEngine
         {
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
-
-        public static Quaternion Euler(Vector3 euler) { return Euler(euler.x, euler.y, euler.z); }
 
         /// <summary>Euler angles in degrees, each in [0, 360), such that Euler(result) gives this rotation.</summary>
         public Vector3 eulerAngles
@@ -2416,7 +1750,6 @@ namespace UnityEngine
                 }
                 return new Vector3(WrapDegrees(ex * Mathf.Rad2Deg), WrapDegrees(ey * Mathf.Rad2Deg), WrapDegrees(ez * Mathf.Rad2Deg));
             }
-            set { this = Euler(value); }
         }
 
         static float WrapDegrees(float a)
@@ -2475,19 +1808,6 @@ namespace UnityEngine
             return Normalize(q);
         }
 
-        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
-        {
-            Vector3 axis = Vector3.Cross(fromDirection, toDirection);
-            float angle = Vector3.Angle(fromDirection, toDirection);
-            if (axis.sqrMagnitude < 1e-12f)
-            {
-                if (angle < 90f) return identity;
-                Vector3 helper = Math.Abs(fromDirection.x) < 0.9f ? Vector3.right : Vector3.up;
-                axis = Vector3.Cross(fromDirection, helper);
-            }
-            return AngleAxis(angle, axis);
-        }
-
         public static Quaternion Inverse(Quaternion q)
         {
             float n = Dot(q, q);
@@ -2501,55 +1821,9 @@ namespace UnityEngine
             if (m < 1e-12f) return identity;
             return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
-
-        public Quaternion normalized { get { return Normalize(this); } }
-
-        /// <summary>Angle in degrees between two rotations.</summary>
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return d > 1f - 1e-6f ? 0f : (float)(Math.Acos(d) * 2.0 * (180.0 / Math.PI));
-        }
-
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) { return LerpUnclamped(a, b, Mathf.Clamp01(t)); }
-
-        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-        }
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) { return SlerpUnclamped(a, b, Mathf.Clamp01(t)); }
-
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            a = Normalize(a);
-            b = Normalize(b);
-            float cos = Dot(a, b);
-            if (cos < 0f)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                cos = -cos;
-            }
-            if (cos > 0.9995f) return LerpUnclamped(a, b, t);
-            double theta = Math.Acos(cos);
-            double sin = Math.Sin(theta);
-            float wa = (float)(Math.Sin((1 - t) * theta) / sin);
-            float wb = (float)(Math.Sin(t * theta) / sin);
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-
-        public bool Equals(Quaternion other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w); }
-        public override bool Equals(object other) { return other is Quaternion q && Equals(q); }
-        public override int GetHashCode() { return HashCode.Combine(x, y, z, w); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-        }
     }
 
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         float m_x, m_y, m_width, m_height;
 
@@ -2561,45 +1835,28 @@ namespace UnityEngine
             m_height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-
-        public float x { get { return m_x; } set { m_x = value; } }
-        public float y { get { return m_y; } set { m_y = value; } }
-        public float width { get { return m_width; } set { m_width = value; } }
-        public float height { get { return m_height; } set { m_height = value; } }
+        public float x { get { return m_x; } }
+        public float y { get { return m_y; } }
+        public float width { get { return m_width; } }
+        public float height { get { return m_height; } }
         public float xMin { get { return Math.Min(m_x, m_x + m_width); } }
         public float xMax { get { return Math.Max(m_x, m_x + m_width); } }
         public float yMin { get { return Math.Min(m_y, m_y + m_height); } }
         public float yMax { get { return Math.Max(m_y, m_y + m_height); } }
-        public Vector2 position { get { return new Vector2(m_x, m_y); } }
         public Vector2 size { get { return new Vector2(m_width, m_height); } }
         public Vector2 center { get { return new Vector2(m_x + m_width / 2f, m_y + m_height / 2f); } }
         public Vector2 min { get { return new Vector2(xMin, yMin); } }
-        public Vector2 max { get { return new Vector2(xMax, yMax); } }
 
         /// <summary>Inclusive of the lower edges, exclusive of the upper ones.</summary>
         public bool Contains(Vector2 point)
         {
             return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         }
-
-        public bool Contains(Vector3 point) { return Contains(new Vector2(point.x, point.y)); }
-
-        public static bool operator ==(Rect a, Rect b) { return a.Equals(b); }
-        public static bool operator !=(Rect a, Rect b) { return !a.Equals(b); }
-        public bool Equals(Rect other) { return m_x == other.m_x && m_y == other.m_y && m_width == other.m_width && m_height == other.m_height; }
-        public override bool Equals(object other) { return other is Rect r && Equals(r); }
-        public override int GetHashCode() { return HashCode.Combine(m_x, m_y, m_width, m_height); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", m_x, m_y, m_width, m_height);
-        }
     }
 
     // ───────────────────────────── Colour ─────────────────────────────
 
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r;
         public float g;
@@ -2610,47 +1867,9 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
-        public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
-        public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
-        public static Color red { get { return new Color(1f, 0f, 0f, 1f); } }
-        public static Color green { get { return new Color(0f, 1f, 0f, 1f); } }
-        public static Color blue { get { return new Color(0f, 0f, 1f, 1f); } }
-        public static Color yellow { get { return new Color(1f, 0.92f, 0.016f, 1f); } }
-        public static Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
-        public static Color magenta { get { return new Color(1f, 0f, 1f, 1f); } }
-        public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
-        public static Color grey { get { return gray; } }
 
-        public static Color operator +(Color x, Color y) { return new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a); }
-        public static Color operator -(Color x, Color y) { return new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a); }
-        public static Color operator *(Color x, Color y) { return new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a); }
         /// <summary>Scales all four channels, alpha included.</summary>
         public static Color operator *(Color c, float f) { return new Color(c.r * f, c.g * f, c.b * f, c.a * f); }
-        public static Color operator *(float f, Color c) { return c * f; }
-        public static Color operator /(Color c, float f) { return new Color(c.r / f, c.g / f, c.b / f, c.a / f); }
-
-        public static bool operator ==(Color x, Color y)
-        {
-            float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
-            return dr * dr + dg * dg + db * db + da * da < 1e-10f;
-        }
-
-        public static bool operator !=(Color x, Color y) { return !(x == y); }
-
-        public static Color Lerp(Color x, Color y, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-        }
-
-        public bool Equals(Color other) { return r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a); }
-        public override bool Equals(object other) { return other is Color c && Equals(c); }
-        public override int GetHashCode() { return HashCode.Combine(r, g, b, a); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
-        }
     }
 
     public static class ColorUtility
@@ -2696,18 +1915,6 @@ namespace UnityEngine
             color = new Color(channels[0], channels[1], channels[2], channels[3]);
             return true;
         }
-
-        static int ToByte(float channel) { return (int)Math.Round(Mathf.Clamp01(channel) * 255f); }
-
-        public static string ToHtmlStringRGB(Color color)
-        {
-            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}", ToByte(color.r), ToByte(color.g), ToByte(color.b));
-        }
-
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", ToByte(color.r), ToByte(color.g), ToByte(color.b), ToByte(color.a));
-        }
     }
 
     public struct GradientColorKey
@@ -2724,7 +1931,7 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    /// <summary>Colour keys give RGB, alpha keys give A; both blend linearly and hold their end values outside the keys.</summary>
+    /// <summary>Colour and alpha keys, each kept sorted by time.</summary>
     public class Gradient
     {
         GradientColorKey[] m_colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
@@ -2757,47 +1964,6 @@ namespace UnityEngine
             var result = new T[copy.Length];
             for (int i = 0; i < result.Length; i++) result[i] = copy[indices[i]];
             return result;
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color rgb = Color.white;
-            if (m_colorKeys.Length > 0)
-            {
-                int n = m_colorKeys.Length;
-                if (time <= m_colorKeys[0].time) rgb = m_colorKeys[0].color;
-                else if (time >= m_colorKeys[n - 1].time) rgb = m_colorKeys[n - 1].color;
-                else
-                {
-                    for (int i = 1; i < n; i++)
-                    {
-                        if (time > m_colorKeys[i].time) continue;
-                        GradientColorKey lo = m_colorKeys[i - 1], hi = m_colorKeys[i];
-                        float span = hi.time - lo.time;
-                        rgb = Color.Lerp(lo.color, hi.color, span > 0f ? (time - lo.time) / span : 1f);
-                        break;
-                    }
-                }
-            }
-            float alpha = 1f;
-            if (m_alphaKeys.Length > 0)
-            {
-                int n = m_alphaKeys.Length;
-                if (time <= m_alphaKeys[0].time) alpha = m_alphaKeys[0].alpha;
-                else if (time >= m_alphaKeys[n - 1].time) alpha = m_alphaKeys[n - 1].alpha;
-                else
-                {
-                    for (int i = 1; i < n; i++)
-                    {
-                        if (time > m_alphaKeys[i].time) continue;
-                        GradientAlphaKey lo = m_alphaKeys[i - 1], hi = m_alphaKeys[i];
-                        float span = hi.time - lo.time;
-                        alpha = Mathf.Lerp(lo.alpha, hi.alpha, span > 0f ? (time - lo.time) / span : 1f);
-                        break;
-                    }
-                }
-            }
-            return new Color(rgb.r, rgb.g, rgb.b, alpha);
         }
     }
 }

@@ -91,7 +91,8 @@ namespace PPR.Tests
             go.AddComponent<ZNetView>();
             if (withEffect)
             {
-                go.AddComponent<ParticleSystem>();
+                ParticleSystem.ColorOverLifetimeModule fade = go.AddComponent<ParticleSystem>().colorOverLifetime;
+                fade.enabled = true;
                 go.AddComponent<MeshRenderer>().sharedMaterial = NewMaterial();
             }
             UnityEngine.Object.DontDestroyOnLoad(go);

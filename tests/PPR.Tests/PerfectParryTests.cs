@@ -86,6 +86,8 @@ namespace PPR.Tests
             Color want = new Color(1f, 128f / 255f, 0f);
             Color ps = vfx.GetComponent<ParticleSystem>().main.startColor.color;
             Assert.Equal((want.r, want.g, want.b), (ps.r, ps.g, ps.b));
+            Color fade = vfx.GetComponent<ParticleSystem>().colorOverLifetime.color.gradient.colorKeys[0].color;
+            Assert.Equal((want.r, want.g, want.b), (fade.r, fade.g, fade.b));
             Color mat = vfx.GetComponent<Renderer>().material.color;
             Assert.Equal((want.r, want.g, want.b), (mat.r, mat.g, mat.b));
         }
