@@ -124,7 +124,11 @@ public class InventoryGrid : MonoBehaviour
     private Inventory m_inventory;
     private readonly List<InventoryElement> m_elements = new List<InventoryElement>();
 
-    private void OnEnable() { }
+    // The grid fills itself with the local player's inventory when it is shown.
+    private void OnEnable()
+    {
+        if (Player.m_localPlayer != null) UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, null);
+    }
 
     public Inventory GetInventory() => m_inventory;
 
