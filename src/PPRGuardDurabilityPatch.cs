@@ -86,11 +86,12 @@ namespace PPR
 
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.BlockAttack))]
         [HarmonyPostfix]
-        public static void BlockAttack_Postfix(bool __result)
+        public static void BlockAttack_Postfix(Humanoid __instance, bool __result)
         {
             ItemDrop.ItemData blocker = _blocker;
             _blocker = null;
-            if (!__result || blocker == null) return;
+            // As with the back guard, the guard succeeded only if it held: stamina left and no stagger.
+            if (!__result || blocker == null || !__instance.HaveStamina(0f) || __instance.IsStaggering()) return;
             PPRExceptionGuard.Run("GuardDurability.BlockAttack.Postfix", () =>
             {
                 PPRGuardDurabilityState.MarkGuardSucceeded();

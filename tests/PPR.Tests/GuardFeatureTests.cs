@@ -83,6 +83,16 @@ namespace PPR.Tests
             Swing(monster);
             Assert.True(player.GetHealth() < health);
             AssertWear(chest, armourLast, false);
+
+            // A guard that breaks (no stamina left) wears blocker and armour as the game's block does.
+            player.transform.rotation = Quaternion.identity;
+            ZInput.SetButton("Block", true);
+            World.Frames(20);
+            player.UseStamina(player.GetStamina());
+            float hammerBefore = hammer.m_durability, chestBefore = chest.m_durability;
+            Swing(monster);
+            AssertWear(hammer, hammerBefore, false);
+            AssertWear(chest, chestBefore, false);
         }
 
         [Fact]
