@@ -14,25 +14,21 @@ namespace PPR
         [HarmonyPatch(typeof(Player), nameof(Player.QueueEquipAction))]
         [HarmonyPrefix]
         public static bool QueueEquipAction_Prefix(Player __instance, ItemDrop.ItemData item)
-        {
-            if (!ShouldCancel(__instance, item)) return true;
-            return PPRExceptionGuard.Run("EquipCancel.Equip", () =>
-            {
-                __instance.EquipItem(item);
-                PPRDebugLog.Log("PPR-EQUIP", $"장착 모션 생략 — {item.m_shared.m_name}({item.m_shared.m_itemType})");
-                return false;
-            }, true);
-        }
+            => Cancel(__instance, item, "EquipCancel.Equip", () => __instance.EquipItem(item), "장착");
 
         [HarmonyPatch(typeof(Player), nameof(Player.QueueUnequipAction))]
         [HarmonyPrefix]
         public static bool QueueUnequipAction_Prefix(Player __instance, ItemDrop.ItemData item)
+            => Cancel(__instance, item, "EquipCancel.Unequip", () => __instance.UnequipItem(item), "해제");
+
+        // Runs the action at once in place of the queued motion when the item's kind is switched on.
+        private static bool Cancel(Player player, ItemDrop.ItemData item, string where, System.Action action, string what)
         {
-            if (!ShouldCancel(__instance, item)) return true;
-            return PPRExceptionGuard.Run("EquipCancel.Unequip", () =>
+            if (!ShouldCancel(player, item)) return true;
+            return PPRExceptionGuard.Run(where, () =>
             {
-                __instance.UnequipItem(item);
-                PPRDebugLog.Log("PPR-EQUIP", $"해제 모션 생략 — {item.m_shared.m_name}({item.m_shared.m_itemType})");
+                action();
+                PPRDebugLog.Log("PPR-EQUIP", $"{what} 모션 생략 — {item.m_shared.m_name}({item.m_shared.m_itemType})");
                 return false;
             }, true);
         }

@@ -11,25 +11,18 @@ namespace ConfigurationManager
     /// <summary>One row of the settings window.</summary>
     public class SettingEntry
     {
-        public SettingEntry(string pluginName, string category, string dispName, string description, ConfigEntryBase entry)
+        public SettingEntry(string category, string dispName, string description, ConfigEntryBase entry)
         {
-            PluginName = pluginName;
             Category = category;
             DispName = dispName;
             Description = description;
             Entry = entry;
         }
 
-        public string PluginName { get; }
         public string Category { get; }
         public string DispName { get; }
         public string Description { get; }
         public ConfigEntryBase Entry { get; }
-
-        public override string ToString()
-        {
-            return $"{PluginName}: {Category} > {DispName}";
-        }
     }
 
     /// <summary>The settings window plug-in: one row per bound setting, named by its tags' Category / DispName.</summary>
@@ -74,29 +67,21 @@ namespace ConfigurationManager
                     var description = entry.Description;
                     string category = TagText(description?.Tags, "Category") ?? definition.Section;
                     string dispName = TagText(description?.Tags, "DispName") ?? definition.Key;
-                    rows.Add(new SettingEntry(info.Metadata?.Name, category, dispName, description?.Description, entry));
+                    rows.Add(new SettingEntry(category, dispName, description?.Description, entry));
                 }
             }
             _settings = rows;
         }
 
-        /// <summary>The first non-empty public string field or property <paramref name="member"/> of the tags, or null.</summary>
+        /// <summary>The first non-empty public string field <paramref name="member"/> of the tags, or null.</summary>
         private static string TagText(object[] tags, string member)
         {
             if (tags == null) return null;
             foreach (var tag in tags)
             {
                 if (tag == null) continue;
-                var type = tag.GetType();
-                object value = null;
-                var field = type.GetField(member, BindingFlags.Public | BindingFlags.Instance);
-                if (field != null) value = field.GetValue(tag);
-                else
-                {
-                    var property = type.GetProperty(member, BindingFlags.Public | BindingFlags.Instance);
-                    if (property != null && property.GetIndexParameters().Length == 0) value = property.GetValue(tag);
-                }
-                var text = value as string;
+                var field = tag.GetType().GetField(member, BindingFlags.Public | BindingFlags.Instance);
+                var text = field?.GetValue(tag) as string;
                 if (!string.IsNullOrEmpty(text)) return text;
             }
             return null;

@@ -44,7 +44,7 @@ public class Character : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_animator = GetComponentInChildren<Animator>();
-        m_seman = new SEMan(this);
+        m_seman = new SEMan();
         m_currentHealth = m_health;
     }
 
@@ -194,7 +194,6 @@ public class Character : MonoBehaviour
 
     public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
-    public virtual bool InDodge() => false;
     public virtual bool IsDodgeInvincible() => false;
     public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
@@ -210,7 +209,6 @@ public class Humanoid : Character
     public EffectList m_perfectBlockEffect = new EffectList();
     public Inventory m_inventory = new Inventory(8, 4);
 
-    protected VisEquipment m_visEquipment;
     protected ItemDrop.ItemData m_rightItem;
     protected ItemDrop.ItemData m_leftItem;
     protected ItemDrop.ItemData m_chestItem;
@@ -226,12 +224,6 @@ public class Humanoid : Character
     protected Attack m_currentAttack;
     protected bool m_currentAttackIsSecondary;
     protected float m_timeSinceLastAttack;
-
-    protected override void Awake()
-    {
-        base.Awake();
-        m_visEquipment = GetComponent<VisEquipment>();
-    }
 
     public ItemDrop.ItemData LeftItem => m_leftItem;
     public ItemDrop.ItemData RightItem => m_rightItem;
@@ -525,7 +517,7 @@ public class Player : Humanoid
         else if (secondaryAttack) StartAttack(null, true);
     }
 
-    public override bool InDodge() => m_dodgeTimer > 0f;
+    public bool InDodge() => m_dodgeTimer > 0f;
     public override bool IsDodgeInvincible() => InDodge();
     public bool InPlaceMode() => m_placeMode;
     public bool InCutscene() => m_inCutscene;
@@ -630,7 +622,7 @@ public class Player : Humanoid
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Projectile, Area }
 
     public AttackType m_attackType = AttackType.Horizontal;
     public string m_attackAnimation = "";
@@ -680,7 +672,6 @@ public class Attack
         hit.m_damage.Modify(m_damageMultiplier);
         hit.m_pushForce = m_attackForce;
         hit.m_dir = dir;
-        hit.m_skill = m_weapon.m_shared.m_skillType;
         hit.SetAttacker(m_character);
         return hit;
     }
@@ -719,7 +710,7 @@ public class Attack
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Unarmed, Pickaxes, Run }
+    public enum SkillType { None, Blocking }
 
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
 
@@ -732,10 +723,6 @@ public class Skills
 public class SEMan
 {
     public float m_blockStaminaModifier;
-    private readonly Character m_character;
-
-    public SEMan(Character character) { m_character = character; }
-
     public void ModifyBlockStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero)
     {
         staminaUse = baseStaminaUse * (1f + m_blockStaminaModifier);

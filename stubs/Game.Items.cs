@@ -5,15 +5,12 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
-
     public class ItemData
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands,
-            Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft,
-            AmmoNonEquipable, Trinket
+            None, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, TwoHandedWeapon, Torch, Shoulder, Utility, Tool,
+            TwoHandedWeaponLeft, Trinket
         }
 
         public SharedData m_shared = new SharedData();
@@ -39,7 +36,6 @@ public class ItemDrop : MonoBehaviour
             public bool m_useDurability;
             public float m_useDurabilityDrain = 1f;
             public float m_equipDuration = 1f;
-            public Skills.SkillType m_skillType;
             public HitData.DamageTypes m_damages;
             public EffectList m_blockEffect = new EffectList();
             public Attack m_attack = new Attack();
@@ -65,7 +61,7 @@ public class ItemDrop : MonoBehaviour
 
 public class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Normal }
 
     public DamageTypes m_damage;
     public Vector3 m_point;
@@ -84,46 +80,29 @@ public class HitData
 
     public struct DamageTypes
     {
-        public float m_damage;
         public float m_blunt;
         public float m_slash;
         public float m_pierce;
-        public float m_chop;
-        public float m_pickaxe;
-        public float m_fire;
-        public float m_frost;
-        public float m_lightning;
-        public float m_poison;
-        public float m_spirit;
 
         public DamageTypes Clone() => this;
 
         public void Modify(float multiplier)
         {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
-            m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier;
-            m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+            m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
         }
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_blunt + m_slash + m_pierce;
 
-        // Chop and pickaxe damage hit only trees and rocks, so a block or armour never takes them.
-        public float GetTotalBlockableDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalBlockableDamage() => GetTotalDamage();
 
-        public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
+        public float GetTotalStaggerDamage() => GetTotalDamage();
 
-        // Armour takes its value off the blockable damage, shared out in proportion.
+        // Armour takes its value off the damage, shared out in proportion.
         public void ApplyArmor(float ac)
         {
             float total = GetTotalBlockableDamage();
             if (total <= 0f || ac <= 0f) return;
-            ScaleBlockable(Mathf.Max(0f, total - ac) / total);
-        }
-
-        public void ScaleBlockable(float factor)
-        {
-            m_damage *= factor; m_blunt *= factor; m_slash *= factor; m_pierce *= factor; m_fire *= factor;
-            m_frost *= factor; m_lightning *= factor; m_poison *= factor; m_spirit *= factor;
+            Modify(Mathf.Max(0f, total - ac) / total);
         }
     }
 
@@ -134,7 +113,7 @@ public class HitData
     {
         float total = GetTotalBlockableDamage();
         if (total <= 0f) return;
-        m_damage.ScaleBlockable(Mathf.Max(0f, total - damage) / total);
+        m_damage.Modify(Mathf.Max(0f, total - damage) / total);
     }
 
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
@@ -157,9 +136,6 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
-        public bool m_attach;
-        public bool m_scale;
     }
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID owner = default)
@@ -167,11 +143,8 @@ public class EffectList
         var created = new List<GameObject>();
         foreach (EffectData data in m_effectPrefabs)
         {
-            if (data == null || !data.m_enabled || data.m_prefab == null) continue;
-            GameObject go = UnityEngine.Object.Instantiate(data.m_prefab, basePos, baseRot);
-            if (data.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-            if (data.m_scale) go.transform.localScale *= scale;
-            created.Add(go);
+            if (data == null || data.m_prefab == null) continue;
+            created.Add(UnityEngine.Object.Instantiate(data.m_prefab, basePos, baseRot));
         }
         return created.ToArray();
     }
@@ -280,21 +253,8 @@ public class Projectile : MonoBehaviour, IProjectile
     {
         Character target = collider != null ? collider.GetComponentInParent<Character>() : null;
         if (target != null)
-        {
-            HitData hit = new HitData();
-            hit.m_damage = m_damage;
-            hit.m_pushForce = m_attackForce;
-            hit.m_backstabBonus = m_backstabBonus;
-            hit.m_healthReturn = m_healthReturn;
-            hit.m_statusEffectHash = m_statusEffectHash;
-            hit.m_point = hitPoint;
-            hit.m_dir = m_vel.normalized;
-            hit.m_ranged = true;
-            hit.m_blockable = m_blockable;
-            hit.m_dodgeable = m_dodgeable;
-            hit.SetAttacker(m_owner);
-            target.Damage(hit);
-        }
+            RangedHit.Land(target, m_damage, m_attackForce, m_blockable, m_dodgeable, hitPoint, m_vel, m_owner,
+                m_backstabBonus, m_healthReturn, m_statusEffectHash);
         ZNetScene.instance.Destroy(gameObject);
     }
 }
@@ -304,11 +264,7 @@ public class Aoe : MonoBehaviour, IProjectile
 {
     public float m_radius = 1.5f;
     public float m_ttl = 2f;
-    public HitData.DamageTypes m_damage;
-    public float m_attackForce;
-    public bool m_blockable = true;
-    public bool m_dodgeable = true;
-
+    private HitData m_hitData = new HitData();
     private Character m_owner;
     private readonly List<Character> m_hitList = new List<Character>();
 
@@ -317,11 +273,7 @@ public class Aoe : MonoBehaviour, IProjectile
         m_owner = owner;
         Rigidbody body = GetComponent<Rigidbody>();
         if (body != null) body.velocity = velocity;
-        if (hitData == null) return;
-        m_damage = hitData.m_damage;
-        m_attackForce = hitData.m_pushForce;
-        m_blockable = hitData.m_blockable;
-        m_dodgeable = hitData.m_dodgeable;
+        if (hitData != null) m_hitData = hitData;
     }
 
     private void FixedUpdate()
@@ -341,18 +293,26 @@ public class Aoe : MonoBehaviour, IProjectile
     {
         Character target = collider != null ? collider.GetComponentInParent<Character>() : null;
         if (target == null) return false;
-        HitData hit = new HitData();
-        hit.m_damage = m_damage;
-        hit.m_pushForce = m_attackForce;
-        hit.m_point = hitPoint;
         Rigidbody body = GetComponent<Rigidbody>();
         Vector3 dir = body != null && body.velocity.sqrMagnitude > 0.0001f ? body.velocity : hitPoint - transform.position;
-        hit.m_dir = dir.normalized;
-        hit.m_ranged = true;
-        hit.m_blockable = m_blockable;
-        hit.m_dodgeable = m_dodgeable;
-        hit.SetAttacker(m_owner);
-        target.Damage(hit);
+        RangedHit.Land(target, m_hitData.m_damage, m_hitData.m_pushForce, m_hitData.m_blockable, m_hitData.m_dodgeable, hitPoint, dir, m_owner);
         return true;
+    }
+}
+
+// The hit a projectile or an area hit lands on a character: ranged, from its owner.
+internal static class RangedHit
+{
+    internal static void Land(Character target, HitData.DamageTypes damage, float pushForce, bool blockable, bool dodgeable,
+        Vector3 point, Vector3 dir, Character owner, float backstabBonus = 1f, float healthReturn = 0f, int statusEffectHash = 0)
+    {
+        HitData hit = new HitData
+        {
+            m_damage = damage, m_pushForce = pushForce, m_backstabBonus = backstabBonus, m_healthReturn = healthReturn,
+            m_statusEffectHash = statusEffectHash, m_point = point, m_dir = dir.normalized, m_ranged = true,
+            m_blockable = blockable, m_dodgeable = dodgeable,
+        };
+        hit.SetAttacker(owner);
+        target.Damage(hit);
     }
 }

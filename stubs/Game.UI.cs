@@ -59,20 +59,9 @@ public class Hud : MonoBehaviour
 
 public class DamageText : MonoBehaviour
 {
-    public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+    public enum TextType { Normal, Blocked }
 
     public static DamageText instance;
-    public float m_textDuration = 1.5f;
-
-    public class WorldTextInstance
-    {
-        public TextType m_type;
-        public Vector3 m_worldPos;
-        public string m_text;
-        public float m_timer;
-    }
-
-    public readonly List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
 
     private void Awake() => instance = this;
 
@@ -81,26 +70,18 @@ public class DamageText : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // The stand-in draws no text.
     public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false)
     {
-        m_worldTexts.Add(new WorldTextInstance { m_type = type, m_worldPos = pos, m_text = Mathf.RoundToInt(dmg).ToString() });
-    }
-
-    private void LateUpdate()
-    {
-        foreach (WorldTextInstance text in m_worldTexts) text.m_timer += Time.deltaTime;
-        m_worldTexts.RemoveAll(t => t.m_timer >= m_textDuration);
     }
 }
 
 public class UITooltip : MonoBehaviour
 {
-    public string m_topic = "";
     public string m_text = "";
 
     public void Set(string topic, string text)
     {
-        m_topic = topic;
         m_text = text;
     }
 }
@@ -110,7 +91,6 @@ public class InventoryElement : MonoBehaviour
 {
     public Vector2i Position;
     public Image m_icon;
-    public TextMeshProUGUI m_amount;
     public UITooltip m_tooltip;
 
     public RectTransform GetElementRectTransform() => (RectTransform)transform;
@@ -160,7 +140,7 @@ public class InventoryGrid : MonoBehaviour
                     InventoryElement element = rt.gameObject.AddComponent<InventoryElement>();
                     element.Position = new Vector2i(x, y);
                     element.m_icon = UIBuild.Stretch("icon", rt).gameObject.AddComponent<Image>();
-                    element.m_amount = UIBuild.Label("amount", rt, font);
+                    UIBuild.Label("amount", rt, font);
                     element.m_tooltip = rt.gameObject.AddComponent<UITooltip>();
                     m_elements.Add(element);
                 }
@@ -191,7 +171,6 @@ public class InventoryGrid : MonoBehaviour
         return null;
     }
 
-    public InventoryElement GetElement(int x, int y) => m_elements.Find(e => e.Position.x == x && e.Position.y == y);
 }
 
 public class InventoryGui : MonoBehaviour

@@ -6,11 +6,9 @@ using UnityEngine;
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
+    // Empty here; the plug-in hooks it.
     private void Awake()
     {
-        instance = this;
     }
 }
 
@@ -186,12 +184,12 @@ public class VisEquipment : MonoBehaviour
         instance = hash != 0 && joint != null ? AttachItem(hash, item.m_variant, joint, true, false, item.m_quality) : null;
     }
 
-    // Instantiates the item's model (its "attach" child, or "attach_back" on the back) under the joint.
+    // Instantiates the item's model (its "attach" child) under the joint.
     private GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects, bool backAttach, int quality)
     {
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(itemHash) : null;
         if (prefab == null) return null;
-        Transform model = (backAttach ? prefab.transform.Find("attach_back") : null) ?? prefab.transform.Find("attach");
+        Transform model = prefab.transform.Find("attach");
         if (model == null) return null;
         GameObject instance = UnityEngine.Object.Instantiate(model.gameObject, joint);
         instance.transform.localPosition = Vector3.zero;
@@ -208,7 +206,6 @@ public struct Vector2i
 
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
     public Vector2i(Vector2 v) { x = (int)v.x; y = (int)v.y; }
-    public override string ToString() => $"({x}, {y})";
 }
 
 public static class StringExtensionMethods

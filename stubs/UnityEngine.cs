@@ -117,36 +117,23 @@ namespace UnityEngine
 
         // ── Instantiate ──
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            return (T)Clone(original, null, false, default, default);
+            return Clone(original, null, true, position, rotation);
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent)
         {
-            return (T)Clone(original, null, true, position, rotation);
+            return Clone(original, parent, false, default, default);
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Clone(original, parent, false, default, default);
-        }
-
-        static Object Clone(Object original, Transform parent, bool hasPose, Vector3 position, Quaternion rotation)
+        static GameObject Clone(GameObject original, Transform parent, bool hasPose, Vector3 position, Quaternion rotation)
         {
             if (IsGone(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go)
-                return GameObject.CloneHierarchy(go, parent, hasPose, position, rotation, null);
-            if (original is Component component)
-            {
-                var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-                GameObject.CloneHierarchy(component.m_gameObject, parent, hasPose, position, rotation, map);
-                return (Object)map[component];
-            }
-            return original.CloneAsset();
+            return GameObject.CloneHierarchy(original, parent, hasPose, position, rotation);
         }
 
-        /// <summary>Copy of a non-GameObject asset (material, sprite, ...).</summary>
+        /// <summary>Copy of an asset (a material, for Renderer.materials).</summary>
         internal virtual Object CloneAsset()
         {
             var copy = (Object)MemberwiseClone();
@@ -177,33 +164,7 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
-
         internal virtual void DestroyNow() { m_destroyed = true; }
-
-        // ── Find ──
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>(false);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
-
-        /// <summary>Live objects of type T in creation order; inactive GameObjects only when asked.</summary>
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            var result = new List<T>();
-            foreach (GameObject go in GameObject.s_live.ToArray())
-            {
-                if (go.m_destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
-                if (go is T asT) { result.Add(asT); continue; }
-                foreach (Component c in go.m_components)
-                    if (!c.m_destroyed && c is T t) result.Add(t);
-            }
-            return result.ToArray();
-        }
     }
 
     /// <summary>Assets created by code (stand-in: plain constructor or CreateInstance).</summary>
@@ -518,24 +479,16 @@ namespace UnityEngine
         // ── Instantiate ──
 
         internal static GameObject CloneHierarchy(GameObject original, Transform parent, bool hasPose,
-            Vector3 position, Quaternion rotation, Dictionary<object, object> map)
+            Vector3 position, Quaternion rotation)
         {
-            map = map ?? new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject root = CloneNodes(original, map);
             foreach (KeyValuePair<object, object> pair in new List<KeyValuePair<object, object>>(map))
                 if (pair.Key is Component src && !(src is Transform)) CopyFields(src, (Component)pair.Value, map);
             root.m_name = original.m_name + "(Clone)";
 
-            Transform rt = root.m_transform, ot = original.m_transform;
-            if (!(parent is null))
-            {
-                rt.SetParentRaw(parent);
-            }
-            else if (!hasPose && !(ot.m_parent is null))
-            {
-                rt.position = ot.position;
-                rt.rotation = ot.rotation;
-            }
+            Transform rt = root.m_transform;
+            if (!(parent is null)) rt.SetParentRaw(parent);
             if (hasPose)
             {
                 rt.position = position;
@@ -1041,7 +994,6 @@ namespace UnityEngine
             get { return m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale); }
         }
 
-        public Vector3 localEulerAngles { get { return m_localRotation.eulerAngles; } }
 
         public Vector3 forward
         {
@@ -1401,15 +1353,8 @@ namespace UnityEngine
         // Whether `materials` already made this renderer's own copies (not carried over to a clone).
         [NonSerialized] bool m_ownsMaterials;
 
-        public Material sharedMaterial
-        {
-            get { return m_sharedMaterials.Length > 0 ? m_sharedMaterials[0] : null; }
-            set { sharedMaterials = new[] { value }; }
-        }
-
         public Material[] sharedMaterials
         {
-            get { return (Material[])m_sharedMaterials.Clone(); }
             set
             {
                 m_sharedMaterials = value != null ? (Material[])value.Clone() : new Material[0];
@@ -1433,18 +1378,7 @@ namespace UnityEngine
                 return (Material[])m_sharedMaterials.Clone();
             }
         }
-
-        public Material material
-        {
-            get
-            {
-                Material[] own = materials;
-                return own.Length > 0 ? own[0] : null;
-            }
-        }
     }
-
-    public class MeshRenderer : Renderer { }
 
     public class Light : Behaviour
     {
@@ -1460,23 +1394,7 @@ namespace UnityEngine
         public float speed { get { return m_speed; } set { m_speed = value; } }
     }
 
-    public class Texture : Object { }
-
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { }
-    }
-
-    public sealed class Sprite : Object
-    {
-        Sprite() { }
-
-        /// <summary>A sprite showing <paramref name="rect"/> of the texture (the stand-in keeps none of it).</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-        {
-            return new Sprite();
-        }
-    }
+    public sealed class Sprite : Object { }
 
     // ───────────────────────────── Particles ─────────────────────────────
 
@@ -1583,7 +1501,6 @@ namespace UnityEngine
             return Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         }
 
-        public static float Sin(float f) { return (float)Math.Sin(f); }
         public static float Cos(float f) { return (float)Math.Cos(f); }
         public static float Acos(float f) { return (float)Math.Acos(f); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
@@ -1625,7 +1542,6 @@ namespace UnityEngine
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
         public static Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
         public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
-        public static Vector3 back { get { return new Vector3(0f, 0f, -1f); } }
         public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
 
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
@@ -1728,38 +1644,6 @@ namespace UnityEngine
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
 
-        /// <summary>Euler angles in degrees, each in [0, 360), such that Euler(result) gives this rotation.</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Quaternion q = Normalize(this);
-                float m12 = 2f * (q.y * q.z - q.w * q.x);
-                float ex, ey, ez;
-                if (Math.Abs(m12) < 0.999999f)
-                {
-                    ex = (float)Math.Asin(-m12);
-                    ey = (float)Math.Atan2(2f * (q.x * q.z + q.w * q.y), 1f - 2f * (q.x * q.x + q.y * q.y));
-                    ez = (float)Math.Atan2(2f * (q.x * q.y + q.w * q.z), 1f - 2f * (q.x * q.x + q.z * q.z));
-                }
-                else
-                {
-                    ex = m12 < 0f ? Mathf.PI / 2f : -Mathf.PI / 2f;
-                    ey = (float)Math.Atan2(-2f * (q.x * q.z - q.w * q.y), 1f - 2f * (q.y * q.y + q.z * q.z));
-                    ez = 0f;
-                }
-                return new Vector3(WrapDegrees(ex * Mathf.Rad2Deg), WrapDegrees(ey * Mathf.Rad2Deg), WrapDegrees(ez * Mathf.Rad2Deg));
-            }
-        }
-
-        static float WrapDegrees(float a)
-        {
-            a %= 360f;
-            if (a < 0f) a += 360f;
-            if (a >= 360f) a -= 360f;
-            return a;
-        }
-
         public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
 
         /// <summary>The rotation whose forward axis is <paramref name="forward"/> and whose up axis leans toward <paramref name="upwards"/>.</summary>
@@ -1844,7 +1728,6 @@ namespace UnityEngine
         public float yMin { get { return Math.Min(m_y, m_y + m_height); } }
         public float yMax { get { return Math.Max(m_y, m_y + m_height); } }
         public Vector2 size { get { return new Vector2(m_width, m_height); } }
-        public Vector2 center { get { return new Vector2(m_x + m_width / 2f, m_y + m_height / 2f); } }
         public Vector2 min { get { return new Vector2(xMin, yMin); } }
 
         /// <summary>Inclusive of the lower edges, exclusive of the upper ones.</summary>
@@ -1864,7 +1747,6 @@ namespace UnityEngine
         public float a;
 
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
 

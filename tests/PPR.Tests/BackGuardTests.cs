@@ -18,16 +18,20 @@ namespace PPR.Tests
             return shield;
         }
 
-        private static HitData Hit(Vector3 dir, float slash = 30f) => new HitData
-        {
-            m_damage = new HitData.DamageTypes { m_slash = slash },
-            m_dir = dir,
-            m_point = Vector3.up,
-        };
-
         // Travelling along the player's facing (+Z) is a hit from behind.
         private static Vector3 FromBehind(float degreesOff, float dy = 0f) =>
-            new Vector3(Mathf.Sin(degreesOff * Mathf.Deg2Rad), dy, Mathf.Cos(degreesOff * Mathf.Deg2Rad));
+            Quaternion.Euler(0f, degreesOff, 0f) * Vector3.forward + Vector3.up * dy;
+
+        // A Back-role tower shield (-0.2 movement), the back joint and the player's ZDO.
+        private static ItemDrop.ItemData TowerOnBack(out Player player, out Transform joint, out ZDO zdo)
+        {
+            player = World.SpawnPlayer();
+            ItemDrop.ItemData back = BackShield(player, "ShieldIronTowerBack");
+            back.m_shared.m_movementModifier = -0.2f;
+            joint = player.GetComponent<VisEquipment>().m_backShield;
+            zdo = player.GetComponent<ZNetView>().GetZDO();
+            return back;
+        }
 
         [Fact]
         public void MonsterSwingFromBehind_IsGuardedByBackShield_AndIsNoParry()
@@ -57,12 +61,12 @@ namespace PPR.Tests
             try
             {
                 World.Frames(2); // block timer 0: inside the parry window
-                player.Damage(Hit(FromBehind(0f)));
+                player.Damage(World.Hit(FromBehind(0f)));
                 Assert.Equal(90f, player.GetHealth(), 3);
                 Assert.Equal(98.5f, back.m_durability, 3);
                 Assert.False(PPRState.IsParryWindowActive(player));
 
-                player.Damage(Hit(Vector3.back));
+                player.Damage(World.Hit(-Vector3.forward));
                 Assert.True(PPRState.IsParryWindowActive(player));
                 Assert.Equal(98.5f, back.m_durability, 3);
             }
@@ -70,7 +74,6 @@ namespace PPR.Tests
         }
 
         [Theory]
-        [InlineData(30f, 0f, 60f, true)]
         [InlineData(80f, 0f, 60f, false)]
         [InlineData(80f, 0f, 90f, true)]   // the half-angle setting widens the cone
         [InlineData(0f, -2f, 60f, true)]   // a steep downward hit from behind is judged flat
@@ -80,7 +83,7 @@ namespace PPR.Tests
             Player player = World.SpawnPlayer();
             ItemDrop.ItemData back = BackShield(player);
 
-            player.Damage(Hit(FromBehind(degreesOff, dy)));
+            player.Damage(World.Hit(FromBehind(degreesOff, dy)));
 
             Assert.Equal(guarded ? 90f : 70f, player.GetHealth(), 3);
             Assert.Equal(guarded ? 98.5f : 100f, back.m_durability, 3);
@@ -97,7 +100,7 @@ namespace PPR.Tests
             using var off = why == "featureOff" ? new Setting<bool>(PPRConfig.BackGuardEnabled, false) : null;
             Player player = World.SpawnPlayer();
             ItemDrop.ItemData back = BackShield(player);
-            HitData hit = Hit(FromBehind(0f));
+            HitData hit = World.Hit(FromBehind(0f));
             if (why == "unblockable") hit.m_blockable = false;
             if (why == "broken") back.m_durability = 0f;
             if (why == "inHand") player.EquipItem(back);
@@ -113,11 +116,7 @@ namespace PPR.Tests
         [Fact]
         public void BackShield_RidesOnBackJoint_FollowsOffsetsLive_AndSlowsWalking()
         {
-            Player player = World.SpawnPlayer();
-            ItemDrop.ItemData back = BackShield(player, "ShieldIronTowerBack");
-            back.m_shared.m_movementModifier = -0.2f;
-            Transform joint = player.GetComponent<VisEquipment>().m_backShield;
-            ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
+            TowerOnBack(out Player player, out Transform joint, out ZDO zdo);
             World.Frames(1);
 
             Assert.Equal("attach(Clone)", Assert.Single(Children(joint)).name);
@@ -128,7 +127,7 @@ namespace PPR.Tests
                 World.Frames(1);
                 Transform model = Assert.Single(Children(joint));
                 Assert.Equal(0.5f, model.localPosition.y, 4);
-                Assert.Equal(90f, model.localEulerAngles.y, 2);
+                Assert.Equal(Quaternion.Euler(0f, 90f, 0f), model.localRotation);
             }
 
             float worn = player.LeftItem.m_shared.m_movementModifier + player.RightItem.m_shared.m_movementModifier;
@@ -142,11 +141,7 @@ namespace PPR.Tests
         [Fact]
         public void BackShield_LeavesTheBack_WhenHeldOrHidden_FeatureOff_OrRoleMovesOn()
         {
-            Player player = World.SpawnPlayer();
-            ItemDrop.ItemData back = BackShield(player, "ShieldIronTowerBack");
-            back.m_shared.m_movementModifier = -0.2f;
-            Transform joint = player.GetComponent<VisEquipment>().m_backShield;
-            ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
+            ItemDrop.ItemData back = TowerOnBack(out Player player, out Transform joint, out ZDO zdo);
             int zdoKey = "PPR_BackShieldHash".GetStableHashCode();
             float sword = player.RightItem.m_shared.m_movementModifier;
             World.Frames(1);

@@ -57,11 +57,24 @@ namespace PPR.Tests
         }
     }
 
+    /// <summary>On a template: lists every copy made of it, live or not.</summary>
+    public sealed class Copies : MonoBehaviour
+    {
+        private static readonly List<Copies> All = new List<Copies>();
+
+        public Copies() => All.Add(this);
+
+        public static GameObject[] Named(string name) =>
+            All.Where(c => c != null && c.name == name).Select(c => c.gameObject).ToArray();
+    }
+
     /// <summary>Builds the stand-in game world and the things a test puts in it.</summary>
     public static class World
     {
         public static GameObject VfxBlocked;
         public static GameObject PerfectBlockVfx;
+        public static HotkeyBar HotkeyBar;
+        private static readonly Dictionary<string, ItemDrop.ItemData.SharedData> Shared = new Dictionary<string, ItemDrop.ItemData.SharedData>();
 
         public static void Start()
         {
@@ -79,7 +92,7 @@ namespace PPR.Tests
             new GameObject("DamageText").AddComponent<DamageText>();
             GameObject hud = new GameObject("Hud", typeof(RectTransform));
             hud.AddComponent<Hud>();
-            new GameObject("HotkeyBar", typeof(RectTransform)).AddComponent<HotkeyBar>();
+            HotkeyBar = new GameObject("HotkeyBar", typeof(RectTransform)).AddComponent<HotkeyBar>();
             new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
         }
 
@@ -93,9 +106,9 @@ namespace PPR.Tests
             {
                 ParticleSystem.ColorOverLifetimeModule fade = go.AddComponent<ParticleSystem>().colorOverLifetime;
                 fade.enabled = true;
-                go.AddComponent<MeshRenderer>().sharedMaterial = NewMaterial();
+                go.AddComponent<Renderer>().sharedMaterials = new[] { NewMaterial() };
+                go.AddComponent<Copies>();
             }
-            UnityEngine.Object.DontDestroyOnLoad(go);
             return go;
         }
 
@@ -113,10 +126,10 @@ namespace PPR.Tests
             {
                 prefab = Prefab(name);
                 new GameObject("attach").transform.SetParent(prefab.transform, false);
-                prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
+                Shared[name] = new ItemDrop.ItemData.SharedData { m_name = name };
                 ZNetScene.instance.m_prefabs.Add(prefab);
             }
-            ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            var shared = Shared[name];
             shared.m_itemType = type;
             return new ItemDrop.ItemData { m_shared = shared, m_dropPrefab = prefab };
         }
@@ -128,7 +141,6 @@ namespace PPR.Tests
             item.m_shared.m_timedBlockBonus = timedBlockBonus;
             item.m_shared.m_blockPower = blockPower;
             item.m_shared.m_useDurability = true;
-            item.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
             item.m_shared.m_blockEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = VfxBlocked } };
             return item;
         }
@@ -193,6 +205,15 @@ namespace PPR.Tests
             monster.EquipItem(club);
             return monster;
         }
+
+        /// <summary>A slash hit travelling along dir.</summary>
+        public static HitData Hit(Vector3 dir, float slash = 30f) =>
+            new HitData { m_damage = new HitData.DamageTypes { m_slash = slash }, m_dir = dir };
+
+        /// <summary>The inventory slot at x, y, found as the plug-in finds it.</summary>
+        public static InventoryElement Element(int x, int y) =>
+            InventoryGui.instance.m_playerGrid.m_gridRoot.GetComponentsInChildren<InventoryElement>(true)
+                .Single(e => e.Position.x == x && e.Position.y == y);
 
         public static void Equip(Humanoid who, ItemDrop.ItemData item)
         {

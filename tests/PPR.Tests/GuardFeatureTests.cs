@@ -66,7 +66,14 @@ namespace PPR.Tests
                 AssertWear(blocker, before, kept);
                 AssertWear(chest, armourBefore, armour);
             }
+            // A guard that breaks (no stamina left) wears blocker and armour as the game's block does.
+            player.UseStamina(player.GetStamina());
+            float hammerBefore = hammer.m_durability, chestBefore = chest.m_durability;
+            Swing(monster);
+            AssertWear(hammer, hammerBefore, false);
+            AssertWear(chest, chestBefore, false);
             ZInput.SetButton("Block", false);
+            World.Frames(150); // stamina back for the back guard
 
             // Back guard: a Back-role shield waits in the inventory; the hit comes from behind.
             ItemDrop.ItemData back = World.Shield("GuardFeatureBackShield");
@@ -83,16 +90,6 @@ namespace PPR.Tests
             Swing(monster);
             Assert.True(player.GetHealth() < health);
             AssertWear(chest, armourLast, false);
-
-            // A guard that breaks (no stamina left) wears blocker and armour as the game's block does.
-            player.transform.rotation = Quaternion.identity;
-            ZInput.SetButton("Block", true);
-            World.Frames(20);
-            player.UseStamina(player.GetStamina());
-            float hammerBefore = hammer.m_durability, chestBefore = chest.m_durability;
-            Swing(monster);
-            AssertWear(hammer, hammerBefore, false);
-            AssertWear(chest, chestBefore, false);
         }
 
         [Fact]

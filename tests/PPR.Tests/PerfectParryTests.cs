@@ -16,8 +16,7 @@ namespace PPR.Tests
             base.Dispose();
         }
 
-        private static GameObject[] BlockedClones() =>
-            Object.FindObjectsOfType<GameObject>(true).Where(g => g.name == "vfx_blocked(Clone)").ToArray();
+        private static GameObject[] BlockedClones() => Copies.Named("vfx_blocked(Clone)");
 
         private static GameObject HeadVfx(Player p) =>
             BlockedClones().SingleOrDefault(g => g.transform.parent == p.transform);
@@ -28,7 +27,7 @@ namespace PPR.Tests
         private static float AnimSpeed(Player p) => p.GetComponent<Animator>().speed;
 
         private static HitData FrontHit(float slash) =>
-            new HitData { m_damage = new HitData.DamageTypes { m_slash = slash }, m_dir = Vector3.back, m_point = Vector3.up };
+            World.Hit(-Vector3.forward, slash);
 
         // Raises the guard, lets one hit land 0.02 s into it, lowers the guard.
         private static void ParryHit(Player p)
@@ -83,12 +82,12 @@ namespace PPR.Tests
             Assert.True(vfx.activeInHierarchy);
             Assert.Null(vfx.GetComponent<ZNetView>());
             Assert.Equal(new Vector3(0f, PPRConfig.VFXOffsetY.Value, 0f), vfx.transform.localPosition);
-            Color want = new Color(1f, 128f / 255f, 0f);
+            Color want = new Color(1f, 128f / 255f, 0f, 1f);
             Color ps = vfx.GetComponent<ParticleSystem>().main.startColor.color;
             Assert.Equal((want.r, want.g, want.b), (ps.r, ps.g, ps.b));
             Color fade = vfx.GetComponent<ParticleSystem>().colorOverLifetime.color.gradient.colorKeys[0].color;
             Assert.Equal((want.r, want.g, want.b), (fade.r, fade.g, fade.b));
-            Color mat = vfx.GetComponent<Renderer>().material.color;
+            Color mat = vfx.GetComponent<Renderer>().materials[0].color;
             Assert.Equal((want.r, want.g, want.b), (mat.r, mat.g, mat.b));
         }
 

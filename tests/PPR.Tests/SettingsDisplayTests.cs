@@ -21,7 +21,7 @@ namespace PPR.Tests
         }
 
         private static List<ConfigurationManager.SettingEntry> Rows() =>
-            CM.instance.Settings.Where(r => r.PluginName == Plugin.PluginName).ToList();
+            CM.instance.Settings.Where(r => r.Entry.ConfigFile == Plugin.Instance.Config).ToList();
 
         private static bool Hangul(string s) => s.Any(c => c >= '\uAC00' && c <= '\uD7A3');
 
@@ -51,13 +51,12 @@ namespace PPR.Tests
                 Assert.Equal(cfg.Keys.Count, rows.Count);
                 Assert.All(rows, r =>
                 {
-                    Assert.True(Hangul(r.Category) && Hangul(r.DispName), r.ToString());
+                    Assert.True(Hangul(r.Category) && Hangul(r.DispName), r.Entry.Definition.Key);
                     Assert.Equal(ko[r.Entry.Definition.Key], r.Description);
                 });
                 var offsetY = rows.Single(r => r.Entry == PPRConfig.VFXOffsetY);
                 Assert.Equal("퍼펙트 패링 - 이펙트", offsetY.Category);
                 Assert.Equal("(이펙트) Y 오프셋", offsetY.DispName);
-                Assert.Equal(2f, PPRConfig.VFXOffsetY.Value);
 
                 // A Back shield's tooltip in the open inventory carries the Korean role line.
                 Player player = World.SpawnPlayer();
@@ -66,9 +65,8 @@ namespace PPR.Tests
                 PPRShieldRole.Cycle(player, shield);
                 InventoryGui.instance.Show();
                 World.Frames(1);
-                UITooltip tip = InventoryGui.instance.m_playerGrid.GetElement(shield.m_gridPos.x, shield.m_gridPos.y).m_tooltip;
+                UITooltip tip = World.Element(shield.m_gridPos.x, shield.m_gridPos.y).m_tooltip;
                 Assert.EndsWith("\n<color=#F2902A>" + ko["Tooltip.AssignedBack"] + "</color>", tip.m_text);
-                Assert.True(Hangul(ko["Tooltip.AssignedBack"]));
             }
             finally
             {

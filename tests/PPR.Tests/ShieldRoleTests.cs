@@ -46,8 +46,8 @@ namespace PPR.Tests
 
         private static void PointAt(int x, int y)
         {
-            RectTransform rt = InventoryGui.instance.m_playerGrid.GetElement(x, y).GetElementRectTransform();
-            ZInput.pointerPosition = PivotOnScreen(rt) + rt.rect.center;
+            RectTransform rt = World.Element(x, y).GetElementRectTransform();
+            ZInput.pointerPosition = PivotOnScreen(rt) + rt.rect.min + Vector2.Scale(rt.rect.size, new Vector2(0.5f, 0.5f));
         }
 
         private static void PressOver(ItemDrop.ItemData item, KeyCode? key = null)
@@ -114,34 +114,33 @@ namespace PPR.Tests
             PPRShieldRole.Cycle(player, b);
             PPRShieldRole.Cycle(player, b); // a: Back, b: AutoEquip
             OpenInventory();
-            InventoryGrid grid = InventoryGui.instance.m_playerGrid;
-            Transform bar = Object.FindObjectOfType<HotkeyBar>().transform;
-            foreach (Transform slot in new[] { grid.GetElement(0, 0).transform, bar.GetChild(0) })
+            Transform bar = World.HotkeyBar.transform;
+            foreach (Transform slot in new[] { World.Element(0, 0).transform, bar.GetChild(0) })
                 Assert.Equal("B", Text(Badge(slot), "PPR_BadgeBg/PPR_BadgeLabel"));
-            foreach (Transform slot in new[] { grid.GetElement(2, 0).transform, bar.GetChild(2) })
+            foreach (Transform slot in new[] { World.Element(2, 0).transform, bar.GetChild(2) })
                 Assert.Equal("A", Text(Badge(slot), "PPR_BadgeBg/PPR_BadgeLabel"));
-            Assert.Null(Badge(grid.GetElement(1, 0).transform));
-            Assert.EndsWith(PPRLocalizationManager.Desc("Tooltip.AssignedBack") + "</color>", grid.GetElement(0, 0).m_tooltip.m_text);
-            Assert.EndsWith(PPRLocalizationManager.Desc("Tooltip.AssignedAutoEquip") + "</color>", grid.GetElement(2, 0).m_tooltip.m_text);
+            Assert.Null(Badge(World.Element(1, 0).transform));
+            Assert.EndsWith(PPRLocalizationManager.Desc("Tooltip.AssignedBack") + "</color>", World.Element(0, 0).m_tooltip.m_text);
+            Assert.EndsWith(PPRLocalizationManager.Desc("Tooltip.AssignedAutoEquip") + "</color>", World.Element(2, 0).m_tooltip.m_text);
 
             PPRShieldRole.Cycle(player, b); // b: Both, a: None
             World.Frames(1);
-            foreach (Transform slot in new[] { grid.GetElement(2, 0).transform, bar.GetChild(2) })
+            foreach (Transform slot in new[] { World.Element(2, 0).transform, bar.GetChild(2) })
             {
                 Transform badge = Badge(slot);
                 Assert.Null(Text(badge, "PPR_BadgeBg/PPR_BadgeLabel"));
                 Assert.Equal(("B", "A"), (Text(badge, "PPR_BadgeLeft/PPR_BadgeLeftLabel"), Text(badge, "PPR_BadgeRight/PPR_BadgeRightLabel")));
             }
-            string both = grid.GetElement(2, 0).m_tooltip.m_text;
+            string both = World.Element(2, 0).m_tooltip.m_text;
             Assert.Contains(PPRLocalizationManager.Desc("Tooltip.AssignedBack"), both);
             Assert.EndsWith(PPRLocalizationManager.Desc("Tooltip.AutoEquipShieldLabel") + "</color>", both);
-            Assert.Null(Badge(grid.GetElement(0, 0).transform));
+            Assert.Null(Badge(World.Element(0, 0).transform));
             Assert.Null(Badge(bar.GetChild(0)));
-            Assert.Equal(a.m_shared.m_description, grid.GetElement(0, 0).m_tooltip.m_text);
+            Assert.Equal(a.m_shared.m_description, World.Element(0, 0).m_tooltip.m_text);
 
             using var icons = new Setting<bool>(PPRConfig.ShieldAssignIconsEnabled, false);
             World.Frames(1);
-            Assert.Null(Badge(grid.GetElement(2, 0).transform));
+            Assert.Null(Badge(World.Element(2, 0).transform));
             Assert.Null(Badge(bar.GetChild(2)));
         }
 

@@ -16,13 +16,6 @@ namespace PPR.Tests
             return player;
         }
 
-        private static HitData Hit(Vector3 dir, float slash) => new HitData
-        {
-            m_damage = new HitData.DamageTypes { m_slash = slash },
-            m_dir = dir,
-            m_point = Vector3.up,
-        };
-
         // Holds block past the timed-block window, so hits meet a plain guard.
         private static void HoldBlock()
         {
@@ -66,7 +59,7 @@ namespace PPR.Tests
             bool blocked = kind == "blocked" || kind == "featureOff";
             if (blocked || kind == "fromBehind") HoldBlock();
 
-            player.Damage(Hit(kind == "fromBehind" ? Vector3.forward : Vector3.back, blocked ? 60f : 20f));
+            player.Damage(World.Hit(kind == "fromBehind" ? Vector3.forward : -Vector3.forward, blocked ? 60f : 20f));
 
             Assert.Equal(expected, player.GetStaggerPercentage(), 3);
         }
@@ -79,9 +72,9 @@ namespace PPR.Tests
             player.GetInventory().AddItem(back);
             PPRShieldRole.Cycle(player, back);
 
-            player.Damage(Hit(Vector3.forward, 50f)); // back guard: 50 - 30 = 20, cut to 10
+            player.Damage(World.Hit(Vector3.forward, 50f)); // back guard: 50 - 30 = 20, cut to 10
             Assert.Equal(0.2f, player.GetStaggerPercentage(), 3);
-            player.Damage(Hit(Vector3.back, 10f));    // unblocked, in full
+            player.Damage(World.Hit(-Vector3.forward, 10f));    // unblocked, in full
             Assert.Equal(0.4f, player.GetStaggerPercentage(), 3);
         }
     }

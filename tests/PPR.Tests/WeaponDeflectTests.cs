@@ -41,7 +41,9 @@ namespace PPR.Tests
         /// <summary>A melee hit of 5 slash on the player; the attacker may be null.</summary>
         private static HitData Hit(Character from, bool ranged = false, bool blockable = true)
         {
-            HitData hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 5f }, m_dir = Vector3.back, m_ranged = ranged, m_blockable = blockable };
+            HitData hit = World.Hit(-Vector3.forward, 5f);
+            hit.m_ranged = ranged;
+            hit.m_blockable = blockable;
             hit.SetAttacker(from);
             return hit;
         }
