@@ -723,6 +723,7 @@ public class Skills
 public class SEMan
 {
     public float m_blockStaminaModifier;
+
     public void ModifyBlockStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero)
     {
         staminaUse = baseStaminaUse * (1f + m_blockStaminaModifier);

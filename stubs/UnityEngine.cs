@@ -1504,8 +1504,6 @@ namespace UnityEngine
         public static float Cos(float f) { return (float)Math.Cos(f); }
         public static float Acos(float f) { return (float)Math.Acos(f); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
-        /// <summary>Rounds to the nearest integer; halves go to the even one.</summary>
-        public static int RoundToInt(float f) { return (int)Math.Round(f); }
     }
 
     public struct Vector2
