@@ -68,8 +68,8 @@ namespace PPR
                 ItemDrop.ItemData item = h.GetCurrentWeapon();
                 if (item == null) return false;
                 ItemDrop.ItemData.ItemType t = item.m_shared.m_itemType;
-                // Counts only the Shield and Tool item types as ranged weapons.
-                return t == ItemDrop.ItemData.ItemType.Shield || t == ItemDrop.ItemData.ItemType.Tool;
+                // Counts only the Bow item type as a ranged weapon.
+                return t == ItemDrop.ItemData.ItemType.Bow;
             }
             catch { return false; }
         }

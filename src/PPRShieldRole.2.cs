@@ -204,17 +204,18 @@ namespace PPR
             bool auto = HasComponent(role, PPRShieldRoleComponent.AutoEquip) && comp != PPRShieldRoleComponent.AutoEquip;
             PPRShieldRoleKind remaining = Combine(back, auto);
 
+            // The role that stays keeps its time: losing one component does not make the shield newer.
             if (remaining == PPRShieldRoleKind.None)
                 ClearRoleRaw(item);
             else
-                SetRoleRaw(item, remaining);
+                item.m_customData[KeyRole] = remaining.ToString();
         }
 
         private static void SetRoleRaw(ItemDrop.ItemData item, PPRShieldRoleKind role)
         {
             item.m_customData ??= new System.Collections.Generic.Dictionary<string, string>();
             item.m_customData[KeyRole] = role.ToString();
-            // Every write refreshes the timestamp, which makes this item the newest holder for
+            // Every role added refreshes the timestamp, which makes this item the newest holder for
             // ResolveCurrentHolder.
             item.m_customData[KeyRoleTime] = System.DateTime.UtcNow.Ticks.ToString();
         }

@@ -245,16 +245,16 @@ internal static class PPRShieldRole
         var autoEquip = HasComponent(role, PPRShieldRoleComponent.AutoEquip) && comp != PPRShieldRoleComponent.AutoEquip;
         var combined = Combine(back, autoEquip);
         // An empty role removes both keys instead of storing "None", so the shield also loses its
-        // timestamp.
+        // timestamp. The role that stays keeps its time: losing one component does not make the shield newer.
         if (combined == PPRShieldRoleKind.None) ClearRoleRaw(item);
-        else SetRoleRaw(item, combined);
+        else item.m_customData[KeyRole] = combined.ToString();
     }
 
     private static void SetRoleRaw(ItemDrop.ItemData item, PPRShieldRoleKind role)
     {
         item.m_customData ??= new Dictionary<string, string>();
         item.m_customData[KeyRole] = role.ToString();     // 열거형 이름 그대로 저장.
-        // Every write restamps the time, including the one that strips one half of Both.
+        // Every role added restamps the time; stripping one half of Both does not come here.
         item.m_customData[KeyRoleTime] = System.DateTime.UtcNow.Ticks.ToString();
     }
 

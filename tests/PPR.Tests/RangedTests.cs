@@ -19,14 +19,15 @@ namespace PPR.Tests
             base.Dispose();
         }
 
-        // Job 6: a timed block staggers a melee attacker, but not one whose hit was ranged, and the
-        // ranged attacker keeps its own stagger flag.
+        // Job 6: a timed block staggers a melee attacker (also one swinging a tool), but not one whose
+        // hit was ranged or who holds a bow, and the ranged attacker keeps its own stagger flag.
         [Theory]
-        [InlineData(null, true)]
-        [InlineData("bow_projectile", false)]
-        public void TimedBlock_StaggersMeleeAttacker_ButNotRangedOne(string projectile, bool staggered)
+        [InlineData(ItemDrop.ItemData.ItemType.Tool, null, true)]
+        [InlineData(ItemDrop.ItemData.ItemType.Bow, null, false)]
+        [InlineData(ItemDrop.ItemData.ItemType.Bow, "bow_projectile", false)]
+        public void TimedBlock_StaggersMeleeAttacker_ButNotRangedOne(ItemDrop.ItemData.ItemType type, string projectile, bool staggered)
         {
-            Humanoid monster = Monster(projectile);
+            Humanoid monster = Monster(projectile, type);
 
             BlockedHit(monster, holdFrames: 8);
 
@@ -72,17 +73,15 @@ namespace PPR.Tests
         }
 
         /// <summary>
-        /// A monster 2 m in front of the player whose weapon hits at once: melee without a
-        /// projectile prefab, else a bow shooting that prefab.
+        /// A monster 2 m in front of the player whose weapon (a bow unless named) hits at once: melee
+        /// without a projectile prefab, else shooting that prefab.
         /// </summary>
-        private static Humanoid Monster(string projectile)
+        private static Humanoid Monster(string projectile, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Bow)
         {
             World.SpawnPlayer();
             Humanoid monster = World.SpawnMonster(2f);
             monster.UnequipItem(monster.RightItem, false);
-            ItemDrop.ItemData weapon = projectile == null
-                ? World.Item("MonsterQuickClub", ItemDrop.ItemData.ItemType.OneHandedWeapon)
-                : World.Item("MonsterBow", ItemDrop.ItemData.ItemType.Bow);
+            ItemDrop.ItemData weapon = World.Item("Monster" + type, type);
             weapon.m_shared.m_damages = new HitData.DamageTypes { m_pierce = Pierce };
             weapon.m_shared.m_attack = new Attack
             {

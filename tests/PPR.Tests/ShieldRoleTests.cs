@@ -74,6 +74,22 @@ namespace PPR.Tests
             }
         }
 
+        // Rule: of two shields that both hold both roles (the second one carried in with a newer
+        // role time), the newer keeps both and the older loses both.
+        [Fact]
+        public void DuplicateHolders_NewestKeepsEachRole()
+        {
+            Player player = Armed(out var a, out var b);
+            for (int i = 0; i < 3; i++) PPRShieldRole.Cycle(player, a);
+            b.m_customData["PPR_ShieldRole"] = "Both";
+            b.m_customData["PPR_ShieldRoleTime"] = (long.Parse(a.m_customData["PPR_ShieldRoleTime"]) + 1).ToString();
+
+            Assert.True(PPRShieldRole.IsOnBack(player, out var back));
+            Assert.Same(b, back);
+            Assert.Same(b, PPRShieldRole.TryGetAutoEquipShield(player));
+            Assert.Equal((Kind.None, Kind.Both), (Role(a), Role(b)));
+        }
+
         [Fact]
         public void AssignKey_IgnoredWithInventoryClosed_OverNonShield_OrOtherKey()
         {
