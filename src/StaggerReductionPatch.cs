@@ -25,7 +25,10 @@ public static class PPRStaggerReductionPatch
     [HarmonyPostfix]
     public static void BlockAttack_Postfix(Humanoid __instance, bool __result)
     {
-        if (!__result) PPRStaggerReductionState.ClearBlocked(__instance);
+        if (__result) return;
+        PPRExceptionGuard.Run(
+            "StaggerReduction.BlockAttack.Postfix",
+            () => PPRStaggerReductionState.ClearBlocked(__instance));
     }
 
     private static void MarkBlocking(Character character, HitData hit)
