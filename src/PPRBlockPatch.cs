@@ -23,14 +23,14 @@ namespace PPR
             // 직전 정면 가드의 블락 시점이 남은 상태를 이번 백 히트가 상속받지 않도록 먼저 소비합니다.
             if (PPRBackGuardState.ConsumeHandledByBackGuard()) return;
 
-            Player val = __instance as Player;
-            if (val == null || val != Player.m_localPlayer) return;
+            Player player = __instance as Player;
+            if (player == null || player != Player.m_localPlayer) return;
             // 퍼펙트/일반/가드 판정 본문을 하나의 스코프로 묶어 런타임 예외가 전파되지 않도록 합니다
-            PPRExceptionGuard.Run("PerfectParry.BlockAttack", () => BlockAttackLogic(__instance, hit, attacker, val, ___m_blockTimer));
+            PPRExceptionGuard.Run("PerfectParry.BlockAttack", () => BlockAttackLogic(__instance, hit, attacker, player, ___m_blockTimer));
         }
 
         // Postfix의 판정 본문. Run() 내부에서만 호출됩니다.
-        private static void BlockAttackLogic(Humanoid __instance, HitData hit, Character attacker, Player val, float blockTimer)
+        private static void BlockAttackLogic(Humanoid __instance, HitData hit, Character attacker, Player player, float blockTimer)
         {
             // A negative timer means the guard was not timed for this hit.
             bool isValidBlock = blockTimer >= 0f;
@@ -73,8 +73,8 @@ namespace PPR
                     if (eligibleWeaponType && hasSecondaryAttack)
                     {
                         isParry = true;
-                        PPRState.ActivateParry(val);
-                        PPRState.SpawnParryVFX(val);
+                        PPRState.ActivateParry(player);
+                        PPRState.SpawnParryVFX(player);
                     }
                     else
                     {

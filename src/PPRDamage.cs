@@ -20,15 +20,15 @@ namespace PPR
         {
             if (!PPRConfig.Enable.Value || !PPRConfig.DamageReductionEnabled.Value) return;
 
-            var val = __instance as Player;
+            var player = __instance as Player;
             // Only the local player is affected. Every other character, including other players,
             // passes through unchanged.
-            if (val == null || val != Player.m_localPlayer) return;
+            if (player == null || player != Player.m_localPlayer) return;
             if (hit == null) return;
 
             PPRExceptionGuard.Run("DamageReduction.ApplyDamage", () =>
             {
-                if (!PPRState.IsParryWindowActive(val)) return;
+                if (!PPRState.IsParryWindowActive(player)) return;
                 float before = hit.m_damage.GetTotalDamage();
                 // At 50 percent mul is 0.5, so 120 total damage becomes 60. At 100 percent mul is
                 // 0.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using ItemDropItem = ItemDrop.ItemData;
 
 namespace PPR
 {
@@ -42,7 +41,7 @@ namespace PPR
             // The grid is looked up with the pointer's screen position, not with an item slot.
             Vector2i pointerPos = new Vector2i(ZInput.pointerPosition);
 
-            ItemDropItem item = grid.GetItem(pointerPos);
+            ItemDrop.ItemData item = grid.GetItem(pointerPos);
 
             if (item == null)
             {
@@ -53,7 +52,7 @@ namespace PPR
                 return;
             }
 
-            bool isShield = item.m_shared.m_itemType == ItemDropItem.ItemType.Shield;
+            bool isShield = item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield;
 
             if (!isShield)
             {

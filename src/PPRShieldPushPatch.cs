@@ -58,11 +58,11 @@ namespace PPR
         private static void TickLogic(Player player)
         {
             var blocker = PPRAccess.GetCurrentBlocker(player);
-            bool hasWoodShield = blocker != null
+            bool hasShield = blocker != null
                 && blocker.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield;
             // Any item of type Shield qualifies. Without one, the press memory is cleared so a tap
             // made before equipping cannot pair with a tap made after.
-            if (!hasWoodShield)
+            if (!hasShield)
             {
                 PPRShieldPushState.ResetPressTracking(player);
                 return;

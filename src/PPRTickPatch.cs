@@ -55,14 +55,14 @@ namespace PPR
 
         private static void PrefixLogic(Humanoid __instance, float blockTimer)
         {
-            ItemDrop.ItemData curWeapon = PPRAccess.GetCurrentBlocker(__instance);
-            if (curWeapon == null || curWeapon.m_shared.m_timedBlockBonus <= 1f) return;
+            ItemDrop.ItemData blocker = PPRAccess.GetCurrentBlocker(__instance);
+            if (blocker == null || blocker.m_shared.m_timedBlockBonus <= 1f) return;
 
             // The range is half-open: a timer exactly equal to ParryWindow counts as outside it.
             bool inWindow = blockTimer >= 0f && blockTimer < PPRConfig.ParryWindow.Value;
             if (!inWindow) return;
 
-            _targetList = curWeapon.m_shared.m_blockEffect;
+            _targetList = blocker.m_shared.m_blockEffect;
             // m_blockEffect belongs to the item's shared data, so the empty list affects every
             // user of it until Postfix puts the saved array back.
             _savedEffects = _targetList.m_effectPrefabs;
