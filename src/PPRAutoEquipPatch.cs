@@ -40,10 +40,9 @@ namespace PPR
             if (shield.m_equipped) { PPRDebugLog.Log("자동 장착 건너뜀 — 추적 방패가 이미 장착 상태"); return; }
             if (shield.m_durability <= 0f) { PPRDebugLog.Log("자동 장착 건너뜀 — 추적 방패 내구도 0"); return; }
 
-            ItemDrop.ItemData shieldRef = shield;
             // The shield's own EquipItem call goes through this postfix again; suppression stops
             // that nested call from re-entering the auto-equip logic.
-            PPREquipGuard.RunSuppressed(() => __instance.EquipItem(shieldRef));
+            PPREquipGuard.RunSuppressed(() => __instance.EquipItem(shield));
             PPRDebugLog.Log($"자동 장착 실행 — {shield.m_dropPrefab?.name} (한손무기 {item.m_shared.m_name} 장착에 대응)");
         }
 

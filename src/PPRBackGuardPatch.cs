@@ -180,10 +180,9 @@ namespace PPR
         // Make the player who is the target of damage take damage by reducing it when the player is blocked and the attack is received from behind.
         public static bool BlockAttack_Prefix(Humanoid __instance, HitData hit, Character attacker, ref bool __result)
         {
-            Character target = __instance;
             // Priority.First lets this prefix see the armed state before any other BlockAttack
             // prefix.
-            if (!PPRBackGuardState.IsArmedFor(target)) return true;
+            if (!PPRBackGuardState.IsArmedFor(__instance)) return true;
 
             ItemDrop.ItemData shield = PPRBackGuardState.ArmedShield;
 

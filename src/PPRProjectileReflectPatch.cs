@@ -86,7 +86,7 @@ namespace PPR
         public static void TryReflect(Humanoid blocker, HitData hit, Character attacker, bool isPerfect)
         {
             // A Projectile takes precedence when both are set.
-            Component source = (Component)_currentProjectile ?? (Component)_currentAoe;
+            Component source = (Component)_currentProjectile ?? _currentAoe;
             if (source == null) return;
             if (attacker == null) return;
 

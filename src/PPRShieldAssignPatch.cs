@@ -83,17 +83,16 @@ namespace PPR
             };
 
             // A single static list is reused and cleared each time, so calls build no new list.
-            var buffer = _raycastBuffer;
-            buffer.Clear();
-            EventSystem.current.RaycastAll(data, buffer);
+            _raycastBuffer.Clear();
+            EventSystem.current.RaycastAll(data, _raycastBuffer);
 
-            if (buffer.Count == 0)
+            if (_raycastBuffer.Count == 0)
             {
                 PPRDebugLog.Log("레이캐스트 진단 — 잡힌 UI 없음");
                 return;
             }
 
-            PPRDebugLog.Log($"레이캐스트 진단 — 총 {buffer.Count}개 잡힘, 최상단={buffer[0].gameObject.name}");
+            PPRDebugLog.Log($"레이캐스트 진단 — 총 {_raycastBuffer.Count}개 잡힘, 최상단={_raycastBuffer[0].gameObject.name}");
         }
 
         private static readonly List<RaycastResult> _raycastBuffer = new List<RaycastResult>();

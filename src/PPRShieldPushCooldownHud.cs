@@ -211,7 +211,7 @@ namespace PPR
             if (Hud.instance == null) return null;
             // Fonts are tried in order: hover name, then piece description, then any TMP label
             // under the HUD root, inactive ones included.
-            var primary = Hud.instance.m_hoverName as TMP_Text;
+            TMP_Text primary = Hud.instance.m_hoverName;
             if (primary != null && primary.font != null) return primary;
             if (Hud.instance.m_pieceDescription != null && Hud.instance.m_pieceDescription.font != null) return Hud.instance.m_pieceDescription;
             foreach (TMP_Text t in Hud.instance.m_rootObject.GetComponentsInChildren<TMP_Text>(true)) if (t.font != null) return t;

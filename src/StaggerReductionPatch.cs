@@ -74,11 +74,8 @@ public static class PPRStaggerReductionPatch
             () => ComputeReduction(__instance, originalDamage),
             (originalDamage, new LogState()));
 
-        float newDamage = result.Item1;
-        LogState newState = result.Item2;
-
-        damage = newDamage;
-        __state = newState;
+        damage = result.Item1;
+        __state = result.Item2;
     }
 
     private static (float damage, LogState state) ComputeReduction(Character character, float damage)
