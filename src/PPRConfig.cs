@@ -293,11 +293,11 @@ namespace PPR
             VerboseLog = BindSetting(cfg, SEC_DEBUG, "(Enable) Verbose Log", false);
 
             // This summary goes through PPRDebugLog, so it appears only when VerboseLog, bound
-            // just above, is true. Its last figure is the fixed literal 0.3, not a setting.
+            // just above, is true. Its last figure is PPRWeaponDeflectPatch.DeflectImmuneDuration, not a setting.
             PPRDebugLog.Log("PPR-DEFLECT",
                 $"초기화 — 사용={WeaponDeflectEnabled.Value}, 판정시간={WeaponDeflectWindow.Value:F2}s, " +
                 $"보스스태거={WeaponDeflectStaggerBosses.Value}, " +
-                $"추가타격무효={0.3:F2}s");
+                $"추가타격무효={PPRWeaponDeflectPatch.DeflectImmuneDuration:F2}s");
 
             // BepInEx holds values read from the file in OrphanedEntries until a matching Bind
             // claims them. Cleanup must therefore run after every Bind above. Run any earlier, it

@@ -22,7 +22,7 @@ namespace PPR
         private const float StuckProgressRatio = 0.2f;
         private const float StuckTimeThreshold = 0.05f;
 
-        // === Section A: Handling SlopeWalker (optional) ===
+        // === Handling SlopeWalker (optional) ===
         // SlopeWalker, an optional mod, relaxes the walkable slope angle.
         // To match its MaxWalkableSlope config entry instead of the vanilla slideAngle, we
         // soft-reference it through PluginInfo/AccessTools rather than a hard dependency, so the dash is unaffected when it is not installed.
@@ -30,7 +30,7 @@ namespace PPR
         private static ConfigEntry<bool> _slopeWalkerEnabled;
         private static ConfigEntry<float> _slopeWalkerMaxSlope;
 
-        // === Section B: Ground-height tracking ===
+        // === Ground-height tracking ===
         private const float GroundProbeMaxDistance = 5f;  // check how far down we see ground
         /// <summary>
         /// Also the minimum impact effect scale in SpawnImpactDisc.
@@ -87,7 +87,7 @@ namespace PPR
             if (last < 0 || now - last > PPRConfig.ShieldPushDoublePressWindow.Value) return;
 
             // Clear the double-tap memory to prevent chain triggers.
-            PPRShieldPushState.SetLastPressTime(player, -999.0);
+            PPRShieldPushState.ResetPressTracking(player);
             TryActivate(player, blocker);
         }
 
@@ -894,7 +894,7 @@ namespace PPR
             return count;
         }
 
-        // === ②: Freeze Input While Dashing ===
+        // === Freeze Input While Dashing ===
 
         [HarmonyPatch(typeof(Player), "SetControls")]
         [HarmonyPrefix]

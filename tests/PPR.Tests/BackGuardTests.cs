@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Jobs 11 and 12: the Back shield guards hits from behind, rides on the back joint and slows walking.
+    // The Back shield guards hits from behind, rides on the back joint and slows walking.
     public class BackGuardTests : GameTest
     {
         public BackGuardTests(GameFixture fixture) : base(fixture) { }

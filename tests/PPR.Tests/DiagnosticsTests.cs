@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Job 20: RemoveObjects diagnostics and the freeze report. Job 21: verbose log switch.
+    // RemoveObjects diagnostics and the freeze report; the verbose log switch.
     public class DiagnosticsTests : GameTest
     {
         public DiagnosticsTests(GameFixture fixture) : base(fixture) { }

@@ -4,7 +4,7 @@ using Type = ItemDrop.ItemData.ItemType;
 
 namespace PPR.Tests
 {
-    // Jobs 13 (guard durability), 14 (equip motion cancel), 15 (guard sprint).
+    // Guard durability, equip motion cancel and guard sprint.
     public class GuardFeatureTests : GameTest
     {
         public GuardFeatureTests(GameFixture fixture) : base(fixture) { }

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Job 1: load.
+    // Load.
     public class LoadTests : GameTest
     {
         public LoadTests(GameFixture fixture) : base(fixture) { }

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Jobs 3, 4, 5: perfect parry, counter, damage reduction; then the rules they rest on.
+    // Perfect parry, counter, damage reduction; then the rules they rest on.
     public class PerfectParryTests : GameTest
     {
         public PerfectParryTests(GameFixture fixture) : base(fixture) { }

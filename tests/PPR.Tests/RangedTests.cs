@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Jobs 6 and 7: ranged hits blocked by the player.
+    // Ranged hits blocked by the player.
     public class RangedTests : GameTest
     {
         private const float Pierce = 10f;
@@ -19,7 +19,7 @@ namespace PPR.Tests
             base.Dispose();
         }
 
-        // Job 6: a timed block staggers a melee attacker (also one swinging a tool), but not one whose
+        // A timed block staggers a melee attacker (also one swinging a tool), but not one whose
         // hit was ranged or who holds a bow, and the ranged attacker keeps its own stagger flag.
         [Theory]
         [InlineData(ItemDrop.ItemData.ItemType.Tool, null, true)]
@@ -36,7 +36,7 @@ namespace PPR.Tests
             if (!staggered) Assert.True(monster.m_staggerWhenBlocked);
         }
 
-        // Job 7: the reflected shot flies back at the attacker with the pre-block damage times the
+        // The reflected shot flies back at the attacker with the pre-block damage times the
         // perfect or the normal parry multiplier, for projectiles and area hits.
         [Theory]
         [InlineData("bow_projectile", 1, true)]

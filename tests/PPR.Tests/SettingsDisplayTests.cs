@@ -8,7 +8,7 @@ using CM = ConfigurationManager.ConfigurationManager;
 
 namespace PPR.Tests
 {
-    // Job 2: settings display in the game language, refreshed live on a language switch.
+    // Settings display in the game language, refreshed live on a language switch.
     public class SettingsDisplayTests : GameTest
     {
         public SettingsDisplayTests(GameFixture fixture) : base(fixture) { }

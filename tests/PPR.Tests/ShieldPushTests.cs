@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Jobs 17 and 18: shield push (double-tap block dash) and its cooldown tile on the HUD.
+    // Shield push (double-tap block dash) and its cooldown tile on the HUD.
     public class ShieldPushTests : GameTest
     {
         public ShieldPushTests(GameFixture fixture) : base(fixture) { }

@@ -5,7 +5,7 @@ using Kind = PPR.PPRShieldRoleKind;
 
 namespace PPR.Tests
 {
-    // Jobs 8-10: shield roles set with the assign key, their badges, and auto-equip.
+    // Shield roles set with the assign key, their badges, and auto-equip.
     public class ShieldRoleTests : GameTest
     {
         public ShieldRoleTests(GameFixture fixture) : base(fixture) { }

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Job 16: stagger reduction by Blocking skill, optionally for unblocked hits.
+    // Stagger reduction by Blocking skill, optionally for unblocked hits.
     // The stand-in's stagger threshold is half the 100 health, so 50 stagger damage staggers.
     public class StaggerReductionTests : GameTest
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PPR.Tests
 {
-    // Job 19: weapon deflect.
+    // Weapon deflect.
     public class WeaponDeflectTests : GameTest
     {
         /// <summary>A swing with this hit time lands on its 15th fixed update.</summary>
