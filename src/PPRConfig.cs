@@ -293,7 +293,8 @@ namespace PPR
             VerboseLog = BindSetting(cfg, SEC_DEBUG, "(Enable) Verbose Log", false);
 
             // This summary goes through PPRDebugLog, so it appears only when VerboseLog, bound
-            // just above, is true. Its last figure is PPRWeaponDeflectPatch.DeflectImmuneDuration, not a setting.
+            // just above, is true. Its last figure is PPRWeaponDeflectPatch.DeflectImmuneDuration,
+            // not a setting.
             PPRDebugLog.Log("PPR-DEFLECT",
                 $"초기화 — 사용={WeaponDeflectEnabled.Value}, 판정시간={WeaponDeflectWindow.Value:F2}s, " +
                 $"보스스태거={WeaponDeflectStaggerBosses.Value}, " +
